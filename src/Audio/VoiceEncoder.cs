@@ -1,0 +1,1083 @@
+/*
+ * Turns microphone audio into Opus packets for a VoiceConnection and mixes decoded peer audio into
+ * mono and stereo playback frames. Microphone input is cut into 960-sample frames under inputLock,
+ * then EncodeFrame applies gain, level detection, normalizing, ducking against the last mixed
+ * playback, bitrate adaption and sending. Peer packets are stored per peer in DecoderState
+ * buffers, and ReadMono or ReadStereo pulls them through MixFrame under outputLock one frame at a
+ * time. The two sides share mixSnapshot, the loopback queue and the last sent frame across those
+ * locks.
+ */
+using System.Diagnostics;
+using Concentus;
+using Concentus.Enums;
+
+namespace Audio;
+
+/// <summary>Encodes microphone audio to Opus and mixes decoded peer audio for playback.</summary>
+public sealed class VoiceEncoder : IDisposable
+{
+    /// <summary>The amount of samples per frame that the encoder expects.</summary>
+    public const int FrameSamples = 960;
+
+    /// <summary>The encoder settings.</summary>
+    public readonly EncoderOptions Settings;
+    /// <summary>
+    /// Analyzer for the mono or left channel; its Measure result is used as the noise estimate when
+    /// denoising is enabled.
+    /// </summary>
+    private readonly IAmplitudeMeter? levelAnalyzer;
+    /// <summary>
+    /// Mono encoder used for mono frames and for the final fade-out frame of a talk spurt.
+    /// </summary>
+    private IOpusEncoder encoder;
+    /// <summary>
+    /// Bitrate in kbit/s, kept within 8 to 128 and at most MaxAllowedBitrate by SetBitrate.
+    /// </summary>
+    private int currentBitrate;
+    /// <summary>
+    /// Number of samples already collected in monoFrame; a frame is encoded once this reaches
+    /// FrameSamples.
+    /// </summary>
+    private int monoIndex;
+    /// <summary>
+    /// Set after a frame is sent and cleared by MixFrame once that frame has been added to the
+    /// Output monitor mix.
+    /// </summary>
+    private bool hasLastSent;
+    /// <summary>
+    /// Incremented at the start of each talk spurt and sent with every packet of that spurt.
+    /// </summary>
+    private ushort speechSequence;
+    /// <summary>
+    /// Incremented for every sent packet; as a ushort it wraps from 65535 back to 0.
+    /// </summary>
+    private ushort packetSequence;
+    private bool speaking;
+    /// <summary>
+    /// Millisecond time source used for speech detection, bitrate updates and peer packet timing.
+    /// </summary>
+    private readonly Func<long> clock;
+    /// <summary>The connection that receives the encoded packets.</summary>
+    public VoiceConnection? Sink;
+    /// <summary>Supplies packet loss and latency for the bitrate adaption.</summary>
+    public Func<(double, double)>? LevelSource;
+    /// <summary>
+    /// Created lazily on the first auto-bitrate update and set to null whenever auto-bitrate is
+    /// off.
+    /// </summary>
+    private BitrateController? bitrateController;
+    /// <summary>
+    /// Counts frames between bitrate updates; an update runs on every 50th frame.
+    /// </summary>
+    private int bitrateTick;
+    /// <summary>The upper bitrate limit in kbit/s, if positive.</summary>
+    public int BitrateCap;
+    /// <summary>Whether the microphone is muted.</summary>
+    public bool Muted;
+    /// <summary>Whether the playback output is muted.</summary>
+    public bool OutputMuted;
+    /// <summary>Whether speech is sent in the forced input mode.</summary>
+    public bool ForceVoiced;
+    /// <summary>The amount of packets sent.</summary>
+    public long PacketCount;
+    /// <summary>The amount of microphone frames processed.</summary>
+    public long FrameCount;
+    /// <summary>The amount of playback frames mixed.</summary>
+    public long MixedFrames;
+    /// <summary>The handler for processed microphone audio.</summary>
+    public IAudioFilter? Tap;
+    /// <summary>The handler for the mixed output audio.</summary>
+    public IAudioFilter? Output;
+    /// <summary>
+    /// Combined delegate of speaking callbacks, changed only through the compare-and-exchange loops
+    /// below.
+    /// </summary>
+    private Action<bool>? speakingChanged;
+    /// <summary>The label source.</summary>
+    public Func<string>? LabelSource;
+    /// <summary>The function that gets called with each processed microphone frame.</summary>
+    public Action<short[]>? OnFrame;
+    /// <summary>
+    /// Buffer mixed once into playback; pendingIndex is the next sample to mix, and the field
+    /// returns to null when the buffer is used up.
+    /// </summary>
+    private short[]? pendingPcm;
+    private int pendingIndex;
+    /// <summary>The analyzer for the right input channel.</summary>
+    public IAmplitudeMeter? OtherAnalyzer;
+    /// <summary>
+    /// Created on the first sent stereo frame and reused afterwards.
+    /// </summary>
+    private IOpusEncoder? stereoEncoder;
+    /// <summary>
+    /// Number of samples collected in leftFrame and rightFrame; partial frames carry over between
+    /// calls.
+    /// </summary>
+    private int stereoIndex;
+    /// <summary>
+    /// True only while EncodeFrame runs for a frame built from stereo input, so that leftFrame and
+    /// rightFrame are processed too.
+    /// </summary>
+    private bool stereoFrame;
+    /// <summary>The amount of stereo packets sent.</summary>
+    public long StereoPackets;
+    /// <summary>The amount of encoded bytes sent.</summary>
+    public long TotalBytes;
+    /// <summary>The largest encoded packet size.</summary>
+    public int LargestPacket;
+    /// <summary>Whether to always encode stereo input in stereo.</summary>
+    public bool ForceSpeech;
+    /// <summary>
+    /// Exponentially smoothed absolute level difference between the left and right channels in dB.
+    /// </summary>
+    private double smoothedBalanceDb;
+    /// <summary>
+    /// Number of stereo frames loud enough to be analyzed; mode switching waits until 25 have been
+    /// counted.
+    /// </summary>
+    private int analysisCount;
+    private bool silentMode;
+
+    /// <summary>The encoder's current bitrate.</summary>
+    public int CurrentBitrate() => currentBitrate;
+
+    /// <summary>The highest bitrate the settings allow.</summary>
+    public int MaxAllowedBitrate() => Math.Clamp(BitrateCap > 0 ? Math.Min(Settings.MinBitrate, BitrateCap) : Settings.MinBitrate, 8, 128);
+
+    /// <summary>The microphone level in dB.</summary>
+    public double Level() => micLevel;
+
+    /// <summary>
+    /// Stores the level reported by Level(); EncodeFrame calls this after ducking, so the value
+    /// reflects every step applied before it.
+    /// </summary>
+    private void SetLevel(double i)
+    {
+        micLevel = i;
+    }
+
+    /// <summary>Whether local speech is being sent.</summary>
+    public bool IsSpeaking() => speaking;
+
+    /// <summary>Adds a callback that is told when local speech starts or stops.
+    /// <param name="i">The callback.</param></summary>
+    public void AddSpeakingChanged(Action<bool> i)
+    {
+        // Lock-free add: read the current delegate, combine, and swap it in only if no other
+        // thread changed the field meanwhile; otherwise retry with the newer value.
+        Action<bool>? j = speakingChanged;
+        Action<bool>? k;
+        do
+        {
+            k = j;
+            Action<bool>? l = (Action<bool>?)Delegate.Combine(k, i);
+            j = Interlocked.CompareExchange(ref speakingChanged, l, k);
+        }
+        while (j != k);
+    }
+
+    /// <summary>Removes a callback that is told when local speech starts or stops.
+    /// <param name="i">The callback.</param></summary>
+    public void RemoveSpeakingChanged(Action<bool> i)
+    {
+        // Same retry loop as AddSpeakingChanged, using Delegate.Remove; removing a callback that
+        // is not present leaves the delegate unchanged.
+        Action<bool>? j = speakingChanged;
+        Action<bool>? k;
+        do
+        {
+            k = j;
+            Action<bool>? l = (Action<bool>?)Delegate.Remove(k, i);
+            j = Interlocked.CompareExchange(ref speakingChanged, l, k);
+        }
+        while (j != k);
+    }
+
+    /// <summary>Whether a level analyzer is set.</summary>
+    public bool HasLevelAnalyzer() => levelAnalyzer is not null;
+
+    /// <summary>Sets a PCM buffer that is mixed into the playback.
+    /// <param name="i">The PCM buffer.</param></summary>
+    public void SetPendingPcm(short[] i)
+    {
+        // Replaces any buffer still being mixed and restarts from its first sample; outputLock
+        // keeps MixFrame from reading a half-updated pair.
+        lock (outputLock) { pendingPcm = i; pendingIndex = 0; }
+    }
+
+    /// <summary>Whether a PCM buffer is still being mixed in.</summary>
+    public bool HasPendingPcm() { lock (outputLock) { return pendingPcm is not null; } }
+
+    /// <summary>
+    /// Normalizing gain that EncodeFrame updates on mono frames and also applies to the stereo
+    /// channels.
+    /// </summary>
+    private readonly GainController gainController = new();
+    private readonly SpeechDetector speechDetector = new();
+    private readonly Ducker ducker = new();
+    private readonly short[] mixSnapshot = new short[FrameSamples];
+    /// <summary>
+    /// Copies of processed microphone frames waiting to be added to playback, capped at 8 by
+    /// EncodeFrame and drained one per mixed frame.
+    /// </summary>
+    private readonly Queue<short[]> pastBuffers_ = new();
+    private readonly short[] monoFrame = new short[FrameSamples];
+    private readonly byte[] encodedPayload = new byte[1275]; // Opus packet max size
+    private readonly Dictionary<long, DecoderState> players = [];
+    private readonly short[] monoOutput = new short[FrameSamples];
+    /// <summary>
+    /// Copy of the last sent microphone frame, added to the Output monitor mix.
+    /// </summary>
+    private short[] wavSave = new short[FrameSamples];
+    /// <summary>
+    /// Starts at FrameSamples so the first ReadMono call mixes a fresh frame before copying.
+    /// </summary>
+    private int frameBufferIndex_ = FrameSamples;
+    private double micLevel = -100;
+    private readonly short[] leftFrame = new short[FrameSamples];
+    private readonly short[] rightFrame = new short[FrameSamples];
+    private readonly short[] stereoPcm = new short[FrameSamples * 2];
+    /// <summary>
+    /// Smoothed side-to-mid energy ratio in dB; -100 until the first analyzed frame replaces it.
+    /// </summary>
+    private double smoothedRatioDb = -100;
+    /// <summary>
+    /// Guards the microphone path: the mono and stereo frame buffers, their indices and the encoder
+    /// state.
+    /// </summary>
+    private readonly object inputLock = new();
+    /// <summary>
+    /// Guards the playback path and the buffers it shares with the microphone path: mixSnapshot,
+    /// pastBuffers_, pendingPcm and the output read positions.
+    /// </summary>
+    private readonly object outputLock = new();
+    private readonly Dictionary<long, int> peerVolumes = [];
+    private readonly Dictionary<long, double> peerPans = [];
+    private readonly List<long> peerOrder = [];
+    private readonly short[] decodedMono = new short[FrameSamples];
+    private readonly short[] decodedStereo = new short[FrameSamples * 2];
+    private readonly short[] decodedLeft = new short[FrameSamples];
+    private readonly short[] decodedRight = new short[FrameSamples];
+    /// <summary>
+    /// Mixing sums are held as ints so that several loud peers can add up past the short range
+    /// before the final clamp.
+    /// </summary>
+    private readonly int[] accumulator = new int[FrameSamples];
+    private readonly int[] accumulatorL = new int[FrameSamples];
+    private readonly int[] accumulatorR = new int[FrameSamples];
+    private readonly short[] stereoOutput = new short[FrameSamples * 2];
+    private int stereoReadIndex = FrameSamples;
+
+    /// <summary>Creates the encoder.
+    /// <param name="settings">The encoder settings.</param>
+    /// <param name="analyzer">The level analyzer for the microphone, if any.</param>
+    /// <param name="clock">A function returning the current time in ms.</param></summary>
+    public VoiceEncoder(EncoderOptions settings, IAmplitudeMeter? analyzer = null, Func<long>? clock = null)
+    {
+        Settings = settings;
+        levelAnalyzer = analyzer;
+        Stopwatch timer = Stopwatch.StartNew();
+        // With no clock given, time is measured in milliseconds from construction through a
+        // private stopwatch.
+        this.clock = clock ?? (() => timer.ElapsedMilliseconds);
+        encoder = CreateEncoder();
+    }
+
+    /// <summary>The bitrate for stereo encoding.</summary>
+    public int ComputeTargetBitrate()
+    {
+        // The full stereo rate is 96 kbit/s, raised to Settings.MinBitrate when that is higher and
+        // lowered to BitrateCap when a cap is set; e.g. MinBitrate 64 and no cap gives 96.
+        int full = Math.Min(Math.Max(Settings.MinBitrate, 96), BitrateCap > 0 ? BitrateCap : 96);
+        int max = MaxAllowedBitrate();
+        // When the mono bitrate has dropped below its maximum, the stereo rate shrinks in
+        // proportion: with full 96, max 64 and current 32, the result is 96*32/64 = 48, then
+        // clamped to 24..128.
+        return Math.Clamp(currentBitrate < max ? full * currentBitrate / Math.Max(1, max) : full, 24, 128);
+    }
+
+    /// <summary>Pushes interleaved stereo microphone audio.
+    /// <param name="i">The interleaved samples.</param></summary>
+    public void PushInterleavedStereo(ReadOnlySpan<short> i)
+    {
+        lock (inputLock)
+        {
+            // The stereo path runs when the limiter setting is on, unless denoising would rely on
+            // a single analyzer; otherwise input is downmixed to mono right away.
+            if (Settings.EnableLimiter && (!Settings.EnableDenoise || levelAnalyzer is null || OtherAnalyzer is not null))
+            {
+                while (i.Length >= 2)
+                {
+                    // Takes as many sample pairs as fit in the current frame; a trailing odd
+                    // sample is ignored because the loop needs at least two values.
+                    int count = Math.Min(FrameSamples - stereoIndex, i.Length / 2);
+                    for (int k = 0; k < count; k++)
+                    {
+                        leftFrame[stereoIndex + k] = i[2 * k];
+                        rightFrame[stereoIndex + k] = i[2 * k + 1];
+                    }
+                    stereoIndex += count;
+                    i = i[(2 * count)..];
+                    if (stereoIndex == FrameSamples)
+                    {
+                        // The mono frame is the average of both channels; it is what gets analyzed
+                        // and leveled, while leftFrame and rightFrame keep the stereo image.
+                        for (int k = 0; k < FrameSamples; k++)
+                            monoFrame[k] = (short)((leftFrame[k] + rightFrame[k]) / 2);
+                        // Analysis runs before encoding, so a mode change takes effect on this
+                        // same frame.
+                        AnalyzeStereo();
+                        stereoFrame = true;
+                        EncodeFrame(monoFrame);
+                        stereoFrame = false;
+                        stereoIndex = 0;
+                    }
+                }
+            }
+            else
+            {
+                // Downmixes in chunks of at most 2048 samples to bound stack use; with fewer than
+                // two input values the span is empty and nothing runs.
+                Span<short> mono = stackalloc short[Math.Min(i.Length / 2, 2048)];
+                while (i.Length >= 2)
+                {
+                    int count = Math.Min(mono.Length, i.Length / 2);
+                    for (int k = 0; k < count; k++)
+                        mono[k] = (short)((i[2 * k] + i[2 * k + 1]) / 2);
+                    AppendMono(mono[..count]);
+                    i = i[(2 * count)..];
+                }
+            }
+        }
+    }
+
+    /// <summary>Whether stereo input is encoded in stereo.</summary>
+    public bool IsSilentMode() => silentMode;
+
+    private void SetSilentMode(bool i)
+    {
+        silentMode = i;
+    }
+
+    private void AnalyzeStereo()
+    {
+        double energyL = 0;
+        double energyR = 0;
+        double energyDiff = 0;
+        double energySum = 0;
+        for (int k = 0; k < FrameSamples; k++)
+        {
+            double l = leftFrame[k];
+            double r = rightFrame[k];
+            energyL += l * l;
+            energyR += r * r;
+            energyDiff += (l - r) * (l - r);
+            energySum += (l + r) * (l + r);
+        }
+        // Skips near-silent frames: a combined energy below 3840 over 960 samples means an average
+        // squared sample below 4 per channel, where the ratios would mostly reflect noise.
+        if (energyL + energyR < 3840d)
+            return;
+        // Side (L-R) to mid (L+R) energy ratio in dB; identical channels give a very negative
+        // value, while unrelated channels come close to 0 dB. The +1 terms avoid dividing by zero
+        // and taking the log of zero.
+        double ratio = 10d * Math.Log10((energyDiff + 1d) / (energySum + 1d));
+        double balance = Math.Abs(10d * Math.Log10((energyL + 1d) / (energyR + 1d)));
+        // The first analyzed frame sets the averages directly; later frames move them 5% toward
+        // the new value.
+        smoothedRatioDb = analysisCount == 0 ? ratio : smoothedRatioDb + (ratio - smoothedRatioDb) * 0.05;
+        smoothedBalanceDb = analysisCount == 0 ? balance : smoothedBalanceDb + (balance - smoothedBalanceDb) * 0.05;
+        analysisCount++;
+        // No switching until 25 loud frames have been averaged.
+        if (analysisCount < 25)
+            return;
+        // More than 20 dB between the channels is treated as one-sided input, which never enables
+        // stereo mode.
+        bool oneSided = smoothedBalanceDb > 20d;
+        // Hysteresis: the mode turns on above -24 dB and turns off only below -30 dB, so values
+        // between the two keep the current mode.
+        if (!IsSilentMode() && smoothedRatioDb > -24d && !oneSided)
+        {
+            SetSilentMode(true);
+            return;
+        }
+        if (IsSilentMode() && (smoothedRatioDb < -30d || oneSided))
+            SetSilentMode(false);
+    }
+
+    /// <summary>The smoothed side to mid ratio of stereo input in dB.</summary>
+    public double SmoothedRatioDb() => smoothedRatioDb;
+
+    private IOpusEncoder CreateStereoEncoder()
+    {
+        // The stereo encoder uses 48 kHz, two channels and the general-audio application, with
+        // in-band FEC and a 10% expected loss.
+        IOpusEncoder encoder2 = OpusCodecFactory.CreateEncoder(48000, 2, OpusApplication.OPUS_APPLICATION_AUDIO);
+        encoder2.Bitrate = ComputeTargetBitrate() * 1000;
+        encoder2.UseConstrainedVBR = true;
+        encoder2.UseInbandFEC = true;
+        encoder2.PacketLossPercent = 10;
+        encoder2.Complexity = 10;
+        return encoder2;
+    }
+
+    private IOpusEncoder CreateEncoder()
+    {
+        IOpusEncoder encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+        // A rebuilt encoder resumes at the controller's current rate if one exists, otherwise at
+        // Settings.MinBitrate, limited to 8..128 and to MaxAllowedBitrate.
+        currentBitrate = Math.Min(Math.Clamp(bitrateController?.CurrentBitrate() ?? Settings.MinBitrate, 8, 128), MaxAllowedBitrate());
+        encoder.Bitrate = currentBitrate * 1000;
+        encoder.UseInbandFEC = true;
+        encoder.PacketLossPercent = 10;
+        encoder.Complexity = 10;
+        encoder.SignalType = OpusSignal.OPUS_SIGNAL_VOICE;
+        return encoder;
+    }
+
+    private void SetBitrate(int i)
+    {
+        // The cap is applied before the 8..128 clamp, so a result below 8 is raised to 8.
+        currentBitrate = Math.Clamp(Math.Min(i, MaxAllowedBitrate()), 8, 128);
+        encoder.Bitrate = currentBitrate * 1000;
+    }
+
+    /// <summary>Pushes mono microphone audio.
+    /// <param name="i">The samples.</param></summary>
+    public void PushMono(ReadOnlySpan<short> i)
+    {
+        lock (inputLock)
+        {
+            AppendMono(i);
+        }
+    }
+
+    private void AppendMono(ReadOnlySpan<short> i)
+    {
+        while (i.Length > 0)
+        {
+            // Fills the rest of the current frame; a frame is encoded each time it becomes full,
+            // and any remainder stays in monoFrame for the next call.
+            int count = Math.Min(FrameSamples - monoIndex, i.Length);
+            i[..count].CopyTo(monoFrame.AsSpan(monoIndex));
+            monoIndex += count;
+            i = i[count..];
+            if (monoIndex == FrameSamples)
+            {
+                EncodeFrame(monoFrame);
+                monoIndex = 0;
+            }
+        }
+    }
+
+    /// <summary>Processes a microphone frame and sends it if speech is detected.</summary>
+    /// <param name="i">The frame.</param>
+    private void EncodeFrame(short[] i)
+    {
+        FrameCount++;
+        // Quality acts as an input gain percentage: at 50 each sample is halved, and values above
+        // 100 amplify with clipping to the short range.
+        if (Settings.Quality != 100)
+        {
+            double gain = Settings.Quality / 100d;
+            for (int k = 0; k < FrameSamples; k++)
+                i[k] = (short)Math.Clamp(i[k] * gain, short.MinValue, short.MaxValue);
+            if (stereoFrame)
+            {
+                for (int k = 0; k < FrameSamples; k++)
+                {
+                    leftFrame[k] = (short)Math.Clamp(leftFrame[k] * gain, short.MinValue, short.MaxValue);
+                    rightFrame[k] = (short)Math.Clamp(rightFrame[k] * gain, short.MinValue, short.MaxValue);
+                }
+            }
+        }
+        float noise = -1f;
+        // The noise value stays -1 when denoising is off or no analyzer exists; otherwise it is
+        // the larger of the two 480-sample half-frame measurements.
+        if (Settings.EnableDenoise && levelAnalyzer is not null)
+        {
+            if (stereoFrame && OtherAnalyzer is not null)
+            {
+                // With two analyzers, each channel is measured separately and the loudest
+                // half-frame of either channel is used, then the mono frame is rebuilt from both
+                // channels.
+                noise = Math.Max(
+                    Math.Max(levelAnalyzer.Measure(leftFrame.AsSpan(0, 480)), levelAnalyzer.Measure(leftFrame.AsSpan(480, 480))),
+                    Math.Max(OtherAnalyzer.Measure(rightFrame.AsSpan(0, 480)), OtherAnalyzer.Measure(rightFrame.AsSpan(480, 480))));
+                for (int k = 0; k < FrameSamples; k++)
+                    i[k] = (short)((leftFrame[k] + rightFrame[k]) / 2);
+            }
+            else
+            {
+                noise = Math.Max(levelAnalyzer.Measure(i.AsSpan(0, 480)), levelAnalyzer.Measure(i.AsSpan(480, 480)));
+            }
+        }
+        // Level before normalizing drives speech detection; the threshold is copied each frame so
+        // a settings change applies at once.
+        double volume = LevelMeter.MeasureLevelDb(i);
+        speechDetector.ThresholdDb = Settings.ThresholdDb;
+        bool audible = speechDetector.Detect(volume, noise, clock());
+        if (Settings.EnableNormalize)
+        {
+            // The gain adapts only on frames that are both detected as speech and above the
+            // threshold; the same gain is then applied to both stereo channels.
+            gainController.Process(i, audible && volume > Settings.ThresholdDb);
+            if (stereoFrame)
+            {
+                gainController.ApplyGain(leftFrame);
+                gainController.ApplyGain(rightFrame);
+            }
+            volume = LevelMeter.MeasureLevelDb(i);
+        }
+        if (Settings.UseDtx)
+        {
+            short[] reference;
+            // The latest playback mix is cloned under outputLock so MixFrame can overwrite
+            // mixSnapshot while ducking runs.
+            lock (outputLock)
+            {
+                reference = (short[])mixSnapshot.Clone();
+            }
+            ducker.Duck(i, reference);
+            volume = LevelMeter.MeasureLevelDb(i);
+        }
+        SetLevel(volume);
+        if (Settings.UseVbr)
+        {
+            lock (outputLock)
+            {
+                // Queues a copy of this frame for playback in MixFrame, but only while fewer than
+                // 8 wait; the copy is needed because the frame buffer is reused.
+                if (pastBuffers_.Count < 8)
+                {
+                    short[] copy = new short[FrameSamples];
+                    i.CopyTo(copy, 0);
+                    pastBuffers_.Enqueue(copy);
+                }
+            }
+        }
+        Tap?.Process(i);
+        OnFrame?.Invoke(i);
+        // Muted suppresses sending in every mode; otherwise Center follows ForceVoiced, Right
+        // sends every frame and other modes follow speech detection.
+        bool doSend = !Muted;
+        if (doSend)
+        {
+            doSend = Settings.Mode switch
+            {
+                Alignment.Center => ForceVoiced,
+                Alignment.Right => true,
+                _ => audible
+            };
+        }
+        VoiceConnection? sink = Sink;
+        int target = MaxAllowedBitrate();
+        if (Settings.EnableAutoGain)
+        {
+            // At 960 samples per frame and 48 kHz, 50 frames make about one second between bitrate
+            // updates.
+            if (++bitrateTick >= 50)
+            {
+                bitrateTick = 0;
+                // Loss and latency come from LevelSource if set, else from the sink, else are
+                // taken as zero.
+                Func<(double, double)>? source = LevelSource;
+                (double, double) stats = source is not null
+                    ? source()
+                    : sink is not null ? (sink.PacketLoss(), sink.Latency()) : (0d, 0d);
+                // A new controller starts from the allowed maximum.
+                bitrateController ??= new BitrateController(target);
+                target = bitrateController.Update(target, stats.Item1, stats.Item2, clock());
+                if (encoder is not null && target != currentBitrate)
+                    SetBitrate(target);
+                // The expected loss sent to the encoder is twice the measured loss, kept within
+                // 10..30; e.g. 8 gives 16.
+                if (encoder is not null)
+                    encoder.PacketLossPercent = (int)Math.Clamp(stats.Item1 * 2d, 10d, 30d);
+            }
+            else
+            {
+                target = bitrateController?.CurrentBitrate() ?? target;
+            }
+        }
+        else
+        {
+            // Dropping the controller means re-enabling auto bitrate starts again from the
+            // maximum.
+            bitrateController = null;
+        }
+        // Also catches changes of BitrateCap or settings between updates, since the comparison
+        // uses the current maximum.
+        if (currentBitrate != Math.Min(target, MaxAllowedBitrate()))
+            SetBitrate(target);
+        if (doSend)
+        {
+            // The first sent frame of a spurt starts a new speech sequence, notifies listeners and
+            // is faded in to avoid a click.
+            if (!speaking)
+            {
+                speaking = true;
+                speechSequence++;
+                speakingChanged?.Invoke(true);
+                Fades.FadeIn(i);
+                if (stereoFrame)
+                {
+                    Fades.FadeIn(leftFrame);
+                    Fades.FadeIn(rightFrame);
+                }
+            }
+            int length;
+            if (stereoFrame)
+            {
+                for (int k = 0; k < FrameSamples; k++)
+                {
+                    stereoPcm[2 * k] = leftFrame[k];
+                    stereoPcm[2 * k + 1] = rightFrame[k];
+                }
+                stereoEncoder ??= CreateStereoEncoder();
+                // Wide mode encodes true stereo at the stereo bitrate; otherwise the stereo
+                // encoder is forced to one channel at no less than 24 kbit/s.
+                bool wide = IsSilentMode() || ForceSpeech;
+                int bitrate = wide ? ComputeTargetBitrate() : Math.Max(currentBitrate, 24);
+                // -1000 is the Opus auto setting, letting the encoder choose the channel count
+                // itself.
+                int channels = wide ? -1000 : 1;
+                if (stereoEncoder.ForceChannels != channels)
+                    stereoEncoder.ForceChannels = channels;
+                if (stereoEncoder.Bitrate != bitrate * 1000)
+                    stereoEncoder.Bitrate = bitrate * 1000;
+                length = stereoEncoder.Encode(stereoPcm, FrameSamples, encodedPayload, encodedPayload.Length);
+                if (length > 0 && wide)
+                    StereoPackets++;
+            }
+            else
+            {
+                length = encoder.Encode(i, FrameSamples, encodedPayload, encodedPayload.Length);
+            }
+            if (length > 0 && sink is not null)
+            {
+                // Bit 0 marks voiced audio; it is 0 only in the default mode when the level is at
+                // or below the threshold.
+                int voiced = !(volume > Settings.ThresholdDb) && Settings.Mode == default ? 0 : 1;
+                // Bit 2 marks quiet frames at or below the threshold, or below -50 dB when the
+                // threshold is lower; e.g. threshold -60 compares against -50.
+                byte type = (byte)(voiced | (volume <= Math.Max(Settings.ThresholdDb, -50d) ? 4 : 0));
+                sink.SendAudio(speechSequence, packetSequence++, type, encodedPayload.AsSpan(0, length));
+                PacketCount++;
+                TotalBytes += length;
+                if (length > LargestPacket)
+                    LargestPacket = length;
+            }
+            // Saves the sent frame so the next MixFrame can add it to the Output monitor mix.
+            i.CopyTo(wavSave, 0);
+            hasLastSent = true;
+            return;
+        }
+        // The first frame after speech ends is faded out, encoded mono and sent with type 2 so
+        // receivers see the end of the spurt.
+        if (speaking)
+        {
+            speaking = false;
+            Fades.FadeOut(i);
+            // Uses the mono encoder even when the spurt was stereo.
+            int length = encoder.Encode(i, FrameSamples, encodedPayload, encodedPayload.Length);
+            if (length > 0 && sink is not null)
+            {
+                sink.SendAudio(speechSequence, packetSequence++, (byte)2, encodedPayload.AsSpan(0, length));
+                PacketCount++;
+            }
+            speakingChanged?.Invoke(false);
+        }
+    }
+
+    /// <summary>Stores a packet of a peer, creating its decoder if needed.
+    /// <param name="l">The peer ID.</param>
+    /// <param name="a">The speech sequence.</param>
+    /// <param name="b">The packet sequence.</param>
+    /// <param name="nq">The packet type.</param>
+    /// <param name="o">The packet payload.</param></summary>
+    public void EnqueuePeerPacket(long l, ushort a, ushort b, byte nq, byte[] o)
+    {
+        DecoderState? pos;
+        lock (players)
+        {
+            // A new peer gets its stored volume, and its pan is recomputed together with the
+            // others.
+            if (!players.TryGetValue(l, out pos))
+            {
+                pos = new DecoderState(l)
+                {
+                    Volume = GetPeerVolume(l),
+                };
+                players[l] = pos;
+                RefreshOrder();
+            }
+        }
+        // The packet is stored outside the players lock, with the arrival time from the clock.
+        pos.Buffer.A(a, b, nq, o, clock());
+    }
+
+    /// <summary>Gets the volume of the specified peer.
+    /// <param name="ql">The peer ID.</param></summary>
+    public int GetPeerVolume(long ql)
+    {
+        lock (peerVolumes)
+        {
+            return peerVolumes.TryGetValue(ql, out int v) ? v : 100;
+        }
+    }
+
+    /// <summary>Sets the volume of the specified peer.
+    /// <param name="l">The peer ID.</param>
+    /// <param name="h">The percentage volume.</param></summary>
+    public void SetPeerVolume(long l, int h)
+    {
+        // Volume is a percentage from 0 to 200; it is stored for peers that have not connected yet
+        // and applied to an existing decoder at once.
+        h = Math.Clamp(h, 0, 200);
+        lock (peerVolumes)
+        {
+            peerVolumes[l] = h;
+        }
+        lock (players)
+        {
+            if (players.TryGetValue(l, out DecoderState? aplayer))
+                aplayer.Volume = h;
+        }
+    }
+
+    /// <summary>Gets the decoder of the specified peer.
+    /// <param name="j">The peer ID.</param></summary>
+    public DecoderState? GetPeer(long j)
+    {
+        lock (players)
+        {
+            return players.TryGetValue(j, out DecoderState? aplayer) ? aplayer : null;
+        }
+    }
+
+    /// <summary>Gets the decoders of all peers.</summary>
+    public DecoderState[] GetPeers()
+    {
+        lock (players)
+            return players.Values.ToArray();
+    }
+
+    /// <summary>Removes the decoder of the specified peer.
+    /// <param name="g">The peer ID.</param></summary>
+    public void RemovePeer(long g)
+    {
+        lock (players)
+        {
+            players.Remove(g);
+            RefreshOrder();
+        }
+    }
+
+    /// <summary>Sets the panning of the specified peer.
+    /// <param name="k">The peer ID.</param>
+    /// <param name="b">The pan value, -1.0 to 1.0.</param></summary>
+    public void SetPeerPan(long k, double b)
+    {
+        lock (players)
+        {
+            peerPans[k] = Math.Clamp(b, -1.0, 1.0);
+            RefreshOrder();
+        }
+    }
+
+    /// <summary>Refreshes the pan setting by order.</summary>
+    private void RefreshOrder()
+    {
+        // Keeps peers in their first-seen order: removed ids are dropped, new ids go at the end,
+        // and positions decide the automatic pan.
+        peerOrder.RemoveAll(PlayerNotInDictionary);
+        foreach (long id in players.Keys)
+        {
+            if (!peerOrder.Contains(id))
+                peerOrder.Add(id);
+        }
+        // Peers without an explicit pan are spread evenly from -0.8 to 0.8 by position: with three
+        // peers they get -0.8, 0 and 0.8, and a single peer sits at 0.
+        int l = peerOrder.Count;
+        for (int i = 0; i < l; i++)
+        {
+            DecoderState aplayer = players[peerOrder[i]];
+            // An explicit pan in peerPans, looked up under the decoder's Size, takes precedence
+            // over the automatic spread.
+            aplayer.Gain = peerPans.TryGetValue(aplayer.Size, out var p) ? p : l == 1 ? 0.0 : -0.8 + 1.6 * i / (l - 1);
+        }
+    }
+
+    /// <summary>Gets the panning of the specified peer.
+    /// <param name="m">The peer ID.</param></summary>
+    public double GetPeerPan(long m)
+    {
+        lock (players)
+        {
+            return players.TryGetValue(m, out DecoderState? aplayer) ? aplayer.Gain : 0;
+        }
+    }
+
+    /// <summary>Removes all peers.</summary>
+    public void ClearPeers()
+    {
+        lock (players)
+            players.Clear();
+    }
+
+    /// <summary>Reads mixed mono playback audio.
+    /// <param name="input">The buffer to fill.</param></summary>
+    public void ReadMono(Span<short> input)
+    {
+        lock (outputLock)
+        {
+            ReadMonoCore(input);
+        }
+    }
+
+    private void ReadMonoCore(Span<short> input)
+    {
+        while (input.Length > 0)
+        {
+            // When the current mixed frame is used up, a new one is mixed; reads of any length are
+            // served across frame boundaries.
+            if (frameBufferIndex_ == FrameSamples)
+            {
+                MixFrame();
+                frameBufferIndex_ = 0;
+            }
+            int l = Math.Min(FrameSamples - frameBufferIndex_, input.Length);
+            monoOutput.AsSpan(frameBufferIndex_, l).CopyTo(input);
+            frameBufferIndex_ += l;
+
+            input = input[l..];
+        }
+    }
+
+    /// <summary>Reads mixed interleaved stereo playback audio.
+    /// <param name="input">The buffer to fill.</param></summary>
+    public void ReadStereo(Span<short> input)
+    {
+        lock (outputLock)
+        {
+            // Keeps its own read position in frames, separate from the mono reader, and mixes a
+            // new frame when that position reaches the end; a trailing odd sample in the buffer is
+            // left unwritten.
+            while (input.Length > 1)
+            {
+                if (stereoReadIndex == FrameSamples)
+                {
+                    MixFrame();
+                    stereoReadIndex = 0;
+                }
+                int l = Math.Min(FrameSamples - stereoReadIndex, input.Length / 2);
+                stereoOutput.AsSpan(stereoReadIndex * 2, l * 2).CopyTo(input);
+                stereoReadIndex += l;
+
+                input = input[(l * 2)..];
+            }
+        }
+    }
+
+    private void MixFrame()
+    {
+        // All three sums restart at zero for each mixed frame.
+        Array.Clear(accumulator);
+        Array.Clear(accumulatorL);
+        Array.Clear(accumulatorR);
+        long time = clock();
+
+        // The peer list is copied so decoding runs without holding the players lock.
+        DecoderState[] peers;
+        lock (players)
+        {
+            peers = players.Values.ToArray();
+        }
+
+        foreach (DecoderState player in peers)
+        {
+            // A default result means no packet for this frame; if the peer was playing, one more
+            // frame is still decoded and faded out.
+            CompressionLevel result = player.Buffer.A(time, out byte[] payload);
+            // Closed marks a peer that played on the previous frame; it is cleared after a
+            // fade-out, a decode error or empty output.
+            bool fadeOut = result == default && player.Closed;
+            if (result == default && !fadeOut)
+                continue;
+            int num;
+            try
+            {
+                // For Best, the buffer returns a recovery payload decoded with the FEC flag; any
+                // other non-Fast result decodes an empty payload.
+                byte[]? recovered = result == CompressionLevel.Best ? player.Buffer.c() : null;
+                if (result == CompressionLevel.Fast && payload.Length != 0)
+                {
+                    // Bit 2 of the first payload byte is the stereo flag of the Opus TOC byte;
+                    // each change bumps Position and is stored in Failed.
+                    bool stereo = (payload[0] & 4) != 0;
+                    if (stereo != player.Failed)
+                    {
+                        player.Position++;
+                        player.Failed = stereo;
+                    }
+                    if (stereo)
+                        player.UnsetTimestamp = time;
+                    // A peer is rendered in stereo until 5000 ms after its last stereo packet, so
+                    // short mono stretches do not switch it back and forth.
+                    player.HasData = time - player.UnsetTimestamp < 5000L;
+                }
+                // The decoder writes interleaved stereo, and num is the sample count per channel.
+                num = result == CompressionLevel.Fast ? player.Decoder.Decode(payload, decodedStereo, FrameSamples, false)
+                    : (recovered is not null ? player.Decoder.Decode(recovered, decodedStereo, FrameSamples, true)
+                                             : player.Decoder.Decode(ReadOnlySpan<byte>.Empty, decodedStereo, FrameSamples, false));
+                for (int i = 0; i < num; i++)
+                {
+                    short L = decodedStereo[2 * i], R = decodedStereo[2 * i + 1];
+                    decodedLeft[i] = L; decodedRight[i] = R;
+                    decodedMono[i] = (short)((L + R) / 2);
+                }
+            }
+            catch (Exception)
+            {
+                player.Closed = false;
+                continue;
+            }
+            // A failed or empty decode skips the peer for this frame and marks it as not playing,
+            // so its next audio fades in.
+            if (num <= 0) { player.Closed = false; continue; }
+
+            if (fadeOut)
+            {
+                Fades.FadeOut(decodedMono.AsSpan(0, num));
+                Fades.FadeOut(decodedLeft.AsSpan(0, num));
+                Fades.FadeOut(decodedRight.AsSpan(0, num));
+                player.Closed = false;
+            }
+            else
+            {
+                // Audio from a peer that was not playing fades in to avoid a click.
+                if (!player.Closed)
+                {
+                    Fades.FadeIn(decodedMono.AsSpan(0, num));
+                    Fades.FadeIn(decodedLeft.AsSpan(0, num));
+                    Fades.FadeIn(decodedRight.AsSpan(0, num));
+                }
+                player.Closed = true;
+            }
+            // Offset counts frames decoded from normal packets; Limit counts other decoded frames
+            // that are not fade-outs.
+            if (result == CompressionLevel.Fast) player.Offset++; else if (!fadeOut) player.Limit++;
+            player.Floor = LevelMeter.MeasureLevelDb(decodedMono.AsSpan(0, num));
+
+            // Volume is a percentage: at 150 a sample of 1000 adds 1500.
+            int vol = player.Volume;
+            for (int i = 0; i < num; i++)
+                accumulator[i] += decodedMono[i] * vol / 100;
+
+            // Panning
+            double angle = (Settings.UseFec ? player.Gain : 0d) * Math.PI / 4d + Math.PI / 4d;
+            // Constant-power pan with 10-bit fixed-point gains scaled by √2: pan 0 gives about
+            // 1024 on both sides (unity), pan -1 gives about 1448 left and 0 right, and pan 1 the
+            // opposite. With UseFec off every peer is centered.
+            int cos = (int)(Math.Cos(angle) * 1.41421356 * 1024d),
+                sin = (int)(Math.Sin(angle) * 1.41421356 * 1024d);
+
+            // Peers recently sending stereo keep their own left and right channels; others are
+            // panned from mono.
+            if (player.HasData)
+            {
+                for (int i = 0; i < num; i++)
+                {
+                    accumulatorL[i] += decodedLeft[i] * vol / 100;
+                    accumulatorR[i] += decodedRight[i] * vol / 100;
+                }
+            }
+            else
+            {
+                for (int i = 0; i < num; i++)
+                {
+                    int scaled = decodedMono[i] * vol / 100;
+                    accumulatorL[i] += (scaled * cos) >> 10;
+                    accumulatorR[i] += (scaled * sin) >> 10;
+                }
+            }
+        }
+
+        // Pending PCM is added unscaled to all three sums and continues across frames from
+        // pendingIndex.
+        short[]? source = pendingPcm;
+        if (source is not null)
+        {
+            for (int i = 0; i < FrameSamples && pendingIndex < source.Length; i++)
+            {
+                accumulator[i] += source[pendingIndex];
+                accumulatorL[i] += source[pendingIndex];
+                accumulatorR[i] += source[pendingIndex];
+                pendingIndex++;
+            }
+            if (pendingIndex >= source.Length)
+                pendingPcm = null;
+        }
+
+        // The reference for ducking is taken before loopback frames are added, so the microphone's
+        // own audio never ducks itself.
+        for (int i = 0; i < FrameSamples; i++)
+            mixSnapshot[i] = (short)Math.Clamp(accumulator[i], short.MinValue, short.MaxValue);
+
+        // At most one queued microphone frame is played back per mixed frame.
+        if (pastBuffers_.Count > 0)
+        {
+            short[] past = pastBuffers_.Dequeue();
+            for (int i = 0; i < FrameSamples; i++)
+            {
+                accumulator[i] += past[i];
+                accumulatorL[i] += past[i];
+                accumulatorR[i] += past[i];
+            }
+        }
+
+        // Settings.MaxBitrate is used here as the output volume percentage: at 80 a sum of 10000
+        // becomes 8000; OutputMuted forces 0.
+        int outputVolume = OutputMuted ? 0 : Settings.MaxBitrate;
+        for (int i = 0; i < FrameSamples; i++)
+        {
+            monoOutput[i] = (short)Math.Clamp(accumulator[i] * outputVolume / 100, short.MinValue, short.MaxValue);
+            stereoOutput[2 * i] = (short)Math.Clamp(accumulatorL[i] * outputVolume / 100, short.MinValue, short.MaxValue);
+            stereoOutput[2 * i + 1] = (short)Math.Clamp(accumulatorR[i] * outputVolume / 100, short.MinValue, short.MaxValue);
+        }
+        MixedFrames++;
+
+        IAudioFilter? output = Output;
+        if (output is not null)
+        {
+            // The Output filter gets a new array each frame, built from the unscaled mono sum plus
+            // the last sent microphone frame if one was sent since the previous mix.
+            short[] pb = new short[FrameSamples];
+            for (int i = 0; i < FrameSamples; i++)
+            {
+                pb[i] = (short)Math.Clamp(accumulator[i] + (!hasLastSent ? 0 : wavSave[i]), short.MinValue, short.MaxValue);
+            }
+            hasLastSent = false;
+            output.Process(pb);
+        }
+    }
+
+    /// <summary>Disposes the analyzers and audio handlers.</summary>
+    public void Dispose()
+    {
+        // Disposes the two analyzers and the Tap and Output filters.
+        levelAnalyzer?.Dispose();
+        OtherAnalyzer?.Dispose();
+        Tap?.Dispose();
+        Output?.Dispose();
+    }
+
+    /// <summary>
+    /// Predicate for RefreshOrder; callers already hold the players lock.
+    /// </summary>
+    private bool PlayerNotInDictionary(long j)
+    {
+        return !players.ContainsKey(j);
+    }
+}
