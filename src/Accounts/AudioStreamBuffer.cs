@@ -432,8 +432,8 @@ public sealed class AudioStreamBuffer : IDisposable
                 // End of stream or no data ends the loop normally.
                 if (read <= 0) break;
 
-                int rate = source.SampleRate();
-                int channels = Math.Max(1, source.Channels());
+                int rate = source.SampleRate;
+                int channels = Math.Max(1, source.Channels);
 
                 if (!_formatLocked)
                 {

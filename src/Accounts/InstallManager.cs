@@ -109,14 +109,14 @@ public sealed class InstallManager
     /// <returns>The version now installed.</returns>
     public async Task<string> InstallAsync(PackageAsset c, string destDir, IProgress<FileStamp>? p = null, CancellationToken ct = default)
     {
-        if (!c.IsSupported())
+        if (!c.IsSupported)
             throw new CodedException(StringTable.CachedText652(), null);
         Directory.CreateDirectory(destDir);
         var newsub = Path.Combine(destDir, StringTable.CachedText653());
         Directory.CreateDirectory(newsub);
         var log = await FetchVersionAsync(c, ct);
 
-        var pr = p == null ? null : new Progress<Lease>(x => p.Report(new FileStamp(x.Subject(), x.ExpiresAt(), x.Serial())));
+        var pr = p == null ? null : new Progress<Lease>(x => p.Report(new FileStamp(x.Subject, x.ExpiresAt, x.Serial)));
         switch (c.Kind)
         {
             case var s when s == StringTable.CachedText98():

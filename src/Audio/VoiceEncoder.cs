@@ -426,7 +426,7 @@ public sealed class VoiceEncoder : IDisposable
         IOpusEncoder encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
         // A rebuilt encoder resumes at the controller's current rate if one exists, otherwise at
         // Settings.MinBitrate, limited to 8..128 and to MaxAllowedBitrate.
-        currentBitrate = Math.Min(Math.Clamp(bitrateController?.CurrentBitrate() ?? Settings.MinBitrate, 8, 128), MaxAllowedBitrate());
+        currentBitrate = Math.Min(Math.Clamp(bitrateController?.CurrentBitrate ?? Settings.MinBitrate, 8, 128), MaxAllowedBitrate());
         encoder.Bitrate = currentBitrate * 1000;
         encoder.UseInbandFEC = true;
         encoder.PacketLossPercent = 10;
@@ -584,7 +584,7 @@ public sealed class VoiceEncoder : IDisposable
                 Func<(double, double)>? source = LevelSource;
                 (double, double) stats = source is not null
                     ? source()
-                    : sink is not null ? (sink.PacketLoss(), sink.Latency()) : (0d, 0d);
+                    : sink is not null ? (sink.PacketLoss, sink.Latency) : (0d, 0d);
                 // A new controller starts from the allowed maximum.
                 bitrateController ??= new BitrateController(target);
                 target = bitrateController.Update(target, stats.Item1, stats.Item2, clock());
@@ -597,7 +597,7 @@ public sealed class VoiceEncoder : IDisposable
             }
             else
             {
-                target = bitrateController?.CurrentBitrate() ?? target;
+                target = bitrateController?.CurrentBitrate ?? target;
             }
         }
         else
