@@ -209,6 +209,7 @@ public sealed class InstallManager
         foreach (var f in files)
         {
             var fsd = Path.Combine(stageDir, StringTable.CachedText125(), f.Hash);
+            Directory.CreateDirectory(Path.GetDirectoryName(fsd)!);
             await _d.DownloadAsync(c.Prefixes, StringTable.CachedText651() + f.Hash, fsd, f.Size, f.Hash, p, ct);
             if (f.Dir == StringTable.CachedText124() && !HasPeHeader(fsd))
                 throw new CodedException(StringTable.CachedText433(), null);
