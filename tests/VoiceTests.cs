@@ -77,11 +77,13 @@ public class VoiceTests
         using var b = await Join();
         var sender = new VoiceEncoder(new EncoderOptions()) { Sink = a };
         var receiver = new VoiceEncoder(new EncoderOptions());
+        int received = 0;
         b.AudioReceived += receiver.EnqueuePeerPacket;
+        b.AudioReceived += (_, _, _, _, _) => Interlocked.Increment(ref received);
         var tone = Enumerable.Range(0, 960 * 25).Select(i => (short)(amplitude * Math.Sin(2 * Math.PI * 440 * i / 48000))).ToArray();
         sender.PushMono(tone);
         Assert.Equal(25, sender.PacketCount);
-        await Until(() => receiver.GetPeers().Length == 1 && receiver.GetPeers()[0].Buffer != null && b.PacketsReceived >= 27);
+        await Until(() => Volatile.Read(ref received) == 25);
         var mono = new short[960 * 20];
         receiver.ReadMono(mono);
         var stereo = new short[960 * 2];
