@@ -13,7 +13,7 @@ public sealed class JitterBuffer
 
     private const int MaxPackets = 50;
 
-    private readonly SortedDictionary<int, (byte[] Payload, long Arrival)> packets = new SortedDictionary<int, (byte[], long)>();
+    private readonly Dictionary<ushort, (byte[] Payload, long Arrival)> packets = new Dictionary<ushort, (byte[], long)>();
 
     private readonly object gate = new object();
 
@@ -32,17 +32,19 @@ public sealed class JitterBuffer
                 started = true;
                 next = sequence;
             }
-            // Distance ahead of the next expected packet, across the wrap; a packet already played
-            // or skipped is dropped.
-            int ahead = (ushort)(sequence - next);
-            if (ahead >= 0x8000)
+            // A packet already played or skipped (behind the next expected one, across the wrap)
+            // is dropped.
+            if (Ahead(sequence) >= 0x8000)
             {
                 return;
             }
-            packets[ahead] = (payload, arrival);
+            packets[sequence] = (payload, arrival);
             while (packets.Count > MaxPackets)
             {
-                Skip();
+                // Gives up on everything before the oldest waiting packet, and on that one too.
+                ushort oldest = packets.Keys.MinBy(Ahead);
+                packets.Remove(oldest);
+                next = (ushort)(oldest + 1);
             }
         }
     }
@@ -57,19 +59,19 @@ public sealed class JitterBuffer
             {
                 return CompressionLevel.None;
             }
-            if (packets.Remove(0, out var due))
+            if (packets.Remove(next, out var due))
             {
-                Shift(1);
+                next++;
                 payload = due.Payload;
                 return CompressionLevel.Fast;
             }
-            var first = packets.First();
-            if (packets.Count < 3 && time - first.Value.Arrival < MaxWaitMs)
+            var first = packets[packets.Keys.MinBy(Ahead)];
+            if (packets.Count < 3 && time - first.Arrival < MaxWaitMs)
             {
                 return CompressionLevel.None;
             }
-            Shift(1);
-            if (packets.TryGetValue(0, out var following))
+            next++;
+            if (packets.TryGetValue(next, out var following))
             {
                 recovery = following.Payload;
             }
@@ -85,20 +87,6 @@ public sealed class JitterBuffer
         }
     }
 
-    private void Skip()
-    {
-        Shift(packets.First().Key + 1);
-    }
-
-    // Moves the next expected sequence on by n and rekeys what is left.
-    private void Shift(int n)
-    {
-        next = (ushort)(next + n);
-        var rest = packets.Where(p => p.Key >= n).ToList();
-        packets.Clear();
-        foreach (var p in rest)
-        {
-            packets[p.Key - n] = p.Value;
-        }
-    }
+    // Distance of a sequence number ahead of the next expected one, across the wrap.
+    private int Ahead(ushort sequence) => (ushort)(sequence - next);
 }
