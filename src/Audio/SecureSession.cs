@@ -2,7 +2,8 @@
  * Seals and opens voice datagrams with AES-GCM. A sealed datagram is a 12-byte nonce, the cipher
  * text and a 16-byte tag; the hash is bound in as associated data. The first nonce byte tells
  * which side sealed it, so a side never accepts its own datagrams back. Open returns null when the
- * datagram is too short, from the same side, or fails authentication.
+ * datagram is too short, from the same side, or fails authentication. AesGcm is not safe for
+ * concurrent use, so Seal and Open take a lock around the cipher calls.
  */
 using System.Security.Cryptography;
 
@@ -27,7 +28,8 @@ public sealed class SecureSession
         Span<byte> nonce = sealedData.AsSpan(0, 12);
         RandomNumberGenerator.Fill(nonce);
         nonce[0] = side;
-        aes.Encrypt(nonce, plain, sealedData.AsSpan(12, plain.Length), sealedData.AsSpan(12 + plain.Length), hash);
+        lock (aes)
+            aes.Encrypt(nonce, plain, sealedData.AsSpan(12, plain.Length), sealedData.AsSpan(12 + plain.Length), hash);
         return sealedData;
     }
 
@@ -40,7 +42,8 @@ public sealed class SecureSession
         byte[] plain = new byte[sealedData.Length - 28];
         try
         {
-            aes.Decrypt(sealedData.AsSpan(0, 12), sealedData.AsSpan(12, plain.Length), sealedData.AsSpan(sealedData.Length - 16), plain, hash);
+            lock (aes)
+                aes.Decrypt(sealedData.AsSpan(0, 12), sealedData.AsSpan(12, plain.Length), sealedData.AsSpan(sealedData.Length - 16), plain, hash);
         }
         catch (AuthenticationTagMismatchException)
         {
