@@ -23,8 +23,8 @@ public sealed class Mp3Stream : IDisposable
     public readonly long StartPosition;
     public long SampleFrames;
 
-    public int SampleRate => _mp3.SampleRate;
-    public int Channels => _mp3.Channels;
+    public int SampleRate { get; }
+    public int Channels { get; }
 
     /// <summary>Track position derived from the frame counter.</summary>
     public long PositionMs => StartPosition + (SampleRate > 0 ? SampleFrames * 1000 / SampleRate : 0);
@@ -37,6 +37,9 @@ public sealed class Mp3Stream : IDisposable
         // The decoder reads through ForwardOnlyStream, so it gets full reads and cannot seek the
         // network body.
         _mp3 = new MpegFile(new ForwardOnlyStream(body));
+        // Taken once: NLayer cannot answer them after the last frame of a forward-only stream.
+        SampleRate = _mp3.SampleRate;
+        Channels = _mp3.Channels;
     }
 
     /// <summary>
