@@ -220,6 +220,12 @@ public class DownloadTests
         Assert.True(peak > 0.1f);
         Assert.Equal((22050, 1), (buffer.GetSampleRate(), buffer.GetChannels()));
         Assert.Equal(Phase.Parse, buffer.GetState());
+        for (int i = 0; i < 300 && buffer.GetState() != Phase.Finish; i++)
+        {
+            buffer.ReadSamples(samples, 0, samples.Length);
+            await Task.Delay(10);
+        }
+        Assert.Equal((23616L, StringTable.CachedText3()), (buffer.TotalFramesProduced, buffer.LastError));
         clock.IsPaused = true;
         await buffer.PumpSourceAsync(clock);
         Assert.Equal(Phase.Start, buffer.GetState());

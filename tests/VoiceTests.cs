@@ -56,16 +56,37 @@ public class VoiceTests
         var chunks = new List<(long, byte, byte, byte[])>();
         b.AudioReceived += (id, speech, seq, type, data) => audio.Add((id, speech, seq, type, data));
         b.ChunkReceived += (id, key, index, count, data) => chunks.Add((id, index, count, data));
+        var speaking = new List<(long, bool)>();
+        b.SpeakingChanged += (id, flag) => speaking.Add((id, flag));
         a.SendAudio(7, 9, 1, new byte[] { 1, 2, 3 });
         a.SendChunked(4, new byte[2500]);
-        await Until(() => audio.Count == 1 && chunks.Count == 3);
+        a.SendAudio(7, 10, 2, new byte[] { 4 });
+        await Until(() => audio.Count == 2 && chunks.Count == 3 && speaking.Count == 2);
         var (sender, speechSeq, packetSeq, kind, payload) = audio[0];
+        Assert.Equal(new[] { (sender, true), (sender, false) }, speaking);
         Assert.True(sender > 0);
         Assert.Equal(((ushort)7, (ushort)9, (byte)1), (speechSeq, packetSeq, kind));
         Assert.Equal(new byte[] { 1, 2, 3 }, payload);
         Assert.Equal(new[] { 1100, 1100, 300 }, chunks.OrderBy(c => c.Item2).Select(c => c.Item4.Length));
         Assert.All(chunks, c => Assert.Equal((sender, (byte)3), (c.Item1, c.Item3)));
         await Until(() => statuses.Count > 0 && statuses[^1] >= 2);
+    }
+
+    [Fact]
+    public async Task TwoWayAudioWithPingsKeepsBothSidesReceiving()
+    {
+        using var a = await Join();
+        using var b = await Join();
+        a.PingInterval = b.PingInterval = 1;
+        bool aGotLast = false, bGotLast = false;
+        a.AudioReceived += (_, speech, _, _, _) => aGotLast |= speech == 999;
+        b.AudioReceived += (_, speech, _, _, _) => bGotLast |= speech == 999;
+        Task Burst(VoiceConnection c) => Task.Factory.StartNew(() => { for (ushort i = 0; i < 300; i++) c.SendAudio(1, i, 1, new byte[1275]); }, TaskCreationOptions.LongRunning);
+        await Task.WhenAll(Burst(a), Burst(a), Burst(b), Burst(b));
+        await Task.Delay(300);
+        a.SendAudio(999, 0, 1, new byte[] { 1 });
+        b.SendAudio(999, 0, 1, new byte[] { 1 });
+        await Until(() => aGotLast && bGotLast);
     }
 
     [Theory]
