@@ -53,14 +53,16 @@ while (true)
             var flag = new byte[6];
             flag[0] = 6;
             BinaryPrimitives.WriteUInt32BigEndian(flag.AsSpan(1), sender);
-            if (d[0] == 2 && d.Length >= 6 && (!speech.TryGetValue(from, out ushort last) || last != BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(1))))
+            bool audio = d[0] == 2 && d.Length >= 6;
+            ushort spurt = audio ? BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(1)) : (ushort)0;
+            if (audio && (!speech.TryGetValue(from, out ushort last) || last != spurt))
             {
-                speech[from] = BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(1));
+                speech[from] = spurt;
                 flag[5] = 1;
                 others.ForEach(client => Send(flag, client));
             }
             others.ForEach(client => Send(relayed, client));
-            if (d[0] == 2 && d.Length >= 6 && d[5] == 2)
+            if (audio && d[5] == 2)
             {
                 flag[5] = 0;
                 others.ForEach(client => Send(flag, client));
