@@ -202,7 +202,9 @@ public class DownloadTests
     [Fact]
     public async Task Mp3StreamsThroughAudioStreamBufferAtItsRate()
     {
-        var url = Serve(("tone.mp3", File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "tone.mp3")))) + "tone.mp3";
+        var mp3 = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "tone.mp3"));
+        var folder = Serve(("tone.mp3", mp3), ("next.mp3", mp3));
+        var url = folder + "tone.mp3";
         var http = new HttpClient();
         using var buffer = new AudioStreamBuffer((u, position, ct) => Mp3Stream.OpenAsync(http, new Uri(u), position, ct));
         var clock = new ServerClock();
@@ -229,6 +231,16 @@ public class DownloadTests
         clock.IsPaused = true;
         await buffer.PumpSourceAsync(clock);
         Assert.Equal(Phase.Start, buffer.GetState());
+
+        // A track change that arrives while a session is still opening is played once that open ends.
+        var gate = new TaskCompletionSource();
+        using var gated = new AudioStreamBuffer(async (u, position, ct) => { await gate.Task; return await Mp3Stream.OpenAsync(http, new Uri(u), position, ct); });
+        clock.IsPaused = false;
+        var opening = gated.PumpSourceAsync(clock);
+        await gated.PumpSourceAsync(new ServerClock { TrackId = folder + "next.mp3", ClockOffset = clock.ClockOffset });
+        gate.SetResult();
+        await opening;
+        Assert.Equal(folder + "next.mp3", gated.GetCurrentUrl());
 
         using var direct = await Mp3Stream.OpenAsync(http, new Uri(url), 500);
         Assert.True(direct.ReadSamples(samples, 0, samples.Length) > 0);

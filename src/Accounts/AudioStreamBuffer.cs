@@ -266,12 +266,12 @@ public sealed class AudioStreamBuffer : IDisposable
             rerun = _syncPending;
             _syncPending = false;
             _openGate.Release();
-        }
-
-        if (rerun && _clock != null)
-        {
-            // Uses the latest clock stored by the call that found the gate busy.
-            await PumpSourceAsync(_clock);
+            // Run here, so the early returns above still rerun. Uses the latest clock stored by
+            // the call that found the gate busy.
+            if (rerun && _clock != null)
+            {
+                await PumpSourceAsync(_clock);
+            }
         }
     }
 
