@@ -70,6 +70,11 @@ public class DownloadTests
         var wrong = await Assert.ThrowsAsync<CodedException>(() => downloader.DownloadAsync(new[] { url }, "blob.bin", Path.Combine(dir, "b"), -1, new string('0', 64)));
         Assert.Equal(StringTable.CachedText112(), wrong.ErrorCode);
         Assert.Equal(Sha(data), wrong.Message);
+        Assert.False(File.Exists(Path.Combine(dir, "b")));
+        // A mirror serving other bytes of the right size is followed by one serving the right ones.
+        var bad = Serve(("blob.bin", RandomNumberGenerator.GetBytes(data.Length)));
+        await downloader.DownloadAsync(new[] { bad, url }, "blob.bin", Path.Combine(dir, "d"), data.Length, Sha(data));
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "d")));
 
         File.WriteAllBytes(Path.Combine(dir, "c"), data[..1000]);
         var reports = new List<Lease>();

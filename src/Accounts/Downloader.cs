@@ -140,10 +140,13 @@ public sealed class Downloader
                     if (sha256 is not null)
                     {
                         string actual = await ComputeFileSha256Async(destPath, ct);
-                        // A mismatch is caught by the filter below, and the next mirror is tried
-                        // against the same destination file.
+                        // A mismatch deletes the file and is caught by the filter below, so the
+                        // next mirror downloads it afresh.
                         if (!actual.Equals(sha256.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            File.Delete(destPath);
                             throw new CodedException(StringTable.CachedText112(), actual);
+                        }
                     }
                     return;
                 }
