@@ -144,7 +144,7 @@ public class DownloadTests
     {
         var setup = Text("MZ setup");
         var data = Text("data file");
-        var (version, manifest) = Manifest((StringTable.CachedText124(), setup, "setup.bin"), (StringTable.CachedText125(), data, "a/b.txt"));
+        var (version, manifest) = Manifest((StringTable.CachedText124(), setup, "setup.bin"), (StringTable.CachedText125(), data, "a/b.txt"), (StringTable.CachedText125(), data, "c.txt"));
         var url = Serve((StringTable.CachedText660(), Text(version + " extra\n")), (StringTable.CachedText649(), Text(manifest)),
             (StringTable.CachedText651() + Sha(setup), setup), (StringTable.CachedText651() + Sha(data), data));
         var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText99(), Target = "", Prefixes = new[] { url } };
@@ -152,6 +152,7 @@ public class DownloadTests
         var manager = new InstallManager(new Downloader());
         Assert.Equal(version, await manager.InstallAsync(asset, dest));
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(dest, "a", "b.txt")));
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(dest, "c.txt")));
         Assert.Equal(setup, File.ReadAllBytes(Path.Combine(dest, "setup.bin")));
         Assert.Equal(version, InstallManager.ReadMarker(dest)!.Version);
         File.WriteAllText(Path.Combine(dest, "a", "b.txt"), "data filE");

@@ -190,7 +190,7 @@ public sealed class InstallManager
 
     /// <summary>Reads the manifest, downloads every listed file whose size or SHA-256 differs
     /// from the copy in <paramref name="installDir"/> into <paramref name="stageDir"/>, then
-    /// moves them into <paramref name="installDir"/>.</summary>
+    /// copies them into <paramref name="installDir"/>.</summary>
     async Task CommitFilesAsync(PackageAsset c, string installDir, string stageDir, string expectedVersion, IProgress<Lease>? p, CancellationToken ct)
     {
         var parsed = ParseManifest(await _d.FetchFirstTextAsync(c.Prefixes, StringTable.CachedText649(), ct));
@@ -225,7 +225,9 @@ public sealed class InstallManager
         {
             var fsd = Path.Combine(installDir, f.Rel.Replace('/', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(fsd)!);
-            File.Move(Path.Combine(stageDir, StringTable.CachedText125(), f.Hash), fsd, true);
+            // Copied, since files with the same content share one staged file; the stage folder
+            // is deleted after the install.
+            File.Copy(Path.Combine(stageDir, StringTable.CachedText125(), f.Hash), fsd, true);
         }
     }
 
