@@ -252,5 +252,22 @@ public class DownloadTests
         Assert.True(direct.ReadSamples(samples, 0, samples.Length) > 0);
         Assert.True(direct.PositionMs > 500);
         await Assert.ThrowsAsync<Audio.ApiException>(() => Mp3Stream.OpenAsync(http, new Uri(url + ".missing"), 0));
+
+        // An open cancelled once its response arrived gives the connection back, so the next open
+        // on a one-connection client goes through.
+        var cancel = new CancellationTokenSource();
+        var single = new HttpClient(new CancelOnResponse(cancel));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Mp3Stream.OpenAsync(single, new Uri(url), 0, cancel.Token));
+        using var after = await Mp3Stream.OpenAsync(single, new Uri(url), 0, new CancellationTokenSource(5000).Token);
+    }
+
+    sealed class CancelOnResponse(CancellationTokenSource cancel) : DelegatingHandler(new SocketsHttpHandler { MaxConnectionsPerServer = 1 })
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            cancel.Cancel();
+            return response;
+        }
     }
 }

@@ -99,9 +99,18 @@ public sealed class Mp3Stream : IDisposable
             resp.Dispose();
             throw new ApiException(status == System.Net.HttpStatusCode.TooManyRequests ? StringTable.CachedText9() : StringTable.CachedText679(), null, null);
         }
-        var stream = await resp.Content.ReadAsStreamAsync(ct);
-        // From here the new Mp3Stream holds the response and its body stream.
-        return await Task.Run(() => new Mp3Stream(stream, positionMs, resp), ct);
+        try
+        {
+            var stream = await resp.Content.ReadAsStreamAsync(ct);
+            // From here the new Mp3Stream holds the response and its body stream.
+            return await Task.Run(() => new Mp3Stream(stream, positionMs, resp), ct);
+        }
+        catch
+        {
+            // No Mp3Stream took the response: cancelled, or the body is no MP3.
+            resp.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Decodes up to count floats; 0 at end of track.</summary>
