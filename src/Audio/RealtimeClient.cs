@@ -379,8 +379,14 @@ namespace Audio {
             this.receiveCts?.Cancel();
             IRemoteEndpoint next = this.connectionFactory();
             // The connection field is set only after this call succeeds, so a failure here leaves
-            // it null rather than pointing at a half-open endpoint.
-            await next.SendAsync(this.GetEndpoint(), cancellationToken);
+            // it null rather than pointing at a half-open endpoint; the endpoint is disposed.
+            try {
+                await next.SendAsync(this.GetEndpoint(), cancellationToken);
+            }
+            catch (global::System.Exception) {
+                await next.DisposeAsync();
+                throw;
+            }
             this.connection = next;
             this.receiveCts = new global::System.Threading.CancellationTokenSource();
             // Started without awaiting, because the loop runs for the life of the connection.
