@@ -668,9 +668,13 @@ public sealed class VoiceEncoder : IDisposable
                 if (length > LargestPacket)
                     LargestPacket = length;
             }
-            // Saves the sent frame so the next MixFrame can add it to the Output monitor mix.
-            i.CopyTo(wavSave, 0);
-            hasLastSent = true;
+            // Saves the sent frame so the next MixFrame can add it to the Output monitor mix; under
+            // outputLock, which MixFrame holds while it reads them.
+            lock (outputLock)
+            {
+                i.CopyTo(wavSave, 0);
+                hasLastSent = true;
+            }
             return;
         }
         // The first frame after speech ends is faded out, encoded mono and sent with type 2 so
@@ -1063,14 +1067,16 @@ public sealed class VoiceEncoder : IDisposable
         }
     }
 
-    /// <summary>Disposes the analyzers and audio handlers.</summary>
+    /// <summary>Disposes the analyzers, audio handlers and encoders.</summary>
     public void Dispose()
     {
-        // Disposes the two analyzers and the Tap and Output filters.
+        // Disposes the two analyzers, the Tap and Output filters and the Opus encoders.
         levelAnalyzer?.Dispose();
         OtherAnalyzer?.Dispose();
         Tap?.Dispose();
         Output?.Dispose();
+        encoder.Dispose();
+        stereoEncoder?.Dispose();
     }
 
     /// <summary>
