@@ -37,7 +37,7 @@ public class AccountTests
         for (int i = 0; i < 50 && events.Count == 0; i++) await Task.Delay(20);
         Assert.Single(events);
         await client.CloseAsync();
-        Assert.Equal(Direction.North, client.GetState());
+        Assert.Equal(ConnectionState.Disconnected, client.GetState());
     }
 
     [Fact]
@@ -113,14 +113,14 @@ public class AccountTests
         var (client, session, holder) = await Connect();
         client.SetBackoffDelays(new[] { 50 });
         await session.SignUpAsync(NewName(), "password1");
-        var states = new List<Direction>();
+        var states = new List<ConnectionState>();
         var resumed = new TaskCompletionSource<bool>();
         client.AddStateChanged(states.Add);
         client.AddConnectionChanged(r => resumed.TrySetResult(r));
         await client.ReleaseConnectionAsync();
         Assert.True(await resumed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.True(await client.WaitForConnectedAsync(TimeSpan.FromSeconds(5)));
-        Assert.Equal(new[] { Direction.West, Direction.South }, states);
+        Assert.Equal(new[] { ConnectionState.Reconnecting, ConnectionState.Connected }, states);
         Assert.True(await session.SetTwoFactorAsync("x", true));
         await client.CloseAsync();
     }

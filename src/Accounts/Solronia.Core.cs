@@ -52,12 +52,12 @@ namespace Accounts
 
 namespace Audio
 {
-    public enum Direction : int
+    public enum ConnectionState : int
     {
-        North = 0,
-        East = 1,
-        South = 2,
-        West = 3,
+        Disconnected = 0,
+        Connecting = 1,
+        Connected = 2,
+        Reconnecting = 3,
     }
 
     /// <summary>

@@ -20,8 +20,8 @@ using App.Text;
 
 namespace Audio {
     /// <summary>
-    /// Connection state moves East while connecting, South once open, West while reconnecting and
-    /// North when closed or failed. Callbacks are held in plain delegate fields, registered through
+    /// Connection state moves to Connecting while connecting, Connected once open, Reconnecting
+    /// while reconnecting and Disconnected when closed or failed. Callbacks are held in plain delegate fields, registered through
     /// the Add and Remove methods.
     /// </summary>
     public sealed class RealtimeClient : global::System.IAsyncDisposable {
@@ -64,7 +64,7 @@ namespace Audio {
         
         /// <summary>
         /// Set by CloseAsync and cleared by ConnectAsync. While set, reconnect loops stop and a
-        /// dropped connection goes to North.
+        /// dropped connection goes to Disconnected.
         /// </summary>
         private bool closed;
         
@@ -78,11 +78,11 @@ namespace Audio {
         
         private global::System.Text.Json.Nodes.JsonObject resumeState;
         
-        private Direction state;
+        private ConnectionState state;
         
         private global::System.Action<string, global::System.Text.Json.Nodes.JsonObject> messageReceived;
         
-        private global::System.Action<Direction> stateChanged;
+        private global::System.Action<ConnectionState> stateChanged;
         
         private global::System.Action<bool> connectionChanged;
         
@@ -100,7 +100,7 @@ namespace Audio {
         private int reconnectPending;
         
         /// <summary>
-        /// When false, a dropped connection goes straight to North instead of reconnecting.
+        /// When false, a dropped connection goes straight to Disconnected instead of reconnecting.
         /// </summary>
         private bool shouldReconnect = true;
         
@@ -177,11 +177,11 @@ namespace Audio {
             }
         }
         
-        public Direction GetState() {
+        public ConnectionState GetState() {
             return this.state;
         }
         
-        private void SetState(Direction value) {
+        private void SetState(ConnectionState value) {
             this.state = value;
         }
         
@@ -240,23 +240,23 @@ namespace Audio {
             while ((currentHandler != oldHandler));
         }
         
-        public void AddStateChanged(global::System.Action<Direction> value) {
-            global::System.Action<Direction> oldHandler;
-            global::System.Action<Direction> currentHandler = this.stateChanged;
+        public void AddStateChanged(global::System.Action<ConnectionState> value) {
+            global::System.Action<ConnectionState> oldHandler;
+            global::System.Action<ConnectionState> currentHandler = this.stateChanged;
             do {
                 oldHandler = currentHandler;
-                global::System.Action<Direction> newHandler = ((global::System.Action<Direction>)(global::System.Delegate.Combine(oldHandler, value)));
+                global::System.Action<ConnectionState> newHandler = ((global::System.Action<ConnectionState>)(global::System.Delegate.Combine(oldHandler, value)));
                 currentHandler = global::System.Threading.Interlocked.CompareExchange(ref this.stateChanged, newHandler, oldHandler);
             }
             while ((currentHandler != oldHandler));
         }
         
-        public void RemoveStateChanged(global::System.Action<Direction> value) {
-            global::System.Action<Direction> oldHandler;
-            global::System.Action<Direction> currentHandler = this.stateChanged;
+        public void RemoveStateChanged(global::System.Action<ConnectionState> value) {
+            global::System.Action<ConnectionState> oldHandler;
+            global::System.Action<ConnectionState> currentHandler = this.stateChanged;
             do {
                 oldHandler = currentHandler;
-                global::System.Action<Direction> newHandler = ((global::System.Action<Direction>)(global::System.Delegate.Remove(oldHandler, value)));
+                global::System.Action<ConnectionState> newHandler = ((global::System.Action<ConnectionState>)(global::System.Delegate.Remove(oldHandler, value)));
                 currentHandler = global::System.Threading.Interlocked.CompareExchange(ref this.stateChanged, newHandler, oldHandler);
             }
             while ((currentHandler != oldHandler));
@@ -338,7 +338,7 @@ namespace Audio {
         /// next is captured so a queued callback reports this transition even if the state moves on
         /// before it runs.
         /// </summary>
-        private void ChangeState(Direction next) {
+        private void ChangeState(ConnectionState next) {
             if ((this.GetState() == next)) {
                 return;
             }
@@ -350,19 +350,19 @@ namespace Audio {
         
         /// <summary>
         /// Clearing closed first re-enables reconnects after an earlier CloseAsync. A failed open
-        /// leaves the client in North and rethrows the original error.
+        /// leaves the client in Disconnected and rethrows the original error.
         /// </summary>
         public async global::System.Threading.Tasks.Task ConnectAsync(global::System.Threading.CancellationToken cancellationToken = default) {
             this.closed = false;
-            this.ChangeState(Direction.East);
+            this.ChangeState(ConnectionState.Connecting);
             try {
                 await this.OpenConnectionAsync(cancellationToken);
             }
             catch {
-                this.ChangeState(Direction.North);
+                this.ChangeState(ConnectionState.Disconnected);
                 throw ;
             }
-            this.ChangeState(Direction.South);
+            this.ChangeState(ConnectionState.Connected);
         }
         
         /// <summary>
@@ -450,7 +450,7 @@ namespace Audio {
                 await this.connection.DisposeAsync();
                 this.connection = null;
             }
-            this.ChangeState(Direction.North);
+            this.ChangeState(ConnectionState.Disconnected);
         }
         
         /// <summary>
@@ -517,7 +517,7 @@ namespace Audio {
                 }
             }
             if (this.closed) {
-                this.ChangeState(Direction.North);
+                this.ChangeState(ConnectionState.Disconnected);
                 return;
             }
             if (this.GetShouldReconnect()) {
@@ -527,7 +527,7 @@ namespace Audio {
                 global::System.Threading.Tasks.Task.Run(() => this.RunReconnectPumpAsync());
             }
             else {
-                this.ChangeState(Direction.North);
+                this.ChangeState(ConnectionState.Disconnected);
             }
         }
         
@@ -559,7 +559,7 @@ namespace Audio {
         /// exception from an attempt falls to the empty catch and leads to the next attempt.
         /// </summary>
         private async global::System.Threading.Tasks.Task ReconnectAsync() {
-            this.ChangeState(Direction.West);
+            this.ChangeState(ConnectionState.Reconnecting);
             for (int attempt = 0; !(this.closed); attempt++) {
                 int delayMs = this.GetBackoffDelays()[global::System.Math.Min(attempt, (this.GetBackoffDelays().Length - 1))];
                 await global::System.Threading.Tasks.Task.Delay(delayMs);
@@ -594,7 +594,7 @@ namespace Audio {
                     if ((global::System.Threading.Volatile.Read(ref this.reconnectPending) == 1)) {
                         continue;
                     }
-                    this.ChangeState(Direction.South);
+                    this.ChangeState(ConnectionState.Connected);
                     // connectionChanged fires only when a resume was tried. It carries true if the
                     // session resumed and false if the token was rejected.
                     if (hadResumeToken) {
@@ -610,18 +610,18 @@ namespace Audio {
         }
         
         /// <summary>
-        /// Polls every 100 ms until the state is South, the deadline passes or the client closes. A
+        /// Polls every 100 ms until the state is Connected, the deadline passes or the client closes. A
         /// zero timeout checks only the current state. A 1-second timeout with no connection
         /// returns false after about ten polls.
         /// </summary>
         public async global::System.Threading.Tasks.Task<bool> WaitForConnectedAsync(global::System.TimeSpan timeout) {
             global::System.DateTime deadline = global::System.DateTime.UtcNow + timeout;
-            while (((this.GetState() != Direction.South)
+            while (((this.GetState() != ConnectionState.Connected)
                         && ((global::System.DateTime.UtcNow < deadline)
                         && !(this.closed)))) {
                 await global::System.Threading.Tasks.Task.Delay(100);
             }
-            return (this.GetState() == Direction.South);
+            return (this.GetState() == ConnectionState.Connected);
         }
         
         public async global::System.Threading.Tasks.Task<global::System.Text.Json.Nodes.JsonObject> SendRequestAsync(string method, global::System.Text.Json.Nodes.JsonObject data = null, global::System.Threading.CancellationToken cancellationToken = default) {
@@ -686,7 +686,7 @@ namespace Audio {
         }
         
         /// <summary>
-        /// Disposing is the same as CloseAsync, so it stops reconnects and ends in North.
+        /// Disposing is the same as CloseAsync, so it stops reconnects and ends in Disconnected.
         /// </summary>
         public global::System.Threading.Tasks.ValueTask DisposeAsync() {
             return new global::System.Threading.Tasks.ValueTask(this.CloseAsync());
