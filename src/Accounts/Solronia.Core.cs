@@ -101,7 +101,7 @@ namespace Audio
     /// </summary>
     public interface IRemoteEndpoint : IAsyncDisposable
     {
-        Task SendAsync(Uri uri, CancellationToken cancellationToken);
+        Task ConnectAsync(Uri uri, CancellationToken cancellationToken);
         Task SendAsync(string text, CancellationToken cancellationToken);
         Task<string> ReadTextAsync(CancellationToken cancellationToken);
     }

@@ -381,7 +381,7 @@ namespace Audio {
             // The connection field is set only after this call succeeds, so a failure here leaves
             // it null rather than pointing at a half-open endpoint; the endpoint is disposed.
             try {
-                await next.SendAsync(this.GetEndpoint(), cancellationToken);
+                await next.ConnectAsync(this.GetEndpoint(), cancellationToken);
             }
             catch (global::System.Exception) {
                 await next.DisposeAsync();
@@ -420,20 +420,20 @@ namespace Audio {
             foreach (KeyValuePair<string, List<string>> entry in this.GetOptions().GetAttributes()) {
                 JsonArray values = new JsonArray();
                 foreach (string value in entry.Value.Take(16)) {
-                    values.Add((JsonNode)value);
+                    values.Add(value);
                 }
                 attributes[entry.Key] = values;
             }
             JsonObject profile = JsonNodeExtensions.CreateObject(new (string, JsonNode)[] {
-                    (StringTable.CachedText14(), (JsonNode)this.GetOptions().GetIdentifier()),
-                    (StringTable.CachedText101(), (JsonNode)this.GetOptions().GetLabel()),
+                    (StringTable.CachedText14(), this.GetOptions().GetIdentifier()),
+                    (StringTable.CachedText101(), this.GetOptions().GetLabel()),
                     (StringTable.CachedText697(), attributes),
                 });
             // Passes no cancellation token, so only the request timeout bounds the handshake.
             await this.SendRequestAsync(StringTable.CachedText693(), JsonNodeExtensions.CreateObject(new (string, JsonNode)[] {
-                    (StringTable.CachedText694(), (JsonNode)1),
-                    (StringTable.CachedText695(), (JsonNode)StringTable.CachedText96()),
-                    (StringTable.CachedText623(), (JsonNode)this.GetAccessToken()),
+                    (StringTable.CachedText694(), 1),
+                    (StringTable.CachedText695(), StringTable.CachedText96()),
+                    (StringTable.CachedText623(), this.GetAccessToken()),
                     (StringTable.CachedText696(), profile),
                 }), default(global::System.Threading.CancellationToken));
         }
@@ -578,7 +578,7 @@ namespace Audio {
                     if ((this.ResumeToken != null)) {
                         try {
                             global::System.Text.Json.Nodes.JsonObject result = await this.SendRequestAsync(StringTable.CachedText626(), JsonNodeExtensions.CreateObject(new (string, JsonNode)[] {
-                                    (StringTable.CachedText81(), (JsonNode)this.ResumeToken),
+                                    (StringTable.CachedText81(), this.ResumeToken),
                                 }), default(global::System.Threading.CancellationToken));
                             this.ResumeState = JsonNodeExtensions.GetObject(result, StringTable.CachedText82());
                             resumed = true;
@@ -669,7 +669,7 @@ namespace Audio {
                 }
             }
             finally {
-                ((global::System.IDisposable)(timeoutCts)).Dispose();
+                timeoutCts.Dispose();
             }
         }
         

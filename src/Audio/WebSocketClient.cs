@@ -1,7 +1,7 @@
 /*
- * The default endpoint of RealtimeClient: one ClientWebSocket carrying JSON text frames. Sending a
- * Uri connects; sends are serialized, since a WebSocket takes one send at a time. A read returns
- * the next whole text message, or null once the server closes the connection.
+ * The default endpoint of RealtimeClient: one ClientWebSocket carrying JSON text frames.
+ * ConnectAsync opens it; sends are serialized, since a WebSocket takes one send at a time. A read
+ * returns the next whole text message, or null once the server closes the connection.
  */
 using System.Net.WebSockets;
 using System.Text;
@@ -13,7 +13,7 @@ public sealed class WebSocketClient : IRemoteEndpoint
     private readonly ClientWebSocket socket = new ClientWebSocket();
     private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
-    public Task SendAsync(Uri uri, CancellationToken cancellationToken)
+    public Task ConnectAsync(Uri uri, CancellationToken cancellationToken)
     {
         socket.Options.SetRequestHeader("User-Agent", RealtimeClient.UserAgent);
         return socket.ConnectAsync(uri, cancellationToken);
