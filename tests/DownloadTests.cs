@@ -227,8 +227,8 @@ public class DownloadTests
         }
         Assert.True(peak > 0.1f);
         Assert.Equal((22050, 1), (buffer.GetSampleRate(), buffer.GetChannels()));
-        Assert.Equal(Phase.Parse, buffer.GetState());
-        for (int i = 0; i < 300 && buffer.GetState() != Phase.Finish; i++)
+        Assert.Equal(Phase.Playing, buffer.GetState());
+        for (int i = 0; i < 300 && buffer.GetState() != Phase.Ended; i++)
         {
             buffer.ReadSamples(samples, 0, samples.Length);
             await Task.Delay(10);
@@ -236,7 +236,7 @@ public class DownloadTests
         Assert.Equal((23616L, StringTable.CachedText3()), (buffer.TotalFramesProduced, buffer.LastError));
         clock.IsPaused = true;
         await buffer.PumpSourceAsync(clock);
-        Assert.Equal(Phase.Start, buffer.GetState());
+        Assert.Equal(Phase.Idle, buffer.GetState());
 
         // A track change that arrives while a session is still opening is played once that open ends.
         var gate = new TaskCompletionSource();

@@ -26,8 +26,8 @@ public sealed class AudioStreamBuffer : IDisposable
     // ---- Zamanlama / eşik ayarları ----
     public int LatencyCompensationMs;
     /// <summary>
-    /// Buffered audio needed before Load turns into Parse; ResumeThresholdMs does the same job when
-    /// leaving Render after an underrun.
+    /// Buffered audio needed before Buffering turns into Playing; ResumeThresholdMs does the same
+    /// job when leaving Rebuffering after an underrun.
     /// </summary>
     public int StartThresholdMs = 3000;
     public int ResumeThresholdMs = 2000;
@@ -86,7 +86,7 @@ public sealed class AudioStreamBuffer : IDisposable
     private CancellationTokenSource? _cts;
     private bool _sourceEnded;
     /// <summary>
-    /// Time in _now milliseconds at which Commit ends and playback goes back to Parse.
+    /// Time in _now milliseconds at which Holding ends and playback goes back to Playing.
     /// </summary>
     private long _holdUntil;
     private long _openedAt;
@@ -120,7 +120,7 @@ public sealed class AudioStreamBuffer : IDisposable
     private ServerClock? _clock;
     /// <summary>
     /// False until DecodeLoop has seen a stable format; until then decoded audio stays in the
-    /// decoder's own list and Load cannot end.
+    /// decoder's own list and Buffering cannot end.
     /// </summary>
     private bool _formatLocked;
 
@@ -161,8 +161,8 @@ public sealed class AudioStreamBuffer : IDisposable
     public bool IsActive()
     {
         var phase = GetState();
-        // Start and Finish count as inactive.
-        return phase is Phase.Init or Phase.Load or Phase.Parse or Phase.Render or Phase.Commit;
+        // Idle and Ended count as inactive.
+        return phase is Phase.Opening or Phase.Buffering or Phase.Playing or Phase.Rebuffering or Phase.Holding;
     }
 
     public long GetBufferedMs()
@@ -180,8 +180,8 @@ public sealed class AudioStreamBuffer : IDisposable
         lock (_lock)
         {
             if (_sampleRate <= 0) return 0L;
-            // The compensation only applies while in Parse, and the result never goes below 0.
-            return Math.Max(0L, _positionFrames * 1000L / _sampleRate - (GetState() == Phase.Parse ? LatencyCompensationMs : 0));
+            // The compensation only applies while in Playing, and the result never goes below 0.
+            return Math.Max(0L, _positionFrames * 1000L / _sampleRate - (GetState() == Phase.Playing ? LatencyCompensationMs : 0));
         }
     }
 
@@ -190,7 +190,7 @@ public sealed class AudioStreamBuffer : IDisposable
         // No track or paused: stop, unless already idle with no URL.
         if (clock.TrackId.Length == 0 || clock.IsPaused)
         {
-            if (GetState() != Phase.Start || _url.Length > 0)
+            if (GetState() != Phase.Idle || _url.Length > 0)
             {
                 Stop();
             }
@@ -214,16 +214,16 @@ public sealed class AudioStreamBuffer : IDisposable
 
             // A new track or an idle player opens a fresh session, asking for the position
             // expected once the open latency has passed.
-            if (_url != clock.TrackId || GetState() == Phase.Start)
+            if (_url != clock.TrackId || GetState() == Phase.Idle)
             {
                 await StartSessionAsync(clock.TrackId, target + _openLatencyMs, StringTable.CachedText18());
                 return;
             }
 
-            // Drift is only measured in Parse; the other phases are still filling, holding or
+            // Drift is only measured in Playing; the other phases are still filling, holding or
             // finished.
-            if (GetState() is Phase.Init or Phase.Load or Phase.Render or Phase.Finish) return;
-            if (GetState() == Phase.Commit) return;
+            if (GetState() is Phase.Opening or Phase.Buffering or Phase.Rebuffering or Phase.Ended) return;
+            if (GetState() == Phase.Holding) return;
             if (now - _lastDriftCheck < DriftCheckIntervalMs) return;
 
             // Positive drift means local playback is behind, e.g. target 60000 ms and position
@@ -253,7 +253,7 @@ public sealed class AudioStreamBuffer : IDisposable
                     // Local is ahead by -drift ms, so output silence until the server position
                     // catches up.
                     _holdUntil = now - drift;
-                    SetState(Phase.Commit);
+                    SetState(Phase.Holding);
                     StallCount++;
                 }
                 Report($"{StringTable.CachedText676()}{-drift}{StringTable.CachedText677()}");
@@ -306,7 +306,7 @@ public sealed class AudioStreamBuffer : IDisposable
         lock (_lock)
         {
             _url = url;
-            SetState(Phase.Init);
+            SetState(Phase.Opening);
             _cts = cts;
             _openedAt = _now();
         }
@@ -325,7 +325,7 @@ public sealed class AudioStreamBuffer : IDisposable
                 // Reset only if no newer session has replaced this one in the meantime.
                 if (_cts == cts)
                 {
-                    SetState(Phase.Start);
+                    SetState(Phase.Idle);
                     _url = StringTable.CachedText3();
                 }
             }
@@ -354,7 +354,7 @@ public sealed class AudioStreamBuffer : IDisposable
             _formatLocked = false;
             _sourceEnded = false;
             _gain = 0f;
-            SetState(Phase.Load);
+            SetState(Phase.Buffering);
         }
 
         // Decoding blocks, so it runs on a dedicated background thread that will not keep the
@@ -592,10 +592,10 @@ public sealed class AudioStreamBuffer : IDisposable
             // copied.
             switch (GetState())
             {
-                case Phase.Load:
+                case Phase.Buffering:
                     if (_formatLocked && (bufferedMs >= StartThresholdMs || _sourceEnded && _count > 0))
                     {
-                        SetState(Phase.Parse);
+                        SetState(Phase.Playing);
                         // Measured time from open to playable audio, used as _openLatencyMs for
                         // the next open.
                         _openLatencyMs = Math.Clamp(now - _openedAt, 300L, 8000L);
@@ -608,7 +608,7 @@ public sealed class AudioStreamBuffer : IDisposable
                             if (offsetMs < -100L)
                             {
                                 _holdUntil = now - offsetMs;
-                                SetState(Phase.Commit);
+                                SetState(Phase.Holding);
                             }
                             else if (offsetMs > 100L && offsetMs < bufferedMs - 500L)
                             {
@@ -633,25 +633,25 @@ public sealed class AudioStreamBuffer : IDisposable
                     }
                     break;
 
-                case Phase.Render:
+                case Phase.Rebuffering:
                     if (bufferedMs >= ResumeThresholdMs || _sourceEnded && _count > 0)
                     {
-                        SetState(Phase.Parse);
+                        SetState(Phase.Playing);
                         Report(StringTable.CachedText325());
                     }
                     break;
 
-                case Phase.Commit:
+                case Phase.Holding:
                     if (now >= _holdUntil)
                     {
-                        SetState(Phase.Parse);
+                        SetState(Phase.Playing);
                     }
                     break;
             }
 
-            // Every phase except Parse outputs silence, apart from the fade-out tail of a stopped
+            // Every phase except Playing outputs silence, apart from the fade-out tail of a stopped
             // session.
-            if (GetState() != Phase.Parse)
+            if (GetState() != Phase.Playing)
             {
                 Array.Clear(buffer, offset, count);
                 if (_fadeOutRemaining > 0 && _ring.Length != 0)
@@ -744,17 +744,17 @@ public sealed class AudioStreamBuffer : IDisposable
 
             if (starved)
             {
-                // Render waits in silence for ResumeThresholdMs of audio, then fades back in.
-                SetState(Phase.Render);
+                // Rebuffering waits in silence for ResumeThresholdMs of audio, then fades back in.
+                SetState(Phase.Rebuffering);
                 UnderrunCount++;
                 _gain = 0f;
                 Report(StringTable.CachedText326());
             }
             else if (framesOut < frames && _sourceEnded)
             {
-                // Source finished and buffer drained: Finish is terminal until a new session
+                // Source finished and buffer drained: Ended is terminal until a new session
                 // opens.
-                SetState(Phase.Finish);
+                SetState(Phase.Ended);
                 Report(StringTable.CachedText327());
             }
 
@@ -778,10 +778,10 @@ public sealed class AudioStreamBuffer : IDisposable
 
             // Only a session that was audibly playing gets a fade-out; its ring contents are kept
             // for ReadSamples to fade.
-            bool wasPlaying = GetState() == Phase.Parse;
-            if (GetState() != Phase.Start)
+            bool wasPlaying = GetState() == Phase.Playing;
+            if (GetState() != Phase.Idle)
             {
-                SetState(Phase.Start);
+                SetState(Phase.Idle);
             }
             _sourceEnded = false;
 
@@ -836,7 +836,7 @@ public sealed class AudioStreamBuffer : IDisposable
         lock (_lock)
         {
             _url = StringTable.CachedText3();
-            SetState(Phase.Start);
+            SetState(Phase.Idle);
             StopCount++;
         }
         LastStopDurationMs = sw.ElapsedMilliseconds;

@@ -24,18 +24,18 @@ namespace Accounts
     }
 
     /// <summary>
-    /// Values rise from Start 0 to Finish 6 in listed order, so comparing the numbers orders phases
+    /// Values rise from Idle 0 to Ended 6 in listed order, so comparing the numbers orders phases
     /// as declared.
     /// </summary>
     public enum Phase : int
     {
-        Start = 0,
-        Init = 1,
-        Load = 2,
-        Parse = 3,
-        Render = 4,
-        Commit = 5,
-        Finish = 6,
+        Idle = 0,
+        Opening = 1,
+        Buffering = 2,
+        Playing = 3,
+        Rebuffering = 4,
+        Holding = 5,
+        Ended = 6,
     }
 
     public enum Category : int
