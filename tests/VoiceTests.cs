@@ -117,17 +117,17 @@ public class VoiceTests
     public void JitterBufferReordersAndReportsLoss()
     {
         var buffer = new JitterBuffer();
-        byte[] Take(CompressionLevel expected) { Assert.Equal(expected, buffer.A(0, out var p)); return p; }
+        byte[] Take(JitterResult expected) { Assert.Equal(expected, buffer.Take(0, out var p)); return p; }
         foreach (ushort seq in new ushort[] { 65535, 1, 0, 65534 })
-            buffer.A(1, seq, 1, new[] { (byte)seq }, 0);
-        Assert.Equal(new byte[] { 255, 0, 1 }, new[] { Take(CompressionLevel.Fast)[0], Take(CompressionLevel.Fast)[0], Take(CompressionLevel.Fast)[0] });
-        Take(CompressionLevel.None);
-        buffer.A(1, 3, 1, new byte[] { 3 }, 0);
-        Take(CompressionLevel.None);
-        Assert.Empty(Take(CompressionLevel.None));
-        Assert.Equal(CompressionLevel.Best, buffer.A(JitterBuffer.MaxWaitMs, out _));
-        Assert.Equal(new byte[] { 3 }, buffer.c());
-        Assert.Equal(new byte[] { 3 }, Take(CompressionLevel.Fast));
+            buffer.Add(1, seq, 1, new[] { (byte)seq }, 0);
+        Assert.Equal(new byte[] { 255, 0, 1 }, new[] { Take(JitterResult.Packet)[0], Take(JitterResult.Packet)[0], Take(JitterResult.Packet)[0] });
+        Take(JitterResult.None);
+        buffer.Add(1, 3, 1, new byte[] { 3 }, 0);
+        Take(JitterResult.None);
+        Assert.Empty(Take(JitterResult.None));
+        Assert.Equal(JitterResult.Lost, buffer.Take(JitterBuffer.MaxWaitMs, out _));
+        Assert.Equal(new byte[] { 3 }, buffer.Recovery());
+        Assert.Equal(new byte[] { 3 }, Take(JitterResult.Packet));
     }
 
     [Fact]

@@ -123,11 +123,11 @@ namespace Audio
         float Measure(Span<short> samples);
     }
 
-    public enum CompressionLevel : int
+    public enum JitterResult : int
     {
         None = 0,
-        Fast = 1,
-        Best = 2,
+        Packet = 1,
+        Lost = 2,
     }
 
     /// <summary>

@@ -1,8 +1,8 @@
 /*
- * Reorders one peer's voice packets by packet sequence number (a ushort that wraps). A adds a
- * packet; A(time, out payload) takes the one due for the next frame: Fast with the payload when it
- * is there, Best when it is lost (a later packet is already queued and either three are waiting
- * or the oldest waited MaxWaitMs), and None while nothing is due. After Best, c() gives the packet
+ * Reorders one peer's voice packets by packet sequence number (a ushort that wraps). Add adds a
+ * packet; Take takes the one due for the next frame: Packet with the payload when it is there,
+ * Lost when it is lost (a later packet is already queued and either three are waiting or the
+ * oldest waited MaxWaitMs), and None while nothing is due. After Lost, Recovery gives the packet
  * that follows the lost one, whose in-band FEC data can recover it.
  */
 namespace Audio;
@@ -23,7 +23,7 @@ public sealed class JitterBuffer
 
     private byte[]? recovery;
 
-    public void A(ushort speech, ushort sequence, byte type, byte[] payload, long arrival)
+    public void Add(ushort speech, ushort sequence, byte type, byte[] payload, long arrival)
     {
         lock (gate)
         {
@@ -49,7 +49,7 @@ public sealed class JitterBuffer
         }
     }
 
-    public CompressionLevel A(long time, out byte[] payload)
+    public JitterResult Take(long time, out byte[] payload)
     {
         lock (gate)
         {
@@ -57,29 +57,29 @@ public sealed class JitterBuffer
             recovery = null;
             if (packets.Count == 0)
             {
-                return CompressionLevel.None;
+                return JitterResult.None;
             }
             if (packets.Remove(next, out var due))
             {
                 next++;
                 payload = due.Payload;
-                return CompressionLevel.Fast;
+                return JitterResult.Packet;
             }
             var first = packets[packets.Keys.MinBy(Ahead)];
             if (packets.Count < 3 && time - first.Arrival < MaxWaitMs)
             {
-                return CompressionLevel.None;
+                return JitterResult.None;
             }
             next++;
             if (packets.TryGetValue(next, out var following))
             {
                 recovery = following.Payload;
             }
-            return CompressionLevel.Best;
+            return JitterResult.Lost;
         }
     }
 
-    public byte[]? c()
+    public byte[]? Recovery()
     {
         lock (gate)
         {

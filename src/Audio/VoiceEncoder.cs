@@ -718,7 +718,7 @@ public sealed class VoiceEncoder : IDisposable
             }
         }
         // The packet is stored outside the players lock, with the arrival time from the clock.
-        pos.Buffer.A(a, b, nq, o, clock());
+        pos.Buffer.Add(a, b, nq, o, clock());
     }
 
     /// <summary>Gets the volume of the specified peer.
@@ -807,9 +807,9 @@ public sealed class VoiceEncoder : IDisposable
         for (int i = 0; i < l; i++)
         {
             DecoderState aplayer = players[peerOrder[i]];
-            // An explicit pan in peerPans, looked up under the decoder's Size, takes precedence
+            // An explicit pan in peerPans, looked up under the decoder's PeerId, takes precedence
             // over the automatic spread.
-            aplayer.Gain = peerPans.TryGetValue(aplayer.Size, out var p) ? p : l == 1 ? 0.0 : -0.8 + 1.6 * i / (l - 1);
+            aplayer.Pan = peerPans.TryGetValue(aplayer.PeerId, out var p) ? p : l == 1 ? 0.0 : -0.8 + 1.6 * i / (l - 1);
         }
     }
 
@@ -819,7 +819,7 @@ public sealed class VoiceEncoder : IDisposable
     {
         lock (players)
         {
-            return players.TryGetValue(m, out DecoderState? aplayer) ? aplayer.Gain : 0;
+            return players.TryGetValue(m, out DecoderState? aplayer) ? aplayer.Pan : 0;
         }
     }
 
@@ -903,36 +903,36 @@ public sealed class VoiceEncoder : IDisposable
         {
             // A default result means no packet for this frame; if the peer was playing, one more
             // frame is still decoded and faded out.
-            CompressionLevel result = player.Buffer.A(time, out byte[] payload);
-            // Closed marks a peer that played on the previous frame; it is cleared after a
+            JitterResult result = player.Buffer.Take(time, out byte[] payload);
+            // IsPlaying marks a peer that played on the previous frame; it is cleared after a
             // fade-out, a decode error or empty output.
-            bool fadeOut = result == default && player.Closed;
+            bool fadeOut = result == default && player.IsPlaying;
             if (result == default && !fadeOut)
                 continue;
             int num;
             try
             {
-                // For Best, the buffer returns a recovery payload decoded with the FEC flag; any
-                // other non-Fast result decodes an empty payload.
-                byte[]? recovered = result == CompressionLevel.Best ? player.Buffer.c() : null;
-                if (result == CompressionLevel.Fast && payload.Length != 0)
+                // For Lost, the buffer returns a recovery payload decoded with the FEC flag; any
+                // other non-Packet result decodes an empty payload.
+                byte[]? recovered = result == JitterResult.Lost ? player.Buffer.Recovery() : null;
+                if (result == JitterResult.Packet && payload.Length != 0)
                 {
                     // Bit 2 of the first payload byte is the stereo flag of the Opus TOC byte;
-                    // each change bumps Position and is stored in Failed.
+                    // each change bumps StereoChanges and is stored in LastStereo.
                     bool stereo = (payload[0] & 4) != 0;
-                    if (stereo != player.Failed)
+                    if (stereo != player.LastStereo)
                     {
-                        player.Position++;
-                        player.Failed = stereo;
+                        player.StereoChanges++;
+                        player.LastStereo = stereo;
                     }
                     if (stereo)
-                        player.UnsetTimestamp = time;
+                        player.LastStereoAt = time;
                     // A peer is rendered in stereo until 5000 ms after its last stereo packet, so
                     // short mono stretches do not switch it back and forth.
-                    player.HasData = time - player.UnsetTimestamp < 5000L;
+                    player.IsStereo = time - player.LastStereoAt < 5000L;
                 }
                 // The decoder writes interleaved stereo, and num is the sample count per channel.
-                num = result == CompressionLevel.Fast ? player.Decoder.Decode(payload, decodedStereo, FrameSamples, false)
+                num = result == JitterResult.Packet ? player.Decoder.Decode(payload, decodedStereo, FrameSamples, false)
                     : (recovered is not null ? player.Decoder.Decode(recovered, decodedStereo, FrameSamples, true)
                                              : player.Decoder.Decode(ReadOnlySpan<byte>.Empty, decodedStereo, FrameSamples, false));
                 for (int i = 0; i < num; i++)
@@ -944,35 +944,35 @@ public sealed class VoiceEncoder : IDisposable
             }
             catch (Exception)
             {
-                player.Closed = false;
+                player.IsPlaying = false;
                 continue;
             }
             // A failed or empty decode skips the peer for this frame and marks it as not playing,
             // so its next audio fades in.
-            if (num <= 0) { player.Closed = false; continue; }
+            if (num <= 0) { player.IsPlaying = false; continue; }
 
             if (fadeOut)
             {
                 Fades.FadeOut(decodedMono.AsSpan(0, num));
                 Fades.FadeOut(decodedLeft.AsSpan(0, num));
                 Fades.FadeOut(decodedRight.AsSpan(0, num));
-                player.Closed = false;
+                player.IsPlaying = false;
             }
             else
             {
                 // Audio from a peer that was not playing fades in to avoid a click.
-                if (!player.Closed)
+                if (!player.IsPlaying)
                 {
                     Fades.FadeIn(decodedMono.AsSpan(0, num));
                     Fades.FadeIn(decodedLeft.AsSpan(0, num));
                     Fades.FadeIn(decodedRight.AsSpan(0, num));
                 }
-                player.Closed = true;
+                player.IsPlaying = true;
             }
-            // Offset counts frames decoded from normal packets; Limit counts other decoded frames
-            // that are not fade-outs.
-            if (result == CompressionLevel.Fast) player.Offset++; else if (!fadeOut) player.Limit++;
-            player.Floor = LevelMeter.MeasureLevelDb(decodedMono.AsSpan(0, num));
+            // DecodedFrames counts frames decoded from normal packets; ConcealedFrames counts other
+            // decoded frames that are not fade-outs.
+            if (result == JitterResult.Packet) player.DecodedFrames++; else if (!fadeOut) player.ConcealedFrames++;
+            player.LevelDb = LevelMeter.MeasureLevelDb(decodedMono.AsSpan(0, num));
 
             // Volume is a percentage: at 150 a sample of 1000 adds 1500.
             int vol = player.Volume;
@@ -980,7 +980,7 @@ public sealed class VoiceEncoder : IDisposable
                 accumulator[i] += decodedMono[i] * vol / 100;
 
             // Panning
-            double angle = (Settings.UseFec ? player.Gain : 0d) * Math.PI / 4d + Math.PI / 4d;
+            double angle = (Settings.UseFec ? player.Pan : 0d) * Math.PI / 4d + Math.PI / 4d;
             // Constant-power pan with 10-bit fixed-point gains scaled by √2: pan 0 gives about
             // 1024 on both sides (unity), pan -1 gives about 1448 left and 0 right, and pan 1 the
             // opposite. With UseFec off every peer is centered.
@@ -989,7 +989,7 @@ public sealed class VoiceEncoder : IDisposable
 
             // Peers recently sending stereo keep their own left and right channels; others are
             // panned from mono.
-            if (player.HasData)
+            if (player.IsStereo)
             {
                 for (int i = 0; i < num; i++)
                 {
