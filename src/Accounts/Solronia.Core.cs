@@ -148,11 +148,11 @@ namespace Audio
         public const byte FlagVersioned = 4;
     }
 
-    public enum Alignment : int
+    public enum TalkMode : int
     {
-        Left = 0,
-        Center = 1,
-        Right = 2,
+        VoiceActivity = 0,
+        PushToTalk = 1,
+        Always = 2,
     }
 
     public interface IAudioFilter : IDisposable

@@ -6,17 +6,17 @@ namespace Audio;
 /// <summary>Settings for the capture and encode pipeline.</summary>
 public sealed class EncoderOptions
 {
-    public bool UseVbr;
-    public bool UseDtx;
-    public bool UseFec;
+    public bool HearMyself;
+    public bool EnableDucking;
+    public bool EnablePanning;
     public const int DefaultBitrateKbps = 96;
-    public Alignment Mode = Alignment.Right;
+    public TalkMode Mode = TalkMode.Always;
     public double ThresholdDb = -45;
     public bool EnableDenoise = true;
     public bool EnableNormalize = true;
-    public int MinBitrate = 32;
-    public int Quality = 100;
-    public int MaxBitrate = 100;
-    public bool EnableAutoGain = true;
-    public bool EnableLimiter = true;
+    public int BitrateKbps = 32;
+    public int InputVolume = 100;
+    public int OutputVolume = 100;
+    public bool EnableAutoBitrate = true;
+    public bool EnableStereoInput = true;
 }

@@ -22,8 +22,8 @@ public sealed class VoiceEncoder : IDisposable
     /// <summary>The encoder settings.</summary>
     public readonly EncoderOptions Settings;
     /// <summary>
-    /// Analyzer for the mono or left channel; its Measure result is used as the noise estimate when
-    /// denoising is enabled.
+    /// Analyzer for the mono or left channel; its Measure result is used as the voice probability
+    /// when denoising is enabled.
     /// </summary>
     private readonly IAmplitudeMeter? levelAnalyzer;
     /// <summary>
@@ -60,7 +60,7 @@ public sealed class VoiceEncoder : IDisposable
     /// <summary>The connection that receives the encoded packets.</summary>
     public VoiceConnection? Sink;
     /// <summary>Supplies packet loss and latency for the bitrate adaption.</summary>
-    public Func<(double, double)>? LevelSource;
+    public Func<(double, double)>? StatsSource;
     /// <summary>
     /// Created lazily on the first auto-bitrate update and set to null whenever auto-bitrate is
     /// off.
@@ -76,8 +76,8 @@ public sealed class VoiceEncoder : IDisposable
     public bool Muted;
     /// <summary>Whether the playback output is muted.</summary>
     public bool OutputMuted;
-    /// <summary>Whether speech is sent in the forced input mode.</summary>
-    public bool ForceVoiced;
+    /// <summary>Whether the push-to-talk key is held.</summary>
+    public bool PushToTalkPressed;
     /// <summary>The amount of packets sent.</summary>
     public long PacketCount;
     /// <summary>The amount of microphone frames processed.</summary>
@@ -104,7 +104,7 @@ public sealed class VoiceEncoder : IDisposable
     private short[]? pendingPcm;
     private int pendingIndex;
     /// <summary>The analyzer for the right input channel.</summary>
-    public IAmplitudeMeter? OtherAnalyzer;
+    public IAmplitudeMeter? RightAnalyzer;
     /// <summary>
     /// Created on the first sent stereo frame and reused afterwards.
     /// </summary>
@@ -126,7 +126,7 @@ public sealed class VoiceEncoder : IDisposable
     /// <summary>The largest encoded packet size.</summary>
     public int LargestPacket;
     /// <summary>Whether to always encode stereo input in stereo.</summary>
-    public bool ForceSpeech;
+    public bool ForceStereo;
     /// <summary>
     /// Exponentially smoothed absolute level difference between the left and right channels in dB.
     /// </summary>
@@ -136,13 +136,13 @@ public sealed class VoiceEncoder : IDisposable
     /// counted.
     /// </summary>
     private int analysisCount;
-    private bool silentMode;
+    private bool stereoMode;
 
     /// <summary>The encoder's current bitrate.</summary>
     public int CurrentBitrate() => currentBitrate;
 
     /// <summary>The highest bitrate the settings allow.</summary>
-    public int MaxAllowedBitrate() => Math.Clamp(BitrateCap > 0 ? Math.Min(Settings.MinBitrate, BitrateCap) : Settings.MinBitrate, 8, 128);
+    public int MaxAllowedBitrate() => Math.Clamp(BitrateCap > 0 ? Math.Min(Settings.BitrateKbps, BitrateCap) : Settings.BitrateKbps, 8, 128);
 
     /// <summary>The microphone level in dB.</summary>
     public double Level() => micLevel;
@@ -286,9 +286,9 @@ public sealed class VoiceEncoder : IDisposable
     /// <summary>The bitrate for stereo encoding.</summary>
     public int ComputeTargetBitrate()
     {
-        // The full stereo rate is 96 kbit/s, raised to Settings.MinBitrate when that is higher and
-        // lowered to BitrateCap when a cap is set; e.g. MinBitrate 64 and no cap gives 96.
-        int full = Math.Min(Math.Max(Settings.MinBitrate, 96), BitrateCap > 0 ? BitrateCap : 96);
+        // The full stereo rate is 96 kbit/s, raised to Settings.BitrateKbps when that is higher and
+        // lowered to BitrateCap when a cap is set; e.g. BitrateKbps 64 and no cap gives 96.
+        int full = Math.Min(Math.Max(Settings.BitrateKbps, 96), BitrateCap > 0 ? BitrateCap : 96);
         int max = MaxAllowedBitrate();
         // When the mono bitrate has dropped below its maximum, the stereo rate shrinks in
         // proportion: with full 96, max 64 and current 32, the result is 96*32/64 = 48, then
@@ -304,7 +304,7 @@ public sealed class VoiceEncoder : IDisposable
         {
             // The stereo path runs when the limiter setting is on, unless denoising would rely on
             // a single analyzer; otherwise input is downmixed to mono right away.
-            if (Settings.EnableLimiter && (!Settings.EnableDenoise || levelAnalyzer is null || OtherAnalyzer is not null))
+            if (Settings.EnableStereoInput && (!Settings.EnableDenoise || levelAnalyzer is null || RightAnalyzer is not null))
             {
                 while (i.Length >= 2)
                 {
@@ -352,11 +352,11 @@ public sealed class VoiceEncoder : IDisposable
     }
 
     /// <summary>Whether stereo input is encoded in stereo.</summary>
-    public bool IsSilentMode() => silentMode;
+    public bool IsStereoMode() => stereoMode;
 
-    private void SetSilentMode(bool i)
+    private void SetStereoMode(bool i)
     {
-        silentMode = i;
+        stereoMode = i;
     }
 
     private void AnalyzeStereo()
@@ -396,13 +396,13 @@ public sealed class VoiceEncoder : IDisposable
         bool oneSided = smoothedBalanceDb > 20d;
         // Hysteresis: the mode turns on above -24 dB and turns off only below -30 dB, so values
         // between the two keep the current mode.
-        if (!IsSilentMode() && smoothedRatioDb > -24d && !oneSided)
+        if (!IsStereoMode() && smoothedRatioDb > -24d && !oneSided)
         {
-            SetSilentMode(true);
+            SetStereoMode(true);
             return;
         }
-        if (IsSilentMode() && (smoothedRatioDb < -30d || oneSided))
-            SetSilentMode(false);
+        if (IsStereoMode() && (smoothedRatioDb < -30d || oneSided))
+            SetStereoMode(false);
     }
 
     /// <summary>The smoothed side to mid ratio of stereo input in dB.</summary>
@@ -425,8 +425,8 @@ public sealed class VoiceEncoder : IDisposable
     {
         IOpusEncoder encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
         // A rebuilt encoder resumes at the controller's current rate if one exists, otherwise at
-        // Settings.MinBitrate, limited to 8..128 and to MaxAllowedBitrate.
-        currentBitrate = Math.Min(Math.Clamp(bitrateController?.CurrentBitrate ?? Settings.MinBitrate, 8, 128), MaxAllowedBitrate());
+        // Settings.BitrateKbps, limited to 8..128 and to MaxAllowedBitrate.
+        currentBitrate = Math.Min(Math.Clamp(bitrateController?.CurrentBitrate ?? Settings.BitrateKbps, 8, 128), MaxAllowedBitrate());
         encoder.Bitrate = currentBitrate * 1000;
         encoder.UseInbandFEC = true;
         encoder.PacketLossPercent = 10;
@@ -475,11 +475,11 @@ public sealed class VoiceEncoder : IDisposable
     private void EncodeFrame(short[] i)
     {
         FrameCount++;
-        // Quality acts as an input gain percentage: at 50 each sample is halved, and values above
+        // InputVolume acts as an input gain percentage: at 50 each sample is halved, and values above
         // 100 amplify with clipping to the short range.
-        if (Settings.Quality != 100)
+        if (Settings.InputVolume != 100)
         {
-            double gain = Settings.Quality / 100d;
+            double gain = Settings.InputVolume / 100d;
             for (int k = 0; k < FrameSamples; k++)
                 i[k] = (short)Math.Clamp(i[k] * gain, short.MinValue, short.MaxValue);
             if (stereoFrame)
@@ -491,32 +491,32 @@ public sealed class VoiceEncoder : IDisposable
                 }
             }
         }
-        float noise = -1f;
-        // The noise value stays -1 when denoising is off or no analyzer exists; otherwise it is
-        // the larger of the two 480-sample half-frame measurements.
+        float voiceProbability = -1f;
+        // The voice probability stays -1 when denoising is off or no analyzer exists; otherwise it
+        // is the larger of the two 480-sample half-frame measurements.
         if (Settings.EnableDenoise && levelAnalyzer is not null)
         {
-            if (stereoFrame && OtherAnalyzer is not null)
+            if (stereoFrame && RightAnalyzer is not null)
             {
                 // With two analyzers, each channel is measured separately and the loudest
                 // half-frame of either channel is used, then the mono frame is rebuilt from both
                 // channels.
-                noise = Math.Max(
+                voiceProbability = Math.Max(
                     Math.Max(levelAnalyzer.Measure(leftFrame.AsSpan(0, 480)), levelAnalyzer.Measure(leftFrame.AsSpan(480, 480))),
-                    Math.Max(OtherAnalyzer.Measure(rightFrame.AsSpan(0, 480)), OtherAnalyzer.Measure(rightFrame.AsSpan(480, 480))));
+                    Math.Max(RightAnalyzer.Measure(rightFrame.AsSpan(0, 480)), RightAnalyzer.Measure(rightFrame.AsSpan(480, 480))));
                 for (int k = 0; k < FrameSamples; k++)
                     i[k] = (short)((leftFrame[k] + rightFrame[k]) / 2);
             }
             else
             {
-                noise = Math.Max(levelAnalyzer.Measure(i.AsSpan(0, 480)), levelAnalyzer.Measure(i.AsSpan(480, 480)));
+                voiceProbability = Math.Max(levelAnalyzer.Measure(i.AsSpan(0, 480)), levelAnalyzer.Measure(i.AsSpan(480, 480)));
             }
         }
         // Level before normalizing drives speech detection; the threshold is copied each frame so
         // a settings change applies at once.
         double volume = LevelMeter.MeasureLevelDb(i);
         speechDetector.ThresholdDb = Settings.ThresholdDb;
-        bool audible = speechDetector.Detect(volume, noise, clock());
+        bool audible = speechDetector.Detect(volume, voiceProbability, clock());
         if (Settings.EnableNormalize)
         {
             // The gain adapts only on frames that are both detected as speech and above the
@@ -529,7 +529,7 @@ public sealed class VoiceEncoder : IDisposable
             }
             volume = LevelMeter.MeasureLevelDb(i);
         }
-        if (Settings.UseDtx)
+        if (Settings.EnableDucking)
         {
             short[] reference;
             // The latest playback mix is cloned under outputLock so MixFrame can overwrite
@@ -542,7 +542,7 @@ public sealed class VoiceEncoder : IDisposable
             volume = LevelMeter.MeasureLevelDb(i);
         }
         SetLevel(volume);
-        if (Settings.UseVbr)
+        if (Settings.HearMyself)
         {
             lock (outputLock)
             {
@@ -558,30 +558,30 @@ public sealed class VoiceEncoder : IDisposable
         }
         Tap?.Process(i);
         OnFrame?.Invoke(i);
-        // Muted suppresses sending in every mode; otherwise Center follows ForceVoiced, Right
-        // sends every frame and other modes follow speech detection.
+        // Muted suppresses sending in every mode; otherwise PushToTalk follows PushToTalkPressed,
+        // Always sends every frame and other modes follow speech detection.
         bool doSend = !Muted;
         if (doSend)
         {
             doSend = Settings.Mode switch
             {
-                Alignment.Center => ForceVoiced,
-                Alignment.Right => true,
+                TalkMode.PushToTalk => PushToTalkPressed,
+                TalkMode.Always => true,
                 _ => audible
             };
         }
         VoiceConnection? sink = Sink;
         int target = MaxAllowedBitrate();
-        if (Settings.EnableAutoGain)
+        if (Settings.EnableAutoBitrate)
         {
             // At 960 samples per frame and 48 kHz, 50 frames make about one second between bitrate
             // updates.
             if (++bitrateTick >= 50)
             {
                 bitrateTick = 0;
-                // Loss and latency come from LevelSource if set, else from the sink, else are
+                // Loss and latency come from StatsSource if set, else from the sink, else are
                 // taken as zero.
-                Func<(double, double)>? source = LevelSource;
+                Func<(double, double)>? source = StatsSource;
                 (double, double) stats = source is not null
                     ? source()
                     : sink is not null ? (sink.PacketLoss, sink.Latency) : (0d, 0d);
@@ -637,7 +637,7 @@ public sealed class VoiceEncoder : IDisposable
                 stereoEncoder ??= CreateStereoEncoder();
                 // Wide mode encodes true stereo at the stereo bitrate; otherwise the stereo
                 // encoder is forced to one channel at no less than 24 kbit/s.
-                bool wide = IsSilentMode() || ForceSpeech;
+                bool wide = IsStereoMode() || ForceStereo;
                 int bitrate = wide ? ComputeTargetBitrate() : Math.Max(currentBitrate, 24);
                 // -1000 is the Opus auto setting, letting the encoder choose the channel count
                 // itself.
@@ -980,10 +980,10 @@ public sealed class VoiceEncoder : IDisposable
                 accumulator[i] += decodedMono[i] * vol / 100;
 
             // Panning
-            double angle = (Settings.UseFec ? player.Pan : 0d) * Math.PI / 4d + Math.PI / 4d;
+            double angle = (Settings.EnablePanning ? player.Pan : 0d) * Math.PI / 4d + Math.PI / 4d;
             // Constant-power pan with 10-bit fixed-point gains scaled by √2: pan 0 gives about
             // 1024 on both sides (unity), pan -1 gives about 1448 left and 0 right, and pan 1 the
-            // opposite. With UseFec off every peer is centered.
+            // opposite. With EnablePanning off every peer is centered.
             int cos = (int)(Math.Cos(angle) * 1.41421356 * 1024d),
                 sin = (int)(Math.Sin(angle) * 1.41421356 * 1024d);
 
@@ -1041,9 +1041,9 @@ public sealed class VoiceEncoder : IDisposable
             }
         }
 
-        // Settings.MaxBitrate is used here as the output volume percentage: at 80 a sum of 10000
+        // Settings.OutputVolume is the output volume percentage: at 80 a sum of 10000
         // becomes 8000; OutputMuted forces 0.
-        int outputVolume = OutputMuted ? 0 : Settings.MaxBitrate;
+        int outputVolume = OutputMuted ? 0 : Settings.OutputVolume;
         for (int i = 0; i < FrameSamples; i++)
         {
             monoOutput[i] = (short)Math.Clamp(accumulator[i] * outputVolume / 100, short.MinValue, short.MaxValue);
@@ -1072,7 +1072,7 @@ public sealed class VoiceEncoder : IDisposable
     {
         // Disposes the two analyzers, the Tap and Output filters and the Opus encoders.
         levelAnalyzer?.Dispose();
-        OtherAnalyzer?.Dispose();
+        RightAnalyzer?.Dispose();
         Tap?.Dispose();
         Output?.Dispose();
         encoder.Dispose();
