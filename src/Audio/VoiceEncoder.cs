@@ -151,58 +151,58 @@ public sealed class VoiceEncoder : IDisposable
     /// Stores the level reported by Level(); EncodeFrame calls this after ducking, so the value
     /// reflects every step applied before it.
     /// </summary>
-    private void SetLevel(double i)
+    private void SetLevel(double level)
     {
-        micLevel = i;
+        micLevel = level;
     }
 
     /// <summary>Whether local speech is being sent.</summary>
     public bool IsSpeaking() => speaking;
 
     /// <summary>Adds a callback that is told when local speech starts or stops.
-    /// <param name="i">The callback.</param></summary>
-    public void AddSpeakingChanged(Action<bool> i)
+    /// <param name="callback">The callback.</param></summary>
+    public void AddSpeakingChanged(Action<bool> callback)
     {
         // Lock-free add: read the current delegate, combine, and swap it in only if no other
         // thread changed the field meanwhile; otherwise retry with the newer value.
-        Action<bool>? j = speakingChanged;
-        Action<bool>? k;
+        Action<bool>? current = speakingChanged;
+        Action<bool>? previous;
         do
         {
-            k = j;
-            Action<bool>? l = (Action<bool>?)Delegate.Combine(k, i);
-            j = Interlocked.CompareExchange(ref speakingChanged, l, k);
+            previous = current;
+            Action<bool>? combined = (Action<bool>?)Delegate.Combine(previous, callback);
+            current = Interlocked.CompareExchange(ref speakingChanged, combined, previous);
         }
-        while (j != k);
+        while (current != previous);
     }
 
     /// <summary>Removes a callback that is told when local speech starts or stops.
-    /// <param name="i">The callback.</param></summary>
-    public void RemoveSpeakingChanged(Action<bool> i)
+    /// <param name="callback">The callback.</param></summary>
+    public void RemoveSpeakingChanged(Action<bool> callback)
     {
         // Same retry loop as AddSpeakingChanged, using Delegate.Remove; removing a callback that
         // is not present leaves the delegate unchanged.
-        Action<bool>? j = speakingChanged;
-        Action<bool>? k;
+        Action<bool>? current = speakingChanged;
+        Action<bool>? previous;
         do
         {
-            k = j;
-            Action<bool>? l = (Action<bool>?)Delegate.Remove(k, i);
-            j = Interlocked.CompareExchange(ref speakingChanged, l, k);
+            previous = current;
+            Action<bool>? combined = (Action<bool>?)Delegate.Remove(previous, callback);
+            current = Interlocked.CompareExchange(ref speakingChanged, combined, previous);
         }
-        while (j != k);
+        while (current != previous);
     }
 
     /// <summary>Whether a level analyzer is set.</summary>
     public bool HasLevelAnalyzer() => levelAnalyzer is not null;
 
     /// <summary>Sets a PCM buffer that is mixed into the playback.
-    /// <param name="i">The PCM buffer.</param></summary>
-    public void SetPendingPcm(short[] i)
+    /// <param name="pcm">The PCM buffer.</param></summary>
+    public void SetPendingPcm(short[] pcm)
     {
         // Replaces any buffer still being mixed and restarts from its first sample; outputLock
         // keeps MixFrame from reading a half-updated pair.
-        lock (outputLock) { pendingPcm = i; pendingIndex = 0; }
+        lock (outputLock) { pendingPcm = pcm; pendingIndex = 0; }
     }
 
     /// <summary>Whether a PCM buffer is still being mixed in.</summary>
@@ -220,7 +220,7 @@ public sealed class VoiceEncoder : IDisposable
     /// Copies of processed microphone frames waiting to be added to playback, capped at 8 by
     /// EncodeFrame and drained one per mixed frame.
     /// </summary>
-    private readonly Queue<short[]> pastBuffers_ = new();
+    private readonly Queue<short[]> loopbackFrames = new();
     private readonly short[] monoFrame = new short[FrameSamples];
     private readonly byte[] encodedPayload = new byte[1275]; // Opus packet max size
     private readonly Dictionary<long, DecoderState> players = [];
@@ -228,11 +228,11 @@ public sealed class VoiceEncoder : IDisposable
     /// <summary>
     /// Copy of the last sent microphone frame, added to the Output monitor mix.
     /// </summary>
-    private short[] wavSave = new short[FrameSamples];
+    private short[] lastSentFrame = new short[FrameSamples];
     /// <summary>
     /// Starts at FrameSamples so the first ReadMono call mixes a fresh frame before copying.
     /// </summary>
-    private int frameBufferIndex_ = FrameSamples;
+    private int monoReadIndex = FrameSamples;
     private double micLevel = -100;
     private readonly short[] leftFrame = new short[FrameSamples];
     private readonly short[] rightFrame = new short[FrameSamples];
@@ -248,7 +248,7 @@ public sealed class VoiceEncoder : IDisposable
     private readonly object inputLock = new();
     /// <summary>
     /// Guards the playback path and the buffers it shares with the microphone path: mixSnapshot,
-    /// pastBuffers_, pendingPcm and the output read positions.
+    /// loopbackFrames, pendingPcm and the output read positions.
     /// </summary>
     private readonly object outputLock = new();
     private readonly Dictionary<long, int> peerVolumes = [];
@@ -297,8 +297,8 @@ public sealed class VoiceEncoder : IDisposable
     }
 
     /// <summary>Pushes interleaved stereo microphone audio.
-    /// <param name="i">The interleaved samples.</param></summary>
-    public void PushInterleavedStereo(ReadOnlySpan<short> i)
+    /// <param name="samples">The interleaved samples.</param></summary>
+    public void PushInterleavedStereo(ReadOnlySpan<short> samples)
     {
         lock (inputLock)
         {
@@ -306,18 +306,18 @@ public sealed class VoiceEncoder : IDisposable
             // a single analyzer; otherwise input is downmixed to mono right away.
             if (Settings.EnableStereoInput && (!Settings.EnableDenoise || levelAnalyzer is null || RightAnalyzer is not null))
             {
-                while (i.Length >= 2)
+                while (samples.Length >= 2)
                 {
                     // Takes as many sample pairs as fit in the current frame; a trailing odd
                     // sample is ignored because the loop needs at least two values.
-                    int count = Math.Min(FrameSamples - stereoIndex, i.Length / 2);
+                    int count = Math.Min(FrameSamples - stereoIndex, samples.Length / 2);
                     for (int k = 0; k < count; k++)
                     {
-                        leftFrame[stereoIndex + k] = i[2 * k];
-                        rightFrame[stereoIndex + k] = i[2 * k + 1];
+                        leftFrame[stereoIndex + k] = samples[2 * k];
+                        rightFrame[stereoIndex + k] = samples[2 * k + 1];
                     }
                     stereoIndex += count;
-                    i = i[(2 * count)..];
+                    samples = samples[(2 * count)..];
                     if (stereoIndex == FrameSamples)
                     {
                         // The mono frame is the average of both channels; it is what gets analyzed
@@ -338,14 +338,14 @@ public sealed class VoiceEncoder : IDisposable
             {
                 // Downmixes in chunks of at most 2048 samples to bound stack use; with fewer than
                 // two input values the span is empty and nothing runs.
-                Span<short> mono = stackalloc short[Math.Min(i.Length / 2, 2048)];
-                while (i.Length >= 2)
+                Span<short> mono = stackalloc short[Math.Min(samples.Length / 2, 2048)];
+                while (samples.Length >= 2)
                 {
-                    int count = Math.Min(mono.Length, i.Length / 2);
+                    int count = Math.Min(mono.Length, samples.Length / 2);
                     for (int k = 0; k < count; k++)
-                        mono[k] = (short)((i[2 * k] + i[2 * k + 1]) / 2);
+                        mono[k] = (short)((samples[2 * k] + samples[2 * k + 1]) / 2);
                     AppendMono(mono[..count]);
-                    i = i[(2 * count)..];
+                    samples = samples[(2 * count)..];
                 }
             }
         }
@@ -354,9 +354,9 @@ public sealed class VoiceEncoder : IDisposable
     /// <summary>Whether stereo input is encoded in stereo.</summary>
     public bool IsStereoMode() => stereoMode;
 
-    private void SetStereoMode(bool i)
+    private void SetStereoMode(bool value)
     {
-        stereoMode = i;
+        stereoMode = value;
     }
 
     private void AnalyzeStereo()
@@ -412,13 +412,13 @@ public sealed class VoiceEncoder : IDisposable
     {
         // The stereo encoder uses 48 kHz, two channels and the general-audio application, with
         // in-band FEC and a 10% expected loss.
-        IOpusEncoder encoder2 = OpusCodecFactory.CreateEncoder(48000, 2, OpusApplication.OPUS_APPLICATION_AUDIO);
-        encoder2.Bitrate = ComputeTargetBitrate() * 1000;
-        encoder2.UseConstrainedVBR = true;
-        encoder2.UseInbandFEC = true;
-        encoder2.PacketLossPercent = 10;
-        encoder2.Complexity = 10;
-        return encoder2;
+        IOpusEncoder stereo = OpusCodecFactory.CreateEncoder(48000, 2, OpusApplication.OPUS_APPLICATION_AUDIO);
+        stereo.Bitrate = ComputeTargetBitrate() * 1000;
+        stereo.UseConstrainedVBR = true;
+        stereo.UseInbandFEC = true;
+        stereo.PacketLossPercent = 10;
+        stereo.Complexity = 10;
+        return stereo;
     }
 
     private IOpusEncoder CreateEncoder()
@@ -435,33 +435,33 @@ public sealed class VoiceEncoder : IDisposable
         return encoder;
     }
 
-    private void SetBitrate(int i)
+    private void SetBitrate(int bitrate)
     {
         // The cap is applied before the 8..128 clamp, so a result below 8 is raised to 8.
-        currentBitrate = Math.Clamp(Math.Min(i, MaxAllowedBitrate()), 8, 128);
+        currentBitrate = Math.Clamp(Math.Min(bitrate, MaxAllowedBitrate()), 8, 128);
         encoder.Bitrate = currentBitrate * 1000;
     }
 
     /// <summary>Pushes mono microphone audio.
-    /// <param name="i">The samples.</param></summary>
-    public void PushMono(ReadOnlySpan<short> i)
+    /// <param name="samples">The samples.</param></summary>
+    public void PushMono(ReadOnlySpan<short> samples)
     {
         lock (inputLock)
         {
-            AppendMono(i);
+            AppendMono(samples);
         }
     }
 
-    private void AppendMono(ReadOnlySpan<short> i)
+    private void AppendMono(ReadOnlySpan<short> samples)
     {
-        while (i.Length > 0)
+        while (samples.Length > 0)
         {
             // Fills the rest of the current frame; a frame is encoded each time it becomes full,
             // and any remainder stays in monoFrame for the next call.
-            int count = Math.Min(FrameSamples - monoIndex, i.Length);
-            i[..count].CopyTo(monoFrame.AsSpan(monoIndex));
+            int count = Math.Min(FrameSamples - monoIndex, samples.Length);
+            samples[..count].CopyTo(monoFrame.AsSpan(monoIndex));
             monoIndex += count;
-            i = i[count..];
+            samples = samples[count..];
             if (monoIndex == FrameSamples)
             {
                 EncodeFrame(monoFrame);
@@ -471,8 +471,8 @@ public sealed class VoiceEncoder : IDisposable
     }
 
     /// <summary>Processes a microphone frame and sends it if speech is detected.</summary>
-    /// <param name="i">The frame.</param>
-    private void EncodeFrame(short[] i)
+    /// <param name="frame">The frame.</param>
+    private void EncodeFrame(short[] frame)
     {
         FrameCount++;
         // InputVolume acts as an input gain percentage: at 50 each sample is halved, and values above
@@ -481,7 +481,7 @@ public sealed class VoiceEncoder : IDisposable
         {
             double gain = Settings.InputVolume / 100d;
             for (int k = 0; k < FrameSamples; k++)
-                i[k] = (short)Math.Clamp(i[k] * gain, short.MinValue, short.MaxValue);
+                frame[k] = (short)Math.Clamp(frame[k] * gain, short.MinValue, short.MaxValue);
             if (stereoFrame)
             {
                 for (int k = 0; k < FrameSamples; k++)
@@ -505,29 +505,29 @@ public sealed class VoiceEncoder : IDisposable
                     Math.Max(levelAnalyzer.Measure(leftFrame.AsSpan(0, 480)), levelAnalyzer.Measure(leftFrame.AsSpan(480, 480))),
                     Math.Max(RightAnalyzer.Measure(rightFrame.AsSpan(0, 480)), RightAnalyzer.Measure(rightFrame.AsSpan(480, 480))));
                 for (int k = 0; k < FrameSamples; k++)
-                    i[k] = (short)((leftFrame[k] + rightFrame[k]) / 2);
+                    frame[k] = (short)((leftFrame[k] + rightFrame[k]) / 2);
             }
             else
             {
-                voiceProbability = Math.Max(levelAnalyzer.Measure(i.AsSpan(0, 480)), levelAnalyzer.Measure(i.AsSpan(480, 480)));
+                voiceProbability = Math.Max(levelAnalyzer.Measure(frame.AsSpan(0, 480)), levelAnalyzer.Measure(frame.AsSpan(480, 480)));
             }
         }
         // Level before normalizing drives speech detection; the threshold is copied each frame so
         // a settings change applies at once.
-        double volume = LevelMeter.MeasureLevelDb(i);
+        double volume = LevelMeter.MeasureLevelDb(frame);
         speechDetector.ThresholdDb = Settings.ThresholdDb;
         bool audible = speechDetector.Detect(volume, voiceProbability, clock());
         if (Settings.EnableNormalize)
         {
             // The gain adapts only on frames that are both detected as speech and above the
             // threshold; the same gain is then applied to both stereo channels.
-            gainController.Process(i, audible && volume > Settings.ThresholdDb);
+            gainController.Process(frame, audible && volume > Settings.ThresholdDb);
             if (stereoFrame)
             {
                 gainController.ApplyGain(leftFrame);
                 gainController.ApplyGain(rightFrame);
             }
-            volume = LevelMeter.MeasureLevelDb(i);
+            volume = LevelMeter.MeasureLevelDb(frame);
         }
         if (Settings.EnableDucking)
         {
@@ -538,8 +538,8 @@ public sealed class VoiceEncoder : IDisposable
             {
                 reference = (short[])mixSnapshot.Clone();
             }
-            ducker.Duck(i, reference);
-            volume = LevelMeter.MeasureLevelDb(i);
+            ducker.Duck(frame, reference);
+            volume = LevelMeter.MeasureLevelDb(frame);
         }
         SetLevel(volume);
         if (Settings.HearMyself)
@@ -548,16 +548,16 @@ public sealed class VoiceEncoder : IDisposable
             {
                 // Queues a copy of this frame for playback in MixFrame, but only while fewer than
                 // 8 wait; the copy is needed because the frame buffer is reused.
-                if (pastBuffers_.Count < 8)
+                if (loopbackFrames.Count < 8)
                 {
                     short[] copy = new short[FrameSamples];
-                    i.CopyTo(copy, 0);
-                    pastBuffers_.Enqueue(copy);
+                    frame.CopyTo(copy, 0);
+                    loopbackFrames.Enqueue(copy);
                 }
             }
         }
-        Tap?.Process(i);
-        OnFrame?.Invoke(i);
+        Tap?.Process(frame);
+        OnFrame?.Invoke(frame);
         // Muted suppresses sending in every mode; otherwise PushToTalk follows PushToTalkPressed,
         // Always sends every frame and other modes follow speech detection.
         bool doSend = !Muted;
@@ -619,7 +619,7 @@ public sealed class VoiceEncoder : IDisposable
                 speaking = true;
                 speechSequence++;
                 speakingChanged?.Invoke(true);
-                Fades.FadeIn(i);
+                Fades.FadeIn(frame);
                 if (stereoFrame)
                 {
                     Fades.FadeIn(leftFrame);
@@ -652,7 +652,7 @@ public sealed class VoiceEncoder : IDisposable
             }
             else
             {
-                length = encoder.Encode(i, FrameSamples, encodedPayload, encodedPayload.Length);
+                length = encoder.Encode(frame, FrameSamples, encodedPayload, encodedPayload.Length);
             }
             if (length > 0 && sink is not null)
             {
@@ -672,7 +672,7 @@ public sealed class VoiceEncoder : IDisposable
             // outputLock, which MixFrame holds while it reads them.
             lock (outputLock)
             {
-                i.CopyTo(wavSave, 0);
+                frame.CopyTo(lastSentFrame, 0);
                 hasLastSent = true;
             }
             return;
@@ -682,9 +682,9 @@ public sealed class VoiceEncoder : IDisposable
         if (speaking)
         {
             speaking = false;
-            Fades.FadeOut(i);
+            Fades.FadeOut(frame);
             // Uses the mono encoder even when the spurt was stereo.
-            int length = encoder.Encode(i, FrameSamples, encodedPayload, encodedPayload.Length);
+            int length = encoder.Encode(frame, FrameSamples, encodedPayload, encodedPayload.Length);
             if (length > 0 && sink is not null)
             {
                 sink.SendAudio(speechSequence, packetSequence++, (byte)2, encodedPayload.AsSpan(0, length));
@@ -695,68 +695,68 @@ public sealed class VoiceEncoder : IDisposable
     }
 
     /// <summary>Stores a packet of a peer, creating its decoder if needed.
-    /// <param name="l">The peer ID.</param>
-    /// <param name="a">The speech sequence.</param>
-    /// <param name="b">The packet sequence.</param>
-    /// <param name="nq">The packet type.</param>
-    /// <param name="o">The packet payload.</param></summary>
-    public void EnqueuePeerPacket(long l, ushort a, ushort b, byte nq, byte[] o)
+    /// <param name="peerId">The peer ID.</param>
+    /// <param name="speech">The speech sequence.</param>
+    /// <param name="sequence">The packet sequence.</param>
+    /// <param name="type">The packet type.</param>
+    /// <param name="payload">The packet payload.</param></summary>
+    public void EnqueuePeerPacket(long peerId, ushort speech, ushort sequence, byte type, byte[] payload)
     {
-        DecoderState? pos;
+        DecoderState? peer;
         lock (players)
         {
             // A new peer gets its stored volume, and its pan is recomputed together with the
             // others.
-            if (!players.TryGetValue(l, out pos))
+            if (!players.TryGetValue(peerId, out peer))
             {
-                pos = new DecoderState(l)
+                peer = new DecoderState(peerId)
                 {
-                    Volume = GetPeerVolume(l),
+                    Volume = GetPeerVolume(peerId),
                 };
-                players[l] = pos;
+                players[peerId] = peer;
                 RefreshOrder();
             }
         }
         // The packet is stored outside the players lock, with the arrival time from the clock.
-        pos.Buffer.Add(a, b, nq, o, clock());
+        peer.Buffer.Add(speech, sequence, type, payload, clock());
     }
 
     /// <summary>Gets the volume of the specified peer.
-    /// <param name="ql">The peer ID.</param></summary>
-    public int GetPeerVolume(long ql)
+    /// <param name="peerId">The peer ID.</param></summary>
+    public int GetPeerVolume(long peerId)
     {
         lock (peerVolumes)
         {
-            return peerVolumes.TryGetValue(ql, out int v) ? v : 100;
+            return peerVolumes.TryGetValue(peerId, out int v) ? v : 100;
         }
     }
 
     /// <summary>Sets the volume of the specified peer.
-    /// <param name="l">The peer ID.</param>
-    /// <param name="h">The percentage volume.</param></summary>
-    public void SetPeerVolume(long l, int h)
+    /// <param name="peerId">The peer ID.</param>
+    /// <param name="volume">The percentage volume.</param></summary>
+    public void SetPeerVolume(long peerId, int volume)
     {
         // Volume is a percentage from 0 to 200; it is stored for peers that have not connected yet
         // and applied to an existing decoder at once.
-        h = Math.Clamp(h, 0, 200);
+        volume = Math.Clamp(volume, 0, 200);
         lock (peerVolumes)
         {
-            peerVolumes[l] = h;
+            peerVolumes[peerId] = volume;
         }
         lock (players)
         {
-            if (players.TryGetValue(l, out DecoderState? aplayer))
-                aplayer.Volume = h;
+            if (players.TryGetValue(peerId, out DecoderState? peer))
+                peer.Volume = volume;
         }
     }
 
     /// <summary>Gets the decoder of the specified peer.
-    /// <param name="j">The peer ID.</param></summary>
-    public DecoderState? GetPeer(long j)
+    /// <param name="peerId">The peer ID.</param></summary>
+    public DecoderState? GetPeer(long peerId)
     {
         lock (players)
         {
-            return players.TryGetValue(j, out DecoderState? aplayer) ? aplayer : null;
+            return players.TryGetValue(peerId, out DecoderState? peer) ? peer : null;
         }
     }
 
@@ -768,24 +768,24 @@ public sealed class VoiceEncoder : IDisposable
     }
 
     /// <summary>Removes the decoder of the specified peer.
-    /// <param name="g">The peer ID.</param></summary>
-    public void RemovePeer(long g)
+    /// <param name="peerId">The peer ID.</param></summary>
+    public void RemovePeer(long peerId)
     {
         lock (players)
         {
-            players.Remove(g);
+            players.Remove(peerId);
             RefreshOrder();
         }
     }
 
     /// <summary>Sets the panning of the specified peer.
-    /// <param name="k">The peer ID.</param>
-    /// <param name="b">The pan value, -1.0 to 1.0.</param></summary>
-    public void SetPeerPan(long k, double b)
+    /// <param name="peerId">The peer ID.</param>
+    /// <param name="pan">The pan value, -1.0 to 1.0.</param></summary>
+    public void SetPeerPan(long peerId, double pan)
     {
         lock (players)
         {
-            peerPans[k] = Math.Clamp(b, -1.0, 1.0);
+            peerPans[peerId] = Math.Clamp(pan, -1.0, 1.0);
             RefreshOrder();
         }
     }
@@ -803,23 +803,23 @@ public sealed class VoiceEncoder : IDisposable
         }
         // Peers without an explicit pan are spread evenly from -0.8 to 0.8 by position: with three
         // peers they get -0.8, 0 and 0.8, and a single peer sits at 0.
-        int l = peerOrder.Count;
-        for (int i = 0; i < l; i++)
+        int count = peerOrder.Count;
+        for (int i = 0; i < count; i++)
         {
-            DecoderState aplayer = players[peerOrder[i]];
+            DecoderState peer = players[peerOrder[i]];
             // An explicit pan in peerPans, looked up under the decoder's PeerId, takes precedence
             // over the automatic spread.
-            aplayer.Pan = peerPans.TryGetValue(aplayer.PeerId, out var p) ? p : l == 1 ? 0.0 : -0.8 + 1.6 * i / (l - 1);
+            peer.Pan = peerPans.TryGetValue(peer.PeerId, out var p) ? p : count == 1 ? 0.0 : -0.8 + 1.6 * i / (count - 1);
         }
     }
 
     /// <summary>Gets the panning of the specified peer.
-    /// <param name="m">The peer ID.</param></summary>
-    public double GetPeerPan(long m)
+    /// <param name="peerId">The peer ID.</param></summary>
+    public double GetPeerPan(long peerId)
     {
         lock (players)
         {
-            return players.TryGetValue(m, out DecoderState? aplayer) ? aplayer.Pan : 0;
+            return players.TryGetValue(peerId, out DecoderState? peer) ? peer.Pan : 0;
         }
     }
 
@@ -846,16 +846,16 @@ public sealed class VoiceEncoder : IDisposable
         {
             // When the current mixed frame is used up, a new one is mixed; reads of any length are
             // served across frame boundaries.
-            if (frameBufferIndex_ == FrameSamples)
+            if (monoReadIndex == FrameSamples)
             {
                 MixFrame();
-                frameBufferIndex_ = 0;
+                monoReadIndex = 0;
             }
-            int l = Math.Min(FrameSamples - frameBufferIndex_, input.Length);
-            monoOutput.AsSpan(frameBufferIndex_, l).CopyTo(input);
-            frameBufferIndex_ += l;
+            int count = Math.Min(FrameSamples - monoReadIndex, input.Length);
+            monoOutput.AsSpan(monoReadIndex, count).CopyTo(input);
+            monoReadIndex += count;
 
-            input = input[l..];
+            input = input[count..];
         }
     }
 
@@ -875,11 +875,11 @@ public sealed class VoiceEncoder : IDisposable
                     MixFrame();
                     stereoReadIndex = 0;
                 }
-                int l = Math.Min(FrameSamples - stereoReadIndex, input.Length / 2);
-                stereoOutput.AsSpan(stereoReadIndex * 2, l * 2).CopyTo(input);
-                stereoReadIndex += l;
+                int frames = Math.Min(FrameSamples - stereoReadIndex, input.Length / 2);
+                stereoOutput.AsSpan(stereoReadIndex * 2, frames * 2).CopyTo(input);
+                stereoReadIndex += frames;
 
-                input = input[(l * 2)..];
+                input = input[(frames * 2)..];
             }
         }
     }
@@ -1030,9 +1030,9 @@ public sealed class VoiceEncoder : IDisposable
             mixSnapshot[i] = (short)Math.Clamp(accumulator[i], short.MinValue, short.MaxValue);
 
         // At most one queued microphone frame is played back per mixed frame.
-        if (pastBuffers_.Count > 0)
+        if (loopbackFrames.Count > 0)
         {
-            short[] past = pastBuffers_.Dequeue();
+            short[] past = loopbackFrames.Dequeue();
             for (int i = 0; i < FrameSamples; i++)
             {
                 accumulator[i] += past[i];
@@ -1057,13 +1057,13 @@ public sealed class VoiceEncoder : IDisposable
         {
             // The Output filter gets a new array each frame, built from the unscaled mono sum plus
             // the last sent microphone frame if one was sent since the previous mix.
-            short[] pb = new short[FrameSamples];
+            short[] monitor = new short[FrameSamples];
             for (int i = 0; i < FrameSamples; i++)
             {
-                pb[i] = (short)Math.Clamp(accumulator[i] + (!hasLastSent ? 0 : wavSave[i]), short.MinValue, short.MaxValue);
+                monitor[i] = (short)Math.Clamp(accumulator[i] + (!hasLastSent ? 0 : lastSentFrame[i]), short.MinValue, short.MaxValue);
             }
             hasLastSent = false;
-            output.Process(pb);
+            output.Process(monitor);
         }
     }
 
@@ -1082,8 +1082,8 @@ public sealed class VoiceEncoder : IDisposable
     /// <summary>
     /// Predicate for RefreshOrder; callers already hold the players lock.
     /// </summary>
-    private bool PlayerNotInDictionary(long j)
+    private bool PlayerNotInDictionary(long id)
     {
-        return !players.ContainsKey(j);
+        return !players.ContainsKey(id);
     }
 }
