@@ -31,7 +31,7 @@ public class AudioTests
     [Fact]
     public void ProcessorDownmixesLimitsAndResamplesTo48k()
     {
-        var format = new AudioFormat(44100, 2, Quality.Medium);
+        var format = new AudioFormat(44100, 2, SampleFormat.Int16);
         var processor = new AudioProcessor(format, false);
         var data = new byte[4410 * format.FrameSize];
         var tone = Tone(44100, 440, 4410, 1.2f);
@@ -42,8 +42,8 @@ public class AudioTests
         processor.Process(data, 4410, false, s => output.AddRange(s.ToArray()));
         Assert.InRange(output.Count, 4700, 4900);
         Assert.InRange(output.Max(s => Math.Abs((int)s)), 29000, 32767);
-        Assert.True(processor.Health.SampleTotal > 0);
-        Assert.True(processor.Health.DurationTotal > 0);
+        Assert.True(processor.Health.ClippedSamples > 0);
+        Assert.True(processor.Health.LimitedFrames > 0);
         output.Clear();
         processor.Process(data, 4410, true, s => output.AddRange(s.ToArray()));
         Assert.All(output.Skip(64), s => Assert.Equal(0, s));
@@ -60,7 +60,7 @@ public class AudioTests
         var gain = new GainController();
         double before = 0;
         for (int i = 0; i < 200; i++) { var frame = Pcm(0.01); gain.Process(frame, true); before = LevelMeter.MeasureLevelDb(frame); }
-        Assert.InRange(gain.GetGainDb, 17, 18);
+        Assert.InRange(gain.GainDb, 17, 18);
         Assert.InRange(before, -26, -20);
 
         var detector = new SpeechDetector();
@@ -111,7 +111,7 @@ public class AudioTests
         health.RecordPacket(100, true, 150);
         health.RecordLevel(0.5, 2, 3, 480);
         health.RecordMissed(7);
-        Assert.Equal((4L, 1L, 50.0, 1L, 50L, 7L, 2L, 3L, 200L), (health.FrameCount, health.JitterEvents, health.MaxDelay, health.DropoutCount, health.LateSamples, health.MissedSamples, health.SampleTotal, health.DurationTotal, health.ByteCount));
+        Assert.Equal((4L, 1L, 50.0, 1L, 50L, 7L, 2L, 3L, 200L), (health.FrameCount, health.JitterEvents, health.MaxDelay, health.DropoutCount, health.LateSamples, health.MissedSamples, health.ClippedSamples, health.LimitedFrames, health.ByteCount));
         Assert.Equal(-6.02, health.PeakDb, 2);
         Assert.False(health.IsHealthy);
         Assert.Equal(StringTable.CachedText577(), health.Summarize());
@@ -169,12 +169,12 @@ public class AudioTests
         using (var wav = new AudioFileWriter(Path.Combine(dir, "a" + StringTable.CachedText718().ToUpperInvariant())))
         {
             wav.Process(Pcm(0.5, 48000));
-            Assert.Equal(1.0, wav.Gain);
+            Assert.Equal(1.0, wav.Duration);
         }
         Assert.Equal(44 + 96000, new FileInfo(Path.Combine(dir, "a" + StringTable.CachedText718().ToUpperInvariant())).Length);
         var ogg = new AudioFileWriter(Path.Combine(dir, "b.ogg"));
         for (int i = 0; i < 50; i++) ogg.Process(Pcm(0.5));
-        Assert.InRange(ogg.Gain, 0.98, 1.0);
+        Assert.InRange(ogg.Duration, 0.98, 1.0);
         ogg.Dispose();
         ogg.Process(Pcm(0.5));
         Assert.True(new FileInfo(Path.Combine(dir, "b.ogg")).Length > 1000);

@@ -106,12 +106,12 @@ namespace Audio
         Task<string> ReadTextAsync(CancellationToken cancellationToken);
     }
 
-    public enum Quality : int
+    public enum SampleFormat : int
     {
-        Low = 0,
-        Medium = 1,
-        High = 2,
-        Ultra = 3,
+        Float32 = 0,
+        Int16 = 1,
+        Int24 = 2,
+        Int32 = 3,
     }
 
     /// <summary>
@@ -158,6 +158,6 @@ namespace Audio
     public interface IAudioFilter : IDisposable
     {
         void Process(ReadOnlySpan<short> samples);
-        double Gain { get; }
+        double Duration { get; }
     }
 }

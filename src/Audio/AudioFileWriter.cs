@@ -38,7 +38,7 @@ public sealed class AudioFileWriter : IAudioFilter, IDisposable
     /// <summary>
     /// Returns the duration in seconds reported by whichever writer was created.
     /// </summary>
-    public double Gain => _ogg?.Duration ?? _wav!.Duration;
+    public double Duration => _ogg?.Duration ?? _wav!.Duration;
 
     public void Process(ReadOnlySpan<short> samples)
     {
@@ -55,9 +55,9 @@ public sealed class AudioFileWriter : IAudioFilter, IDisposable
 
             // Each call encodes a single 960-sample frame (20 ms at 48 kHz) into the shared
             // 1500-byte buffer, which the lock protects. The WAV path writes any length.
-            int length = _encoder!.Encode(samples, 960, _packet, _packet.Length);
+            int length = _encoder!.Encode(samples, VoiceEncoder.FrameSamples, _packet, _packet.Length);
             if (length > 0)
-                _ogg!.WritePacket(_packet.AsSpan(0, length), 960);
+                _ogg!.WritePacket(_packet.AsSpan(0, length), VoiceEncoder.FrameSamples);
         }
     }
 

@@ -12,23 +12,23 @@ using App.Text;
 
 namespace Audio;
 
-public sealed record AudioFormat(int SampleRate, int Channels, Quality Encoding)
+public sealed record AudioFormat(int SampleRate, int Channels, SampleFormat Encoding)
 {
     /// <summary>
-    /// Width that ReadSample consumes per channel: Low is a 32-bit float, Medium is 16-bit, High is
-    /// packed 24-bit, and any other value is read as a 32-bit integer.
+    /// Width that ReadSample consumes per channel: Float32 is a 32-bit float, Int16 is 16-bit,
+    /// Int24 is packed 24-bit, and any other value is read as a 32-bit integer.
     /// </summary>
     public int BytesPerSample
         => Encoding switch
         {
-            Quality.Low => 4,
-            Quality.Medium => 2,
-            Quality.High => 3,
+            SampleFormat.Float32 => 4,
+            SampleFormat.Int16 => 2,
+            SampleFormat.Int24 => 3,
             _ => 4                       // Int32
         };
 
     /// <summary>
-    /// Bytes per interleaved frame; for example, stereo Medium is 2 × 2 = 4 bytes.
+    /// Bytes per interleaved frame; for example, stereo Int16 is 2 × 2 = 4 bytes.
     /// </summary>
     public int FrameSize => BytesPerSample * Channels;
 
@@ -40,9 +40,9 @@ public sealed record AudioFormat(int SampleRate, int Channels, Quality Encoding)
     {
         var f = Encoding switch
         {
-            Quality.Low => StringTable.CachedText568(),
-            Quality.Medium => StringTable.CachedText569(),
-            Quality.High => StringTable.CachedText570(),
+            SampleFormat.Float32 => StringTable.CachedText568(),
+            SampleFormat.Int16 => StringTable.CachedText569(),
+            SampleFormat.Int24 => StringTable.CachedText570(),
             _ => StringTable.CachedText571()
         };
         return $"{SampleRate}{StringTable.CachedText97()}{Channels}{StringTable.CachedText567()}{f}";
@@ -82,7 +82,7 @@ public sealed class Resampler
         this.channels = channels;
         // Cutoff is relative to the input Nyquist and is lowered when downsampling to keep aliases
         // out; for 96000→48000 it is 0.5 × 0.94 = 0.47.
-        double cutoff = Math.Min(1d, (double)outputRate / (double)inputRate) * 0.94;
+        double cutoff = Math.Min(1d, (double)outputRate / inputRate) * 0.94;
         filterTable = new float[(Phases + 1) * 2 * HalfTaps];
         double beta = 8d;
         double besselBeta = BesselI0(beta);
@@ -192,10 +192,10 @@ public sealed class Resampler
         long consumed = position / outputRate;
         if (consumed > 0L)
         {
-            int drop = (int)Math.Min(consumed, (long)bufferedFrames);
+            int drop = (int)Math.Min(consumed, bufferedFrames);
             Array.Copy(history, drop * channels, history, 0, (bufferedFrames - drop) * channels);
             bufferedFrames -= drop;
-            position -= (long)drop * (long)outputRate;
+            position -= (long)drop * outputRate;
         }
         return produced;
     }
@@ -381,13 +381,13 @@ public sealed class AudioProcessor
         float sample;
         switch (Format.Encoding)
         {
-            case Quality.Low:
+            case SampleFormat.Float32:
                 sample = BitConverter.ToSingle(data.Slice(offset, 4));
                 break;
-            case Quality.Medium:
+            case SampleFormat.Int16:
                 sample = BitConverter.ToInt16(data.Slice(offset, 2)) / 32768f;
                 break;
-            case Quality.High:
+            case SampleFormat.Int24:
                 // Little-endian 24-bit value whose top byte is sign-extended through sbyte; the
                 // bytes 00 00 80 give -1.0.
                 sample = (data[offset] | data[offset + 1] << 8 | (sbyte)data[offset + 2] << 16) / 8388608f;

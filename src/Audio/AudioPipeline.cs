@@ -14,7 +14,7 @@ public sealed class GainController
     /// <summary>
     /// Current adaptive gain in dB, starting at 0.
     /// </summary>
-    public double GetGainDb { get; private set; }
+    public double GainDb { get; private set; }
 
     public void Process(Span<short> samples, bool adapt)
     {
@@ -25,9 +25,9 @@ public sealed class GainController
         if (adapt && level > -60d)
         {
             double target = Math.Clamp(TargetLevelDb - level, MinGainDb, MaxGainDb);
-            GetGainDb += (target - GetGainDb) * (target < GetGainDb ? 0.15 : 0.02);
+            GainDb += (target - GainDb) * (target < GainDb ? 0.15 : 0.02);
         }
-        double gain = Math.Pow(10d, GetGainDb / 20d);
+        double gain = Math.Pow(10d, GainDb / 20d);
         // previousGain starts at -1, so the first block applies its gain flat instead of ramping
         // up from zero.
         double start = previousGain < 0d ? gain : previousGain;
@@ -84,7 +84,7 @@ public static class LevelMeter
     {
         if (samples.Length == 0) return -100d;
         double sum = 0d;
-        foreach (short sample in samples) sum += (double)sample * (double)sample;
+        foreach (short sample in samples) sum += (double)sample * sample;
         // Normalised to full scale; a constant magnitude of 16384 reads about -6.02 dB.
         double rms = Math.Sqrt(sum / samples.Length) / 32768d;
         if (!(rms <= 1e-09)) return 20d * Math.Log10(rms);

@@ -92,7 +92,7 @@ public sealed class PlaybackBuffer : IDisposable
                 int count;
                 lock (_sync)
                 {
-                    count = (int)Math.Min(_written - _read, (long)chunk.Length);
+                    count = (int)Math.Min(_written - _read, chunk.Length);
                     // A trailing partial frame stays in the ring until the rest of it arrives.
                     count -= count % _frameAlign;
                     for (int i = 0; i < count; i++)

@@ -21,9 +21,9 @@ public sealed class SessionTicket
         this.salt = salt;
     }
 
-    public string GetName() => host;
+    public string GetHost() => host;
 
-    public int GetVersion() => port;
+    public int GetPort() => port;
 
     public byte[] GetKey() => key;
 

@@ -97,7 +97,7 @@ public sealed class VoiceConnection : IDisposable
 	{
 		Info = ticket;
 		session = new SecureSession(ticket.GetKey(), ticket.GetHash(), false);
-		channel = udp ?? new UdpChannel(ticket.GetName(), ticket.GetVersion());
+		channel = udp ?? new UdpChannel(ticket.GetHost(), ticket.GetPort());
 	}
 
 	public async Task<bool> ConnectAsync(int timeout = 10000)

@@ -24,10 +24,10 @@ public sealed class StreamHealth
     public long DropoutCount;
     public long LateSamples;
     public long MissedSamples;
-    public long SampleTotal;
-    public long DurationTotal;
+    public long ClippedSamples;
+    public long LimitedFrames;
     private double peakLinear;
-    private readonly object _criticalControl = new();
+    private readonly object _lock = new();
     public string FormatName = StringTable.CachedText3();
     public string StatusText = StringTable.CachedText3();
     public double JitterThreshold = 10d;
@@ -40,7 +40,7 @@ public sealed class StreamHealth
 
     public void RecordTiming(long position, double scale)
     {
-        lock (_criticalControl)
+        lock (_lock)
         {
             FrameCount++;
             if (_lastTicks >= 0)
@@ -57,7 +57,7 @@ public sealed class StreamHealth
 
     public void RecordPacket(int length, bool lost, long packetPosition)
     {
-        lock (_criticalControl)
+        lock (_lock)
         {
             ByteCount += length;
             // Losses are counted only after more than two timed frames, which ignores losses at
@@ -76,12 +76,10 @@ public sealed class StreamHealth
 
     public void RecordLevel(double peak, long clipped, long limited, int frames)
     {
-        lock (_criticalControl)
+        lock (_lock)
         {
-            // SampleTotal accumulates clipped samples and DurationTotal accumulates limited
-            // frames.
-            SampleTotal += clipped;
-            DurationTotal += limited;
+            ClippedSamples += clipped;
+            LimitedFrames += limited;
             SampleCount += frames;
             // The held peak decays by 0.1% per call, for example 0.5 to 0.4995; levels at or below
             // 1e-6 read as -100 dB.
@@ -92,30 +90,30 @@ public sealed class StreamHealth
 
     public void RecordMissed(long samples)
     {
-        lock (_criticalControl) MissedSamples += samples;
+        lock (_lock) MissedSamples += samples;
     }
 
     public string Summarize()
     {
-        lock (_criticalControl)
+        lock (_lock)
         {
             return FormattableString.Invariant(FormattableStringFactory.Create(StringTable.CachedText577(),
                 FormatName, StatusText, FrameCount, JitterEvents, MaxDelay, DropoutCount,
-                LateSamples, MissedSamples, PeakDb, SampleTotal, DurationTotal));
+                LateSamples, MissedSamples, PeakDb, ClippedSamples, LimitedFrames));
         }
     }
 
     /// <summary>
-    /// MaxDelay and DurationTotal do not affect this result.
+    /// MaxDelay and LimitedFrames do not affect this result.
     /// </summary>
     public bool IsHealthy
     {
         get
         {
-            lock (_criticalControl)
+            lock (_lock)
             {
                 return JitterEvents == 0 && DropoutCount == 0 && LateSamples == 0
-                    && MissedSamples == 0 && SampleTotal == 0;
+                    && MissedSamples == 0 && ClippedSamples == 0;
             }
         }
     }
