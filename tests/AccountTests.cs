@@ -27,7 +27,7 @@ public class AccountTests
         var events = new List<string>();
         client.AddMessageReceived((name, data) => events.Add(name));
         var name = NewName();
-        Assert.Equal(new ChannelKey(ToggleState.Off), await session.SignUpAsync(name, "password1"));
+        Assert.Equal(new SignUpResult(ToggleState.Off), await session.SignUpAsync(name, "password1"));
         var first = holder.GetText();
         await session.SignInAsync(name, "password1");
         Assert.True(session.IsSignedIn);

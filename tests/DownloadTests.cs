@@ -77,15 +77,15 @@ public class DownloadTests
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "d")));
 
         File.WriteAllBytes(Path.Combine(dir, "c"), data[..1000]);
-        var reports = new List<Lease>();
+        var reports = new List<DownloadProgress>();
         await downloader.DownloadAsync(new[] { url }, "blob.bin", Path.Combine(dir, "c"), data.Length, null, new SyncProgress(reports.Add));
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "c")));
-        Assert.Equal(new Lease(data.Length, data.Length, "blob.bin"), reports[^1]);
+        Assert.Equal(new DownloadProgress(data.Length, data.Length, "blob.bin"), reports[^1]);
     }
 
-    sealed class SyncProgress(Action<Lease> report) : IProgress<Lease>
+    sealed class SyncProgress(Action<DownloadProgress> report) : IProgress<DownloadProgress>
     {
-        public void Report(Lease value) => report(value);
+        public void Report(DownloadProgress value) => report(value);
     }
 
     [Fact]

@@ -153,7 +153,7 @@ namespace Accounts
             ApplySession(response);
         }
 
-        public async Task<ChannelKey> SignUpAsync(string username, string password)
+        public async Task<SignUpResult> SignUpAsync(string username, string password)
         {
             JsonObject response = await _client.SendRequestAsync(StringTable.CachedText615(), JsonNodeExtensions.CreateObject(new (string, JsonNode)[2]
             {
@@ -165,10 +165,10 @@ namespace Accounts
             // session is stored and the result carries Off with nulls.
             if (JsonNodeExtensions.HasValue(response, StringTable.CachedText618()))
             {
-                return new ChannelKey(ToggleState.On, JsonNodeExtensions.GetString(response, StringTable.CachedText618(), StringTable.CachedText3()), JsonNodeExtensions.GetString(response, StringTable.CachedText561(), StringTable.CachedText3()));
+                return new SignUpResult(ToggleState.On, JsonNodeExtensions.GetString(response, StringTable.CachedText618(), StringTable.CachedText3()), JsonNodeExtensions.GetString(response, StringTable.CachedText561(), StringTable.CachedText3()));
             }
             ApplySession(response);
-            return new ChannelKey(ToggleState.Off, null, null);
+            return new SignUpResult(ToggleState.Off, null, null);
         }
 
         public async Task UpdateProfileAsync(string name, string email)

@@ -120,7 +120,7 @@ public sealed class Downloader
         string destPath,
         long expectedSize = -1,
         string? sha256 = null,
-        IProgress<Lease>? progress = null,
+        IProgress<DownloadProgress>? progress = null,
         CancellationToken ct = default)
     {
         Exception? lastError = null;
@@ -173,7 +173,7 @@ public sealed class Downloader
 
     private async Task<long> DownloadFileAsync(
         string url, string destPath, long expectedSize,
-        IProgress<Lease>? progress, string asset,
+        IProgress<DownloadProgress>? progress, string asset,
         CancellationToken ct)
     {
         // Existing file length is the resume offset.
@@ -255,7 +255,7 @@ public sealed class Downloader
             if (progress is not null && sw.ElapsedMilliseconds - yield > 250)
             {
                 yield = sw.ElapsedMilliseconds;
-                progress.Report(new Lease(DOW, total, asset));
+                progress.Report(new DownloadProgress(DOW, total, asset));
             }
 
             if (SpeedLimit > 0)
@@ -268,7 +268,7 @@ public sealed class Downloader
             }
         }
 
-        progress?.Report(new Lease(DOW, total, asset));
+        progress?.Report(new DownloadProgress(DOW, total, asset));
         // Returns -1 when the server gave no length; the early return above yields expectedSize
         // instead.
         return serverTotal;

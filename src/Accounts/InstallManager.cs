@@ -107,7 +107,7 @@ public sealed class InstallManager
     /// <summary>Downloads and installs the latest release into <paramref name="destDir"/>,
     /// staging the download in a subfolder first.</summary>
     /// <returns>The version now installed.</returns>
-    public async Task<string> InstallAsync(PackageAsset c, string destDir, IProgress<FileStamp>? p = null, CancellationToken ct = default)
+    public async Task<string> InstallAsync(PackageAsset c, string destDir, IProgress<InstallProgress>? p = null, CancellationToken ct = default)
     {
         if (!c.IsSupported)
             throw new CodedException(StringTable.CachedText652(), null);
@@ -116,7 +116,7 @@ public sealed class InstallManager
         Directory.CreateDirectory(newsub);
         var log = await FetchVersionAsync(c, ct);
 
-        var pr = p == null ? null : new Progress<Lease>(x => p.Report(new FileStamp(x.Subject, x.ExpiresAt, x.Serial)));
+        var pr = p == null ? null : new Progress<DownloadProgress>(x => p.Report(new InstallProgress(x.Asset, x.Received, x.Total)));
         switch (c.Kind)
         {
             case var s when s == StringTable.CachedText98():
@@ -131,7 +131,7 @@ public sealed class InstallManager
         }
         if (c.Target.Length > 0)
         {
-            p?.Report(new FileStamp(c.Target, 0, -1));
+            p?.Report(new InstallProgress(c.Target, 0, -1));
             var inner = await _d.ProbeSizeAsync(c.Prefixes, c.Target, ct);
             var inFs = Path.Combine(destDir, c.Target);
             if (inner > 0 && !(File.Exists(inFs) && new FileInfo(inFs).Length == inner))
@@ -141,13 +141,13 @@ public sealed class InstallManager
         WriteMarker(destDir, new InstallMarker(c.Name, log, false, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         try { Directory.Delete(newsub, true); }
         catch (IOException) { }
-        p?.Report(new FileStamp(StringTable.CachedText654(), 1, 1));
+        p?.Report(new InstallProgress(StringTable.CachedText654(), 1, 1));
         return log;
     }
 
     /// <summary>Downloads the executable and, when the server has one, its companion archive
     /// into <paramref name="stageDir"/>, then moves them into <paramref name="targetDir"/>.</summary>
-    async Task SyncArchiveAsync(PackageAsset c, string targetDir, string stageDir, IProgress<Lease>? p, CancellationToken ct)
+    async Task SyncArchiveAsync(PackageAsset c, string targetDir, string stageDir, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
         var exe = Path.Combine(stageDir, StringTable.CachedText655());
         var archive = Path.Combine(stageDir, StringTable.CachedText656());
@@ -191,7 +191,7 @@ public sealed class InstallManager
     /// <summary>Reads the manifest, downloads every listed file whose size or SHA-256 differs
     /// from the copy in <paramref name="installDir"/> into <paramref name="stageDir"/>, then
     /// copies them into <paramref name="installDir"/>.</summary>
-    async Task CommitFilesAsync(PackageAsset c, string installDir, string stageDir, string expectedVersion, IProgress<Lease>? p, CancellationToken ct)
+    async Task CommitFilesAsync(PackageAsset c, string installDir, string stageDir, string expectedVersion, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
         var parsed = ParseManifest(await _d.FetchFirstTextAsync(c.Prefixes, StringTable.CachedText649(), ct));
         if (parsed == null || parsed.Value.Log != expectedVersion)
@@ -261,7 +261,7 @@ public sealed class InstallManager
 
     /// <summary>Downloads the source archive named by the server into <paramref name="stageDir"/>,
     /// unpacks it and moves its files into <paramref name="installDir"/>.</summary>
-    async Task ExtractSourceAsync(PackageAsset c, string installDir, string stageDir, IProgress<Lease>? p, CancellationToken ct)
+    async Task ExtractSourceAsync(PackageAsset c, string installDir, string stageDir, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
         var v = await _d.FetchFirstTextAsync(c.Prefixes, StringTable.CachedText660(), ct);
         var parts = v.Split('\n')[0].Trim().Split(' ');
