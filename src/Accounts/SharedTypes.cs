@@ -1,9 +1,9 @@
 /*
  * Declares shared enums, flag constants, a sample delegate and interfaces for other code to
  * implement; nothing here holds state or runs logic. The Accounts namespace holds phases,
- * categories, toggle states and a text get/set contract. The Audio namespace holds quality,
- * compression, alignment, direction and slot choices, plus contracts for byte channels, remote
- * endpoints, meters and filters.
+ * categories, toggle states and a text get/set contract. The Audio namespace holds sample format,
+ * jitter result, talk mode, connection state and slot choices, plus contracts for byte channels,
+ * remote endpoints, meters and filters.
  */
 using System;
 using System.Threading;

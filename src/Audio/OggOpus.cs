@@ -1,0 +1,215 @@
+/*
+ * Stores Opus packets as Ogg pages. OggOpusWriter writes two header pages and then one page per
+ * packet. OggOpusReader verifies each page's checksum with the writer's table, rebuilds the
+ * packets and returns the header fields and the audio packets.
+ */
+using System.Buffers.Binary;
+using System.Text;
+using App.Text;
+
+namespace Audio;
+
+public sealed class OggOpusWriter : IDisposable
+{
+	private readonly Stream stream;
+
+	private readonly uint serial;
+
+	private uint pageSequence;
+
+	private long granule;
+
+	private readonly int preSkip;
+
+	/// <summary>
+	/// The newest packet is held back until the next one arrives or Finish runs, so only the last
+	/// page gets the end-of-stream flag.
+	/// </summary>
+	private byte[] pending;
+
+	private long pendingGranule;
+
+	private bool finished;
+
+	private static readonly uint[] crcTable = BuildCrcTable();
+
+	public long PacketCount { get; private set; }
+
+	/// <summary>
+	/// With the default pre-skip, 100 packets of 960 samples give (96000 - 312) / 48000, about 1.99
+	/// seconds.
+	/// </summary>
+	public double Duration => Math.Max(0.0, (double)(granule - preSkip) / 48000.0);
+
+	public OggOpusWriter(Stream c, int d = 1, int e = 48000, int f = 312, string g = "Solronia")
+	{
+		stream = c;
+		serial = (uint)Random.Shared.Next();
+		preSkip = f;
+		// The identification header stores the channel count at byte 9, the pre-skip at byte 10
+		// and the input rate at byte 12; flag 2 marks the first page of the stream.
+		byte[] array = new byte[19];
+		Encoding.ASCII.GetBytes(StringTable.CachedText596()).CopyTo(array, 0);
+		array[8] = 1;
+		array[9] = (byte)d;
+		BinaryPrimitives.WriteUInt16LittleEndian(array.AsSpan(10), (ushort)f);
+		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(12), (uint)e);
+		WritePage(array, 0L, 2);
+		byte[] bytes = Encoding.UTF8.GetBytes(g);
+		// The comment header holds the vendor length at byte 8 and the vendor text from byte 12,
+		// followed by four zero bytes for a user comment count of zero.
+		byte[] array2 = new byte[12 + bytes.Length + 4];
+		Encoding.ASCII.GetBytes(StringTable.CachedText597()).CopyTo(array2, 0);
+		BinaryPrimitives.WriteUInt32LittleEndian(array2.AsSpan(8), (uint)bytes.Length);
+		bytes.CopyTo(array2, 12);
+		WritePage(array2, 0L, 0);
+		granule = 0L;
+	}
+
+	public void WritePacket(ReadOnlySpan<byte> c, int d = 960)
+	{
+		if (pending != null)
+		{
+			WritePage(pending, pendingGranule, 0);
+		}
+		granule += d;
+		pending = c.ToArray();
+		pendingGranule = granule;
+		PacketCount++;
+	}
+
+	private void WritePage(byte[] c, long d, byte e)
+	{
+		// Lacing splits the body into 255-byte segments plus one shorter segment that ends the
+		// packet: 600 bytes gives 255, 255 and 90, and 510 bytes gives 255, 255 and 0.
+		int num = c.Length / 255 + 1;
+		byte[] array = new byte[27 + num];
+		Encoding.ASCII.GetBytes(StringTable.CachedText598()).CopyTo(array, 0);
+		array[5] = e;
+		BinaryPrimitives.WriteInt64LittleEndian(array.AsSpan(6), d);
+		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(14), serial);
+		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(18), pageSequence++);
+		array[26] = (byte)num;
+		for (int i = 0; i < num; i++)
+		{
+			array[27 + i] = (byte)((i < num - 1) ? 255 : (c.Length % 255));
+		}
+		// The checksum runs over the header and then the body, MSB-first from zero. The checksum
+		// field at byte 22 is still zero here because the array is new, and the reader relies on
+		// the same zero field.
+		uint crc = 0u;
+		foreach (byte b in array)
+		{
+			crc = (crc << 8) ^ crcTable[((crc >>> 24) ^ b) & 0xFF];
+		}
+		foreach (byte b2 in c)
+		{
+			crc = (crc << 8) ^ crcTable[((crc >>> 24) ^ b2) & 0xFF];
+		}
+		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(22), crc);
+		stream.Write(array);
+		stream.Write(c);
+	}
+
+	public void Finish()
+	{
+		if (!finished)
+		{
+			finished = true;
+			if (pending != null)
+			{
+				// Flag 4 marks this page as the end of the stream; if no packet was ever written,
+				// no page carries that flag.
+				WritePage(pending, pendingGranule, 4);
+			}
+			pending = null;
+			stream.Flush();
+		}
+	}
+
+	public void Dispose()
+	{
+		Finish();
+		stream.Dispose();
+	}
+
+	internal static uint[] BuildCrcTable()
+	{
+		uint[] array = new uint[256];
+		for (uint num = 0u; num < 256; num++)
+		{
+			uint num2 = num << 24;
+			for (int i = 0; i < 8; i++)
+			{
+				num2 = ((num2 & 0x80000000u) == 0) ? (num2 << 1) : ((num2 << 1) ^ 0x4C11DB7u);
+			}
+			array[num] = num2;
+		}
+		return array;
+	}
+}
+
+public static class OggOpusReader
+{
+	public static List<byte[]> ReadPackets(byte[] b, out int c, out int d)
+	{
+		uint[] table = OggOpusWriter.BuildCrcTable();
+		List<byte[]> list = new List<byte[]>();
+		MemoryStream memoryStream = new MemoryStream();
+		int num = 0;
+		c = 0;
+		d = 0;
+		while (num + 27 <= b.Length)
+		{
+			if (Encoding.ASCII.GetString(b, num, 4) != StringTable.CachedText598())
+			{
+				throw new InvalidDataException(StringTable.CachedText599());
+			}
+			int segments = b[num + 26];
+			int bodyLength = 0;
+			for (int i = 0; i < segments; i++)
+			{
+				bodyLength += b[num + 27 + i];
+			}
+			int pageLength = 27 + segments + bodyLength;
+			byte[] page = b.AsSpan(num, pageLength).ToArray();
+			uint expected = BinaryPrimitives.ReadUInt32LittleEndian(page.AsSpan(22));
+			// The stored checksum is cleared before hashing to match how WritePage computed it
+			// over a zeroed field.
+			page[22] = page[23] = page[24] = page[25] = 0;
+			uint crc = 0u;
+			foreach (byte b4 in page)
+			{
+				crc = (crc << 8) ^ table[((crc >>> 24) ^ b4) & 0xFF];
+			}
+			if (crc != expected)
+			{
+				throw new InvalidDataException(StringTable.CachedText600());
+			}
+			int offset = num + 27 + segments;
+			for (int k = 0; k < segments; k++)
+			{
+				int size = b[num + 27 + k];
+				memoryStream.Write(b, offset, size);
+				offset += size;
+				// A segment shorter than 255 ends a packet, and a run of 255s continues it. Bytes
+				// left in the stream after the last page are never returned.
+				if (size < 255)
+				{
+					list.Add(memoryStream.ToArray());
+					memoryStream.SetLength(0L);
+				}
+			}
+			num += pageLength;
+		}
+		if (list.Count < 2 || Encoding.ASCII.GetString(list[0], 0, 8) != StringTable.CachedText596() || Encoding.ASCII.GetString(list[1], 0, 8) != StringTable.CachedText597())
+		{
+			throw new InvalidDataException(StringTable.CachedText601());
+		}
+		// Returns the channel count in c and the pre-skip in d from the first header, then drops
+		// both headers so only audio packets are returned.
+		c = list[0][9];
+		d = BinaryPrimitives.ReadUInt16LittleEndian(list[0].AsSpan(10));
+		return list.Skip(2).ToList();
+	}
+}
