@@ -39,23 +39,23 @@ public sealed class OggOpusWriter : IDisposable
 	/// With the default pre-skip, 100 packets of 960 samples give (96000 - 312) / 48000, about 1.99
 	/// seconds.
 	/// </summary>
-	public double Duration => Math.Max(0.0, (double)(granule - preSkip) / 48000.0);
+	public double Duration => Math.Max(0.0, (granule - preSkip) / 48000.0);
 
-	public OggOpusWriter(Stream c, int d = 1, int e = 48000, int f = 312, string g = "Solronia")
+	public OggOpusWriter(Stream stream, int channels = 1, int inputSampleRate = 48000, int preSkip = 312, string vendor = "Solronia")
 	{
-		stream = c;
+		this.stream = stream;
 		serial = (uint)Random.Shared.Next();
-		preSkip = f;
+		this.preSkip = preSkip;
 		// The identification header stores the channel count at byte 9, the pre-skip at byte 10
 		// and the input rate at byte 12; flag 2 marks the first page of the stream.
 		byte[] array = new byte[19];
 		Encoding.ASCII.GetBytes(StringTable.CachedText596()).CopyTo(array, 0);
 		array[8] = 1;
-		array[9] = (byte)d;
-		BinaryPrimitives.WriteUInt16LittleEndian(array.AsSpan(10), (ushort)f);
-		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(12), (uint)e);
+		array[9] = (byte)channels;
+		BinaryPrimitives.WriteUInt16LittleEndian(array.AsSpan(10), (ushort)preSkip);
+		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(12), (uint)inputSampleRate);
 		WritePage(array, 0L, 2);
-		byte[] bytes = Encoding.UTF8.GetBytes(g);
+		byte[] bytes = Encoding.UTF8.GetBytes(vendor);
 		// The comment header holds the vendor length at byte 8 and the vendor text from byte 12,
 		// followed by four zero bytes for a user comment count of zero.
 		byte[] array2 = new byte[12 + bytes.Length + 4];
@@ -66,33 +66,33 @@ public sealed class OggOpusWriter : IDisposable
 		granule = 0L;
 	}
 
-	public void WritePacket(ReadOnlySpan<byte> c, int d = 960)
+	public void WritePacket(ReadOnlySpan<byte> packet, int samples = 960)
 	{
 		if (pending != null)
 		{
 			WritePage(pending, pendingGranule, 0);
 		}
-		granule += d;
-		pending = c.ToArray();
+		granule += samples;
+		pending = packet.ToArray();
 		pendingGranule = granule;
 		PacketCount++;
 	}
 
-	private void WritePage(byte[] c, long d, byte e)
+	private void WritePage(byte[] body, long granulePosition, byte flags)
 	{
 		// Lacing splits the body into 255-byte segments plus one shorter segment that ends the
 		// packet: 600 bytes gives 255, 255 and 90, and 510 bytes gives 255, 255 and 0.
-		int num = c.Length / 255 + 1;
+		int num = body.Length / 255 + 1;
 		byte[] array = new byte[27 + num];
 		Encoding.ASCII.GetBytes(StringTable.CachedText598()).CopyTo(array, 0);
-		array[5] = e;
-		BinaryPrimitives.WriteInt64LittleEndian(array.AsSpan(6), d);
+		array[5] = flags;
+		BinaryPrimitives.WriteInt64LittleEndian(array.AsSpan(6), granulePosition);
 		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(14), serial);
 		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(18), pageSequence++);
 		array[26] = (byte)num;
 		for (int i = 0; i < num; i++)
 		{
-			array[27 + i] = (byte)((i < num - 1) ? 255 : (c.Length % 255));
+			array[27 + i] = (byte)((i < num - 1) ? 255 : (body.Length % 255));
 		}
 		// The checksum runs over the header and then the body, MSB-first from zero. The checksum
 		// field at byte 22 is still zero here because the array is new, and the reader relies on
@@ -102,13 +102,13 @@ public sealed class OggOpusWriter : IDisposable
 		{
 			crc = (crc << 8) ^ crcTable[((crc >>> 24) ^ b) & 0xFF];
 		}
-		foreach (byte b2 in c)
+		foreach (byte b2 in body)
 		{
 			crc = (crc << 8) ^ crcTable[((crc >>> 24) ^ b2) & 0xFF];
 		}
 		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(22), crc);
 		stream.Write(array);
-		stream.Write(c);
+		stream.Write(body);
 	}
 
 	public void Finish()
@@ -151,28 +151,28 @@ public sealed class OggOpusWriter : IDisposable
 
 public static class OggOpusReader
 {
-	public static List<byte[]> ReadPackets(byte[] b, out int c, out int d)
+	public static List<byte[]> ReadPackets(byte[] data, out int channels, out int preSkip)
 	{
 		uint[] table = OggOpusWriter.BuildCrcTable();
 		List<byte[]> list = new List<byte[]>();
 		MemoryStream memoryStream = new MemoryStream();
 		int num = 0;
-		c = 0;
-		d = 0;
-		while (num + 27 <= b.Length)
+		channels = 0;
+		preSkip = 0;
+		while (num + 27 <= data.Length)
 		{
-			if (Encoding.ASCII.GetString(b, num, 4) != StringTable.CachedText598())
+			if (Encoding.ASCII.GetString(data, num, 4) != StringTable.CachedText598())
 			{
 				throw new InvalidDataException(StringTable.CachedText599());
 			}
-			int segments = b[num + 26];
+			int segments = data[num + 26];
 			int bodyLength = 0;
 			for (int i = 0; i < segments; i++)
 			{
-				bodyLength += b[num + 27 + i];
+				bodyLength += data[num + 27 + i];
 			}
 			int pageLength = 27 + segments + bodyLength;
-			byte[] page = b.AsSpan(num, pageLength).ToArray();
+			byte[] page = data.AsSpan(num, pageLength).ToArray();
 			uint expected = BinaryPrimitives.ReadUInt32LittleEndian(page.AsSpan(22));
 			// The stored checksum is cleared before hashing to match how WritePage computed it
 			// over a zeroed field.
@@ -189,8 +189,8 @@ public static class OggOpusReader
 			int offset = num + 27 + segments;
 			for (int k = 0; k < segments; k++)
 			{
-				int size = b[num + 27 + k];
-				memoryStream.Write(b, offset, size);
+				int size = data[num + 27 + k];
+				memoryStream.Write(data, offset, size);
 				offset += size;
 				// A segment shorter than 255 ends a packet, and a run of 255s continues it. Bytes
 				// left in the stream after the last page are never returned.
@@ -206,10 +206,10 @@ public static class OggOpusReader
 		{
 			throw new InvalidDataException(StringTable.CachedText601());
 		}
-		// Returns the channel count in c and the pre-skip in d from the first header, then drops
-		// both headers so only audio packets are returned.
-		c = list[0][9];
-		d = BinaryPrimitives.ReadUInt16LittleEndian(list[0].AsSpan(10));
+		// Returns the channel count and the pre-skip from the first header, then drops both headers
+		// so only audio packets are returned.
+		channels = list[0][9];
+		preSkip = BinaryPrimitives.ReadUInt16LittleEndian(list[0].AsSpan(10));
 		return list.Skip(2).ToList();
 	}
 }

@@ -77,7 +77,7 @@ public sealed class VoiceConnection : IDisposable
 				}
 				// Reports 0 until at least 10 pings are counted and 2 of them are lost, so a
 				// single drop reads as no loss; 3 lost out of 20 gives 15.
-				return (counted < 10 || lost < 2) ? 0.0 : (100.0 * (double)lost / (double)counted);
+				return (counted < 10 || lost < 2) ? 0.0 : (100.0 * lost / counted);
 			}
 		}
 	}
@@ -154,9 +154,9 @@ public sealed class VoiceConnection : IDisposable
 		}
 	}
 
-	private void Send(byte[] d)
+	private void Send(byte[] message)
 	{
-		channel.Write(session.Seal(d));
+		channel.Write(session.Seal(message));
 		Interlocked.Increment(ref PacketsSent);
 	}
 
@@ -194,20 +194,19 @@ public sealed class VoiceConnection : IDisposable
 		}
 	}
 
-	private void HandlePacket(byte[] d)
+	private void HandlePacket(byte[] packet)
 	{
-		byte b = d[0];
-		switch (b)
+		switch (packet[0])
 		{
 		case 1:
 		{
-			if (d.Length < 6)
+			if (packet.Length < 6)
 			{
 				return;
 			}
 			// A handshake reply carries the mode at byte 5; only the first reply completes the
 			// task that ConnectAsync waits on, and later replies just update Mode.
-			Mode = d[5];
+			Mode = packet[5];
 			if (!IsReady)
 			{
 				IsReady = true;
@@ -217,42 +216,42 @@ public sealed class VoiceConnection : IDisposable
 		}
 		case 6:
 		{
-			if (d.Length < 6)
+			if (packet.Length < 6)
 			{
 				return;
 			}
-			SpeakingChanged?.Invoke(BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(1)), d[5] != 0);
+			SpeakingChanged?.Invoke(BinaryPrimitives.ReadUInt32BigEndian(packet.AsSpan(1)), packet[5] != 0);
 			break;
 		}
 		case 2:
 		{
-			if (d.Length < 11)
+			if (packet.Length < 11)
 			{
 				return;
 			}
 			// Incoming audio is the outgoing SendAudio layout with a 4-byte source id inserted at
 			// byte 1, so every field is shifted by four.
-			AudioReceived?.Invoke(BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(1)), BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(5)), BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(7)), d[9], d[10..]);
+			AudioReceived?.Invoke(BinaryPrimitives.ReadUInt32BigEndian(packet.AsSpan(1)), BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(5)), BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(7)), packet[9], packet[10..]);
 			break;
 		}
 		case 3:
 		{
-			if (d.Length < 10)
+			if (packet.Length < 10)
 			{
 				return;
 			}
-			ChunkReceived?.Invoke(BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(1)), BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(5)), d[7], d[8], d[9..]);
+			ChunkReceived?.Invoke(BinaryPrimitives.ReadUInt32BigEndian(packet.AsSpan(1)), BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(5)), packet[7], packet[8], packet[9..]);
 			break;
 		}
 		case 4:
 		{
 			// An echo must be exactly 9 bytes, the same size PingLoop sends.
-			if (d.Length != 9)
+			if (packet.Length != 9)
 			{
 				break;
 			}
-			long ticks = BinaryPrimitives.ReadInt64BigEndian(d.AsSpan(1));
-			Latency = (double)(Environment.TickCount64 - ticks);
+			long ticks = BinaryPrimitives.ReadInt64BigEndian(packet.AsSpan(1));
+			Latency = Environment.TickCount64 - ticks;
 			lock (pingLock)
 			{
 				(long Ticks, bool Received)[] entries = pings.ToArray();
@@ -266,14 +265,9 @@ public sealed class VoiceConnection : IDisposable
 		}
 		case 8:
 		{
-			if (d.Length >= 2)
+			if (packet.Length >= 2)
 			{
-				Action<int> action = StatusReceived;
-				if (action == null)
-				{
-					break;
-				}
-				action(d[1]);
+				StatusReceived?.Invoke(packet[1]);
 			}
 			break;
 		}
@@ -283,29 +277,29 @@ public sealed class VoiceConnection : IDisposable
 		}
 	}
 
-	public void SendAudio(ushort d, ushort e, byte f, ReadOnlySpan<byte> g)
+	public void SendAudio(ushort speech, ushort sequence, byte type, ReadOnlySpan<byte> payload)
 	{
 		// Payloads that are empty or longer than 1275 bytes are dropped without notice, as is
 		// anything sent before the handshake.
-		if (IsReady && g.Length != 0 && g.Length <= 1275)
+		if (IsReady && payload.Length != 0 && payload.Length <= 1275)
 		{
-			byte[] array = new byte[6 + g.Length];
+			byte[] array = new byte[6 + payload.Length];
 			array[0] = 2;
-			BinaryPrimitives.WriteUInt16BigEndian(array.AsSpan(1), d);
-			BinaryPrimitives.WriteUInt16BigEndian(array.AsSpan(3), e);
-			array[5] = f;
-			g.CopyTo(array.AsSpan(6));
+			BinaryPrimitives.WriteUInt16BigEndian(array.AsSpan(1), speech);
+			BinaryPrimitives.WriteUInt16BigEndian(array.AsSpan(3), sequence);
+			array[5] = type;
+			payload.CopyTo(array.AsSpan(6));
 			Send(array);
 		}
 	}
 
-	public void SendDebugText(string d)
+	public void SendDebugText(string text)
 	{
 		if (IsReady)
 		{
 			// Text is cut to 200 characters, and ASCII encoding turns any non-ASCII character into
 			// '?'; a null string throws.
-			byte[] bytes = Encoding.ASCII.GetBytes((d.Length > 200) ? d.Substring(0, 200) : d);
+			byte[] bytes = Encoding.ASCII.GetBytes((text.Length > 200) ? text.Substring(0, 200) : text);
 			byte[] array = new byte[1 + bytes.Length];
 			array[0] = 9;
 			bytes.CopyTo(array, 1);
@@ -313,7 +307,7 @@ public sealed class VoiceConnection : IDisposable
 		}
 	}
 
-	public void SendChunked(ushort d, ReadOnlySpan<byte> e)
+	public void SendChunked(ushort id, ReadOnlySpan<byte> data)
 	{
 		if (!IsReady)
 		{
@@ -322,17 +316,17 @@ public sealed class VoiceConnection : IDisposable
 		// Rounds up to whole 1100-byte pieces: 2500 bytes gives 3 pieces of 1100, 1100 and 300.
 		// Empty input gives 0 pieces, and more than 280500 bytes needs over 255 pieces; both are
 		// dropped because index and count must each fit in one byte.
-		int num = (e.Length + 1099) / 1100;
+		int num = (data.Length + 1099) / 1100;
 		if (num == 0 || num > 255)
 		{
 			return;
 		}
 		for (int i = 0; i < num; i++)
 		{
-			ReadOnlySpan<byte> readOnlySpan = e.Slice(i * 1100, Math.Min(1100, e.Length - i * 1100));
+			ReadOnlySpan<byte> readOnlySpan = data.Slice(i * 1100, Math.Min(1100, data.Length - i * 1100));
 			byte[] array = new byte[5 + readOnlySpan.Length];
 			array[0] = 3;
-			BinaryPrimitives.WriteUInt16BigEndian(array.AsSpan(1), d);
+			BinaryPrimitives.WriteUInt16BigEndian(array.AsSpan(1), id);
 			array[3] = (byte)i;
 			array[4] = (byte)num;
 			readOnlySpan.CopyTo(array.AsSpan(5));
@@ -348,7 +342,7 @@ public sealed class VoiceConnection : IDisposable
 			{
 				// The closing message is sent best-effort, and a failure to send it still lets the
 				// rest of the shutdown happen.
-				Send(new byte[1] { 5 });
+				Send(new byte[] { 5 });
 			}
 			catch (Exception)
 			{

@@ -687,7 +687,7 @@ public sealed class VoiceEncoder : IDisposable
             int length = encoder.Encode(frame, FrameSamples, encodedPayload, encodedPayload.Length);
             if (length > 0 && sink is not null)
             {
-                sink.SendAudio(speechSequence, packetSequence++, (byte)2, encodedPayload.AsSpan(0, length));
+                sink.SendAudio(speechSequence, packetSequence++, 2, encodedPayload.AsSpan(0, length));
                 PacketCount++;
             }
             speakingChanged?.Invoke(false);
