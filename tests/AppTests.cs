@@ -244,7 +244,7 @@ public class AppTests
         Assert.Equal(new[] { StringTable.CachedText646() + "x" }, manifest.Categories);
         var asset = Assert.Single(manifest.Assets);
         Assert.Equal(("a", true), (asset.Name, asset.IsSupported));
-        Assert.Equal(new[] { StringTable.CachedText647() + "u" }, asset.Prefixes);
+        Assert.Equal(new[] { StringTable.CachedText647() + "u" }, asset.Mirrors);
         Assert.Equal((StringTable.CachedText3(), "1", StringTable.CachedText3()), Assert.Single(manifest.Dependencies));
     }
 }

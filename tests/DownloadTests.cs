@@ -94,7 +94,7 @@ public class DownloadTests
         var exe = Text("MZ program");
         var url = Serve((StringTable.CachedText660(), Text("1.0\n")), (StringTable.CachedText655(), exe),
             (StringTable.CachedText656(), Zip("lib.txt", StringTable.CachedText659())), ("extra.dat", Text("extra")));
-        var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText98(), Source = "app.bin", Target = "extra.dat", Prefixes = new[] { url } };
+        var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText98(), Executable = "app.bin", Target = "extra.dat", Mirrors = new[] { url } };
         var dest = TempDir();
         var manager = new InstallManager(new Downloader());
         Assert.Equal("1.0", await manager.InstallAsync(asset, dest));
@@ -126,7 +126,7 @@ public class DownloadTests
     public async Task ExecutableWithoutPeHeaderIsRefused()
     {
         var url = Serve((StringTable.CachedText660(), Text("1.0")), (StringTable.CachedText655(), Text("not a program")));
-        var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText98(), Source = "app.bin", Target = "", Prefixes = new[] { url } };
+        var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText98(), Executable = "app.bin", Target = "", Mirrors = new[] { url } };
         var error = await Assert.ThrowsAsync<CodedException>(() => new InstallManager(new Downloader()).InstallAsync(asset, TempDir()));
         Assert.Equal(StringTable.CachedText433(), error.ErrorCode);
     }
@@ -147,7 +147,7 @@ public class DownloadTests
         var (version, manifest) = Manifest((StringTable.CachedText124(), setup, "setup.bin"), (StringTable.CachedText125(), data, "a/b.txt"), (StringTable.CachedText125(), data, "c.txt"));
         var url = Serve((StringTable.CachedText660(), Text(version + " extra\n")), (StringTable.CachedText649(), Text(manifest)),
             (StringTable.CachedText651() + Sha(setup), setup), (StringTable.CachedText651() + Sha(data), data));
-        var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText99(), Target = "", Prefixes = new[] { url } };
+        var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText99(), Target = "", Mirrors = new[] { url } };
         var dest = TempDir();
         var manager = new InstallManager(new Downloader());
         Assert.Equal(version, await manager.InstallAsync(asset, dest));
@@ -165,13 +165,13 @@ public class DownloadTests
     public async Task SourceArchivePackageUnpacksIntoInstallFolder()
     {
         var url = Serve((StringTable.CachedText660(), Text("3.1 src.zip\n")), ("src.zip", Zip(StringTable.CachedText663(), "sub/" + StringTable.CachedText663())));
-        var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText100(), Target = "", Prefixes = new[] { url } };
+        var asset = new PackageAsset { Name = "pkg", Kind = StringTable.CachedText100(), Target = "", Mirrors = new[] { url } };
         var dest = TempDir();
         Assert.Equal("3.1", await new InstallManager(new Downloader()).InstallAsync(asset, dest));
         Assert.True(File.Exists(Path.Combine(dest, StringTable.CachedText663())));
         Assert.True(File.Exists(Path.Combine(dest, "sub", StringTable.CachedText663())));
         Assert.Equal("3.1", InstallManager.ReadMarker(dest)!.Version);
-        var unsupported = new PackageAsset { Kind = "other", Prefixes = new[] { url } };
+        var unsupported = new PackageAsset { Kind = "other", Mirrors = new[] { url } };
         Assert.Equal(StringTable.CachedText652(), (await Assert.ThrowsAsync<CodedException>(() => new InstallManager(new Downloader()).InstallAsync(unsupported, dest))).ErrorCode);
     }
 
@@ -181,7 +181,7 @@ public class DownloadTests
         var data = Text("x");
         var (version, good) = Manifest((StringTable.CachedText125(), data, "dir/x.txt"));
         var parsed = InstallManager.ParseManifest(good)!.Value;
-        Assert.Equal(version, parsed.Log);
+        Assert.Equal(version, parsed.Version);
         Assert.Equal((StringTable.CachedText125(), Sha(data), 1L, "dir/x.txt"), parsed.Files.Single());
         Assert.Null(InstallManager.ParseManifest(good.Replace(StringTable.CachedText121(), "x")));
         Assert.Null(InstallManager.ParseManifest(good.Replace(Sha(data), "abc")));

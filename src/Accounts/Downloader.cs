@@ -63,14 +63,14 @@ public sealed class Downloader
                 // live, so the filter below records it and the next mirror is tried.
                 cts.CancelAfter(TimeSpan.FromSeconds(15));
 
-                string res = JoinUrl(root, asset);
+                string url = JoinUrl(root, asset);
                 // The connector depends on whether the asset already carries a query string, and
                 // the random number makes each request URL differ.
                 string bust = asset.Contains('?') ? StringTable.CachedText643() : StringTable.CachedText642();
                 string cacheBust = $"{StringTable.CachedText644()}{Random.Shared.Next(1, int.MaxValue)}";
-                res = res + bust + cacheBust;
+                url = url + bust + cacheBust;
 
-                using var resp = await _client.GetAsync(res, cts.Token);
+                using var resp = await _client.GetAsync(url, cts.Token);
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
                     string body = await resp.Content.ReadAsStringAsync(cts.Token);
@@ -81,7 +81,7 @@ public sealed class Downloader
                         return body;
                 }
 
-                lastError = new CodedException(StringTable.CachedText1(), $"{(int)resp.StatusCode}{StringTable.CachedText356()}{res}");
+                lastError = new CodedException(StringTable.CachedText1(), $"{(int)resp.StatusCode}{StringTable.CachedText356()}{url}");
             }
             catch (Exception ex) when ((ex is HttpRequestException ||
                 ex is TaskCanceledException) && !ct.IsCancellationRequested)
@@ -231,31 +231,31 @@ public sealed class Downloader
         // expectedSize wins over the server's figure when both are known.
         long total = expectedSize >= 0 ? expectedSize : serverTotal;
 
-        await using var IO = await resp.Content.ReadAsStreamAsync(ct);
+        await using var body = await resp.Content.ReadAsStreamAsync(ct);
         await using var fs = new FileStream(destPath, rangeApplied ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
 
         byte[] buf = new byte[64 * 1024];
-        long DOW = resumeFrom;
+        long received = resumeFrom;
         Stopwatch sw = Stopwatch.StartNew();
-        long bytewas = DOW;
-        long yield = 0;
+        long startBytes = received;
+        long lastReport = 0;
 
         int n;
-        while ((n = await IO.ReadAsync(buf, ct)) > 0)
+        while ((n = await body.ReadAsync(buf, ct)) > 0)
         {
             await fs.WriteAsync(buf.AsMemory(0, n), ct);
-            DOW += n;
+            received += n;
             // Resumed at 900 of 1000, a 200-byte chunk gives 1100 and throws after writing.
             // Because the file is then longer than expected, the next attempt deletes it when
             // expectedSize is known.
-            if (total >= 0 && DOW > total)
+            if (total >= 0 && received > total)
                 throw new CodedException(StringTable.CachedText112(), StringTable.CachedText641());
 
             // Progress is reported at most about every 250 ms, plus once after the loop.
-            if (progress is not null && sw.ElapsedMilliseconds - yield > 250)
+            if (progress is not null && sw.ElapsedMilliseconds - lastReport > 250)
             {
-                yield = sw.ElapsedMilliseconds;
-                progress.Report(new DownloadProgress(DOW, total, asset));
+                lastReport = sw.ElapsedMilliseconds;
+                progress.Report(new DownloadProgress(received, total, asset));
             }
 
             if (SpeedLimit > 0)
@@ -263,12 +263,12 @@ public sealed class Downloader
                 // Bytes received in this call divided by the limit give the time they should have
                 // taken. At 1,000,000 B/s, 3,000,000 bytes after 2000 ms wait 1000 ms; waits are
                 // capped at 1 s per chunk and skipped at 5 ms or less.
-                double waitMs = (double)(DOW - bytewas) / SpeedLimit * 1000 - sw.ElapsedMilliseconds;
+                double waitMs = (double)(received - startBytes) / SpeedLimit * 1000 - sw.ElapsedMilliseconds;
                 if (waitMs > 5) await Task.Delay((int)Math.Min(waitMs, 1000), ct);
             }
         }
 
-        progress?.Report(new DownloadProgress(DOW, total, asset));
+        progress?.Report(new DownloadProgress(received, total, asset));
         // Returns -1 when the server gave no length; the early return above yields expectedSize
         // instead.
         return serverTotal;

@@ -38,8 +38,8 @@ public sealed class InstallManager
         Path.Combine(appDir, StringTable.CachedText118()),
         System.Text.Json.JsonSerializer.Serialize(m, SolroniaJson.Default.InstallMarker));
 
-    public static bool ExecutableExists(PackageAsset c, string appDir) => c.Source.Length > 0 &&
-        File.Exists(Path.Combine(appDir, c.Source));
+    public static bool ExecutableExists(PackageAsset c, string appDir) => c.Executable.Length > 0 &&
+        File.Exists(Path.Combine(appDir, c.Executable));
 
     /// <summary>Folders where the app is already installed, in the order of the given places.</summary>
     public static List<string> FindInstallFolders(PackageAsset c, IEnumerable<string> prefer)
@@ -51,7 +51,7 @@ public sealed class InstallManager
             {
                 if (!Directory.Exists(start)) continue;
                 var cand = new List<string> { start };
-                cand.AddRange(c.Tags.Select(s => Path.Combine(start, s)));
+                cand.AddRange(c.Subfolders.Select(s => Path.Combine(start, s)));
                 foreach (var d in cand)
                     if (ExecutableExists(c, d) && !o.Contains(Path.GetFullPath(d), StringComparer.OrdinalIgnoreCase))
                         o.Add(Path.GetFullPath(d));
@@ -74,7 +74,7 @@ public sealed class InstallManager
     /// <summary>Reads the latest released version.</summary>
     public async Task<string> FetchVersionAsync(PackageAsset c, CancellationToken ct = default)
     {
-        var v = await _d.FetchFirstTextAsync(c.Prefixes, StringTable.CachedText660(), ct);
+        var v = await _d.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText660(), ct);
         var line = v.Split('\n')[0].Trim();
         return c.Kind == StringTable.CachedText99() || c.Kind == StringTable.CachedText100()
             ? line.Split(' ')[0]
@@ -112,37 +112,37 @@ public sealed class InstallManager
         if (!c.IsSupported)
             throw new CodedException(StringTable.CachedText652(), null);
         Directory.CreateDirectory(destDir);
-        var newsub = Path.Combine(destDir, StringTable.CachedText653());
-        Directory.CreateDirectory(newsub);
-        var log = await FetchVersionAsync(c, ct);
+        var stageDir = Path.Combine(destDir, StringTable.CachedText653());
+        Directory.CreateDirectory(stageDir);
+        var version = await FetchVersionAsync(c, ct);
 
-        var pr = p == null ? null : new Progress<DownloadProgress>(x => p.Report(new InstallProgress(x.Asset, x.Received, x.Total)));
+        var downloadProgress = p == null ? null : new Progress<DownloadProgress>(x => p.Report(new InstallProgress(x.Asset, x.Received, x.Total)));
         switch (c.Kind)
         {
             case var s when s == StringTable.CachedText98():
-                await SyncArchiveAsync(c, destDir, newsub, pr, ct);
+                await SyncArchiveAsync(c, destDir, stageDir, downloadProgress, ct);
                 break;
             case var s when s == StringTable.CachedText99():
-                await CommitFilesAsync(c, destDir, newsub, log, pr, ct);
+                await CommitFilesAsync(c, destDir, stageDir, version, downloadProgress, ct);
                 break;
             case var s when s == StringTable.CachedText100():
-                await ExtractSourceAsync(c, destDir, newsub, pr, ct);
+                await ExtractSourceAsync(c, destDir, stageDir, downloadProgress, ct);
                 break;
         }
         if (c.Target.Length > 0)
         {
             p?.Report(new InstallProgress(c.Target, 0, -1));
-            var inner = await _d.ProbeSizeAsync(c.Prefixes, c.Target, ct);
-            var inFs = Path.Combine(destDir, c.Target);
-            if (inner > 0 && !(File.Exists(inFs) && new FileInfo(inFs).Length == inner))
-                await _d.DownloadAsync(c.Prefixes, c.Target, inFs, inner, null, pr, ct);
+            var size = await _d.ProbeSizeAsync(c.Mirrors, c.Target, ct);
+            var path = Path.Combine(destDir, c.Target);
+            if (size > 0 && !(File.Exists(path) && new FileInfo(path).Length == size))
+                await _d.DownloadAsync(c.Mirrors, c.Target, path, size, null, downloadProgress, ct);
         }
 
-        WriteMarker(destDir, new InstallMarker(c.Name, log, false, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
-        try { Directory.Delete(newsub, true); }
+        WriteMarker(destDir, new InstallMarker(c.Name, version, false, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        try { Directory.Delete(stageDir, true); }
         catch (IOException) { }
         p?.Report(new InstallProgress(StringTable.CachedText654(), 1, 1));
-        return log;
+        return version;
     }
 
     /// <summary>Downloads the executable and, when the server has one, its companion archive
@@ -151,13 +151,13 @@ public sealed class InstallManager
     {
         var exe = Path.Combine(stageDir, StringTable.CachedText655());
         var archive = Path.Combine(stageDir, StringTable.CachedText656());
-        var archiveSize = await _d.ProbeSizeAsync(c.Prefixes, StringTable.CachedText656(), ct);
+        var archiveSize = await _d.ProbeSizeAsync(c.Mirrors, StringTable.CachedText656(), ct);
         var hasArchive = archiveSize > 0;
         if (hasArchive)
-            await _d.DownloadAsync(c.Prefixes, StringTable.CachedText656(), archive, archiveSize, null, p, ct);
+            await _d.DownloadAsync(c.Mirrors, StringTable.CachedText656(), archive, archiveSize, null, p, ct);
 
-        var exeSize = await _d.ProbeSizeAsync(c.Prefixes, StringTable.CachedText655(), ct);
-        await _d.DownloadAsync(c.Prefixes, StringTable.CachedText655(), exe, exeSize, null, p, ct);
+        var exeSize = await _d.ProbeSizeAsync(c.Mirrors, StringTable.CachedText655(), ct);
+        await _d.DownloadAsync(c.Mirrors, StringTable.CachedText655(), exe, exeSize, null, p, ct);
         if (!HasPeHeader(exe))
         {
             File.Delete(exe);
@@ -172,7 +172,7 @@ public sealed class InstallManager
             ExtractArchive(archive, unpacked);
         }
 
-        var launch = Path.Combine(targetDir, c.Source);
+        var launch = Path.Combine(targetDir, c.Executable);
         if (File.Exists(launch) && IsFileLocked(launch))
             throw new CodedException(StringTable.CachedText128(), null);
 
@@ -193,8 +193,8 @@ public sealed class InstallManager
     /// copies them into <paramref name="installDir"/>.</summary>
     async Task CommitFilesAsync(PackageAsset c, string installDir, string stageDir, string expectedVersion, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
-        var parsed = ParseManifest(await _d.FetchFirstTextAsync(c.Prefixes, StringTable.CachedText649(), ct));
-        if (parsed == null || parsed.Value.Log != expectedVersion)
+        var parsed = ParseManifest(await _d.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText649(), ct));
+        if (parsed == null || parsed.Value.Version != expectedVersion)
             throw new CodedException(StringTable.CachedText650(), null);
 
         var files = new List<(string Dir, string Hash, long Size, string Rel)>();
@@ -210,7 +210,7 @@ public sealed class InstallManager
         {
             var fsd = Path.Combine(stageDir, StringTable.CachedText125(), f.Hash);
             Directory.CreateDirectory(Path.GetDirectoryName(fsd)!);
-            await _d.DownloadAsync(c.Prefixes, StringTable.CachedText651() + f.Hash, fsd, f.Size, f.Hash, p, ct);
+            await _d.DownloadAsync(c.Mirrors, StringTable.CachedText651() + f.Hash, fsd, f.Size, f.Hash, p, ct);
             if (f.Dir == StringTable.CachedText124() && !HasPeHeader(fsd))
                 throw new CodedException(StringTable.CachedText433(), null);
         }
@@ -231,7 +231,7 @@ public sealed class InstallManager
         }
     }
 
-    public static (string Log, List<(string Dir, string Hash, long Size, string Rel)> Files)? ParseManifest(string mani)
+    public static (string Version, List<(string Dir, string Hash, long Size, string Rel)> Files)? ParseManifest(string mani)
     {
         var lines = mani.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         if (lines.Count < 4 || lines[0] != StringTable.CachedText121() || lines[^1] != StringTable.CachedText122() ||
@@ -263,7 +263,7 @@ public sealed class InstallManager
     /// unpacks it and moves its files into <paramref name="installDir"/>.</summary>
     async Task ExtractSourceAsync(PackageAsset c, string installDir, string stageDir, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
-        var v = await _d.FetchFirstTextAsync(c.Prefixes, StringTable.CachedText660(), ct);
+        var v = await _d.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText660(), ct);
         var parts = v.Split('\n')[0].Trim().Split(' ');
         var name = parts.Length > 1 ? parts[1] : StringTable.CachedText661();
         var zip = Path.Combine(stageDir, StringTable.CachedText661());
@@ -274,7 +274,7 @@ public sealed class InstallManager
         }
         else
         {
-            await _d.DownloadAsync(c.Prefixes, name, zip, -1, null, p, ct);
+            await _d.DownloadAsync(c.Mirrors, name, zip, -1, null, p, ct);
         }
 
         var unpacked = Path.Combine(stageDir, StringTable.CachedText662());
@@ -382,7 +382,7 @@ public sealed class InstallManager
         if (m == null || m.Adopted || m.Id != c.Name)
             throw new CodedException(StringTable.CachedText127(), null);
 
-        if (ExecutableExists(c, dir) && IsFileLocked(Path.Combine(dir, c.Source)))
+        if (ExecutableExists(c, dir) && IsFileLocked(Path.Combine(dir, c.Executable)))
             throw new CodedException(StringTable.CachedText128(), null);
 
         Directory.Delete(dir, true);
@@ -430,7 +430,7 @@ public sealed class InstallManager
 
         if (c.Kind == StringTable.CachedText99())
         {
-            var v = await _d.FetchFirstTextAsync(c.Prefixes, StringTable.CachedText649(), ct);
+            var v = await _d.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText649(), ct);
             var parsed = ParseManifest(v) ?? throw new CodedException(StringTable.CachedText650(), null);
             foreach (var f in parsed.Files)
             {
@@ -442,15 +442,15 @@ public sealed class InstallManager
         }
         else if (c.Kind == StringTable.CachedText98())
         {
-            long size = await _d.ProbeSizeAsync(c.Prefixes, StringTable.CachedText655(), ct);
-            var fn = Path.Combine(appDir, c.Source);
+            long size = await _d.ProbeSizeAsync(c.Mirrors, StringTable.CachedText655(), ct);
+            var fn = Path.Combine(appDir, c.Executable);
             if (!File.Exists(fn) || (size > 0 && new FileInfo(fn).Length != size))
-                bad.Add(c.Source);
+                bad.Add(c.Executable);
         }
 
         if (c.Target.Length > 0)
         {
-            long size = await _d.ProbeSizeAsync(c.Prefixes, c.Target, ct);
+            long size = await _d.ProbeSizeAsync(c.Mirrors, c.Target, ct);
             var fn = Path.Combine(appDir, c.Target);
             if (!File.Exists(fn) || (size > 0 && new FileInfo(fn).Length != size))
                 bad.Add(c.Target);
@@ -461,7 +461,7 @@ public sealed class InstallManager
 
     public static ProcessStartInfo CreateLaunchInfo(PackageAsset c, string appDir)
     {
-        return new ProcessStartInfo(Path.Combine(appDir, c.Source))
+        return new ProcessStartInfo(Path.Combine(appDir, c.Executable))
         {
             WorkingDirectory = appDir,
             UseShellExecute = false

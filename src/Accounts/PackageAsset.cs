@@ -21,7 +21,7 @@ public sealed class PackageAsset
     /// </summary>
     public string Kind = App.Text.StringTable.CachedText102();
 
-    public string Source = App.Text.StringTable.CachedText3();
+    public string Executable = App.Text.StringTable.CachedText3();
 
     public string Target = App.Text.StringTable.CachedText3();
 
@@ -29,36 +29,19 @@ public sealed class PackageAsset
 
     public string Path = App.Text.StringTable.CachedText3();
 
-    public string[] Prefixes = [];
+    public string[] Mirrors = [];
 
-    public string[] Tags = [];
+    public string[] Subfolders = [];
 
     /// <summary>
     /// True only when Kind equals one of three fixed texts; string == is ordinal and
     /// case-sensitive, so a Kind that differs only in letter case yields false.
     /// </summary>
-    public bool IsSupported
-    {
-        get
-        {
-            string kind = Kind;
-            bool supported;
-            if (kind == App.Text.StringTable.CachedText98() || kind == App.Text.StringTable.CachedText99() || kind == App.Text.StringTable.CachedText100())
-            {
-                supported = true;
-            }
-            else
-            {
-                supported = false;
-            }
-
-            return supported;
-        }
-    }
+    public bool IsSupported => Kind == App.Text.StringTable.CachedText98() || Kind == App.Text.StringTable.CachedText99() || Kind == App.Text.StringTable.CachedText100();
 
     /// <summary>
-    /// Null array items become CachedText3 before filtering. Prefixes keeps only entries starting
-    /// with CachedText646 or CachedText647, in source order, while Tags drops only zero-length
+    /// Null array items become CachedText3 before filtering. Mirrors keeps only entries starting
+    /// with CachedText646 or CachedText647, in source order, while Subfolders drops only zero-length
     /// entries whatever their start.
     /// </summary>
     public static PackageAsset FromJson(JsonNode node)
@@ -68,12 +51,12 @@ public sealed class PackageAsset
             Name = JsonNodeExtensions.GetString(node, App.Text.StringTable.CachedText14(),App.Text.StringTable.CachedText3()),
             Version = JsonNodeExtensions.GetString(node, App.Text.StringTable.CachedText101(), App.Text.StringTable.CachedText3()),
             Kind = JsonNodeExtensions.GetString(node, App.Text.StringTable.CachedText53(), App.Text.StringTable.CachedText102()),
-            Source = JsonNodeExtensions.GetString(node, App.Text.StringTable.CachedText103(), App.Text.StringTable.CachedText3()),
+            Executable = JsonNodeExtensions.GetString(node, App.Text.StringTable.CachedText103(), App.Text.StringTable.CachedText3()),
             Target = JsonNodeExtensions.GetString(node, App.Text.StringTable.CachedText104(), App.Text.StringTable.CachedText3()),
             Checksum = JsonNodeExtensions.GetString(node, App.Text.StringTable.CachedText105(), App.Text.StringTable.CachedText3()),
             Path = JsonNodeExtensions.GetString(node, App.Text.StringTable.CachedText36(), App.Text.StringTable.CachedText3()),
-            Prefixes = JsonNodeExtensions.GetArray(node, App.Text.StringTable.CachedText106()).Select((JsonNode item) => (string)item ?? App.Text.StringTable.CachedText3()).Where((string text) => text.StartsWith(App.Text.StringTable.CachedText646()) || text.StartsWith(App.Text.StringTable.CachedText647())).ToArray(),
-            Tags = JsonNodeExtensions.GetArray(node, App.Text.StringTable.CachedText107()).Select((JsonNode item) => (string)item ?? App.Text.StringTable.CachedText3()).Where((string text) => text.Length > 0).ToArray()
+            Mirrors = JsonNodeExtensions.GetArray(node, App.Text.StringTable.CachedText106()).Select((JsonNode item) => (string)item ?? App.Text.StringTable.CachedText3()).Where((string text) => text.StartsWith(App.Text.StringTable.CachedText646()) || text.StartsWith(App.Text.StringTable.CachedText647())).ToArray(),
+            Subfolders = JsonNodeExtensions.GetArray(node, App.Text.StringTable.CachedText107()).Select((JsonNode item) => (string)item ?? App.Text.StringTable.CachedText3()).Where((string text) => text.Length > 0).ToArray()
         };
     }
 }

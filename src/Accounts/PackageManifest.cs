@@ -33,7 +33,7 @@ public sealed class PackageManifest
     public static PackageManifest FromJson(JsonObject root)
     {
         JsonObject info = JsonNodeExtensions.GetObject(root, App.Text.StringTable.CachedText108());
-        // Categories use the same two-prefix filter as PackageAsset.Prefixes, with null items
+        // Categories use the same two-prefix filter as PackageAsset.Mirrors, with null items
         // replaced by CachedText3 first.
         PackageManifest manifest = new PackageManifest
         {
