@@ -88,7 +88,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task ProfilePasswordTwoFactorAndCodeJobsChangeTheAccount()
+    public async Task ProfilePasswordTwoFactorAndCodeRequestsChangeTheAccount()
     {
         var (client, session, holder) = await Connect();
         var name = NewName();

@@ -110,9 +110,9 @@ public class AppTests
             MessageFormatter.FormatNotice(m, Loc, false));
         m.Deleted = true;
         Assert.Equal(StringTable.CachedText499(), MessageFormatter.FormatNotice(m, Loc, true));
-        Assert.Equal(StringTable.CachedText690() + "up" + StringTable.CachedText691() + "a" + StringTable.CachedText425() + "b", MessageFormatter.FormatTagList(m, Loc));
-        Assert.Equal(StringTable.CachedText511(), MessageFormatter.FormatTagList(Message(), Loc));
-        Assert.Equal(StringTable.CachedText3(), MessageFormatter.FormatItemList(Message(), Loc));
+        Assert.Equal(StringTable.CachedText690() + "up" + StringTable.CachedText691() + "a" + StringTable.CachedText425() + "b", MessageFormatter.FormatReactionUsers(m, Loc));
+        Assert.Equal(StringTable.CachedText511(), MessageFormatter.FormatReactionUsers(Message(), Loc));
+        Assert.Equal(StringTable.CachedText3(), MessageFormatter.FormatReactions(Message(), Loc));
         Assert.True(MessageFormatter.MatchesGroup("x" + StringTable.CachedText512(), ""));
         Assert.False(MessageFormatter.MatchesGroup("x", ""));
     }

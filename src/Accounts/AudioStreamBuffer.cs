@@ -568,7 +568,7 @@ public sealed class AudioStreamBuffer : IDisposable
         lock (_lock)
         {
             // Clamped to whole buffered frames, so a skip never passes the write position.
-            long frames = Math.Min(ms * _sampleRate / 1000L, (long)(_count / _channels));
+            long frames = Math.Min(ms * _sampleRate / 1000L, _count / _channels);
             int samples = (int)(frames * _channels);
             _readIndex = (_readIndex + samples) % _ring.Length;
             _count -= samples;

@@ -29,17 +29,17 @@ public sealed class ChordMatcher
         var normalized = new HashSet<int>(pressedKeys.Where(k => k is > 2 and < 255));
 
         // Side-specific modifiers replace the generic one
-        if (normalized.Contains(0xA2) || normalized.Contains(0xA3)) // LCTRL / RCTRL
+        if (normalized.Contains(KeyCodes.LeftControl) || normalized.Contains(KeyCodes.RightControl))
         {
             normalized.Remove(KeyCodes.Control);
         }
 
-        if (normalized.Contains(0xA0) || normalized.Contains(0xA1)) // LSHIFT / RSHIFT
+        if (normalized.Contains(KeyCodes.LeftShift) || normalized.Contains(KeyCodes.RightShift))
         {
             normalized.Remove(KeyCodes.Shift);
         }
 
-        if (normalized.Contains(0xA4) || normalized.Contains(0xA5)) // LMENU / RMENU
+        if (normalized.Contains(KeyCodes.LeftAlt) || normalized.Contains(KeyCodes.RightAlt))
         {
             normalized.Remove(KeyCodes.Alt);
         }

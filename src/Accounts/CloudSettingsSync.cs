@@ -119,7 +119,7 @@ public static class CloudSettingsSync {
     /// Uses the same prefix as ToJson and ApplyCloudChanges, so these names match the object's
     /// keys; the stamp key is not among them.
     /// </summary>
-    public static IEnumerable<string> SettingKeys() => Entries.Select(static entry => StringTable.CachedText360() + entry.Item1);
+    public static IEnumerable<string> SettingKeys() => Entries.Select(static entry => StringTable.CachedText360() + entry.Key);
 
     public static JsonObject ToJson(AppSettings settings) {
         var result = new JsonObject();

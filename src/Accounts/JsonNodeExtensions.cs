@@ -46,7 +46,7 @@ public static class JsonNodeExtensions
         }
     }
 
-    public static int GetInt(this JsonNode node, string key, int defaultValue = 0) => (int)node.GetLong(key, (long)defaultValue);
+    public static int GetInt(this JsonNode node, string key, int defaultValue = 0) => (int)node.GetLong(key, defaultValue);
 
     public static bool GetBool(this JsonNode node, string key, bool defaultValue = false)
     {

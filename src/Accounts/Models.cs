@@ -3,7 +3,7 @@
  * reactions as localized text. BuildNotification returns a payload of sound, speech text and popup
  * text, where a null field means that channel stays silent. MessageFormatter looks up every
  * template in StringTable and passes it through the Localizer. FormatNotice builds a full line
- * from FormatTimestamp, FormatFileSize and FormatItemList, adding parts in a fixed order.
+ * from FormatTimestamp, FormatFileSize and FormatReactions, adding parts in a fixed order.
  */
 using System;
 using System.Globalization;
@@ -123,13 +123,13 @@ public static class MessageFormatter
         // The edited marker comes before the reactions and is joined by the same separator.
         if (m.EditedAt.HasValue)
             line = line + StringTable.CachedText425() + localizer.Translate(StringTable.CachedText506(), Array.Empty<object>());
-        var reactions = FormatItemList(m, localizer);
+        var reactions = FormatReactions(m, localizer);
         if (reactions.Length > 0)
             line = line + StringTable.CachedText425() + reactions;
         return line;
     }
 
-    public static string FormatItemList(DisplayMessage m, Localizer localizer)
+    public static string FormatReactions(DisplayMessage m, Localizer localizer)
     {
         // With no reactions, this returns CachedText3 without calling the localizer.
         if (m.Reactions.Count == 0) return StringTable.CachedText3();
@@ -139,9 +139,9 @@ public static class MessageFormatter
         return localizer.Translate(StringTable.CachedText509(), new object[] { string.Join(StringTable.CachedText425(), items) });
     }
 
-    public static string FormatTagList(DisplayMessage m, Localizer localizer)
+    public static string FormatReactionUsers(DisplayMessage m, Localizer localizer)
     {
-        // Unlike FormatItemList, an empty list yields a translated message.
+        // Unlike FormatReactions, an empty list yields a translated message.
         if (m.Reactions.Count == 0) return localizer.Translate(StringTable.CachedText511(), Array.Empty<object>());
         return string.Join(StringTable.CachedText510(), m.Reactions.Select(r => localizer.Translate(StringTable.CachedText690() + r.Key, Array.Empty<object>()) + StringTable.CachedText691() + string.Join(StringTable.CachedText425(), r.Users)));
     }
