@@ -231,7 +231,7 @@ public class AppTests
         queue.ClearPending("a", 100);
         Assert.Equal(0, queue.TotalCount);
 
-        var options = JsonOptions.FromJson(new JsonObject { [StringTable.CachedText14()] = 9, [StringTable.CachedText421()] = "T", [StringTable.CachedText523()] = true, [StringTable.CachedText528()] = false });
+        var options = ItemOptions.FromJson(new JsonObject { [StringTable.CachedText14()] = 9, [StringTable.CachedText421()] = "T", [StringTable.CachedText523()] = true, [StringTable.CachedText528()] = false });
         Assert.Equal((9L, "T", true, false, false), (options.Revision, options.Title, options.IsPinned, options.IsActive, options.IsDraft));
 
         var manifest = PackageManifest.FromJson(new JsonObject

@@ -12,9 +12,9 @@ public sealed class InstallManager
 {
     public const string MarkerFileName = ".solronia.json";
     public const string StageFolderName = ".solronia_stage";
-    readonly Downloader _d;
+    readonly Downloader _downloader;
 
-    public InstallManager(Downloader d) => _d = d;
+    public InstallManager(Downloader downloader) => _downloader = downloader;
 
     // -- The marker that tells us what is sitting in a folder ---------------
 
@@ -74,7 +74,7 @@ public sealed class InstallManager
     /// <summary>Reads the latest released version.</summary>
     public async Task<string> FetchVersionAsync(PackageAsset c, CancellationToken ct = default)
     {
-        var v = await _d.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText660(), ct);
+        var v = await _downloader.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText660(), ct);
         var line = v.Split('\n')[0].Trim();
         return c.Kind == StringTable.CachedText99() || c.Kind == StringTable.CachedText100()
             ? line.Split(' ')[0]
@@ -132,10 +132,10 @@ public sealed class InstallManager
         if (c.Target.Length > 0)
         {
             p?.Report(new InstallProgress(c.Target, 0, -1));
-            var size = await _d.ProbeSizeAsync(c.Mirrors, c.Target, ct);
+            var size = await _downloader.ProbeSizeAsync(c.Mirrors, c.Target, ct);
             var path = Path.Combine(destDir, c.Target);
             if (size > 0 && !(File.Exists(path) && new FileInfo(path).Length == size))
-                await _d.DownloadAsync(c.Mirrors, c.Target, path, size, null, downloadProgress, ct);
+                await _downloader.DownloadAsync(c.Mirrors, c.Target, path, size, null, downloadProgress, ct);
         }
 
         WriteMarker(destDir, new InstallMarker(c.Name, version, false, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
@@ -151,13 +151,13 @@ public sealed class InstallManager
     {
         var exe = Path.Combine(stageDir, StringTable.CachedText655());
         var archive = Path.Combine(stageDir, StringTable.CachedText656());
-        var archiveSize = await _d.ProbeSizeAsync(c.Mirrors, StringTable.CachedText656(), ct);
+        var archiveSize = await _downloader.ProbeSizeAsync(c.Mirrors, StringTable.CachedText656(), ct);
         var hasArchive = archiveSize > 0;
         if (hasArchive)
-            await _d.DownloadAsync(c.Mirrors, StringTable.CachedText656(), archive, archiveSize, null, p, ct);
+            await _downloader.DownloadAsync(c.Mirrors, StringTable.CachedText656(), archive, archiveSize, null, p, ct);
 
-        var exeSize = await _d.ProbeSizeAsync(c.Mirrors, StringTable.CachedText655(), ct);
-        await _d.DownloadAsync(c.Mirrors, StringTable.CachedText655(), exe, exeSize, null, p, ct);
+        var exeSize = await _downloader.ProbeSizeAsync(c.Mirrors, StringTable.CachedText655(), ct);
+        await _downloader.DownloadAsync(c.Mirrors, StringTable.CachedText655(), exe, exeSize, null, p, ct);
         if (!HasPeHeader(exe))
         {
             File.Delete(exe);
@@ -193,7 +193,7 @@ public sealed class InstallManager
     /// copies them into <paramref name="installDir"/>.</summary>
     async Task CommitFilesAsync(PackageAsset c, string installDir, string stageDir, string expectedVersion, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
-        var parsed = ParseManifest(await _d.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText649(), ct));
+        var parsed = ParseManifest(await _downloader.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText649(), ct));
         if (parsed == null || parsed.Value.Version != expectedVersion)
             throw new CodedException(StringTable.CachedText650(), null);
 
@@ -210,7 +210,7 @@ public sealed class InstallManager
         {
             var fsd = Path.Combine(stageDir, StringTable.CachedText125(), f.Hash);
             Directory.CreateDirectory(Path.GetDirectoryName(fsd)!);
-            await _d.DownloadAsync(c.Mirrors, StringTable.CachedText651() + f.Hash, fsd, f.Size, f.Hash, p, ct);
+            await _downloader.DownloadAsync(c.Mirrors, StringTable.CachedText651() + f.Hash, fsd, f.Size, f.Hash, p, ct);
             if (f.Dir == StringTable.CachedText124() && !HasPeHeader(fsd))
                 throw new CodedException(StringTable.CachedText433(), null);
         }
@@ -263,18 +263,18 @@ public sealed class InstallManager
     /// unpacks it and moves its files into <paramref name="installDir"/>.</summary>
     async Task ExtractSourceAsync(PackageAsset c, string installDir, string stageDir, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
-        var v = await _d.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText660(), ct);
+        var v = await _downloader.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText660(), ct);
         var parts = v.Split('\n')[0].Trim().Split(' ');
         var name = parts.Length > 1 ? parts[1] : StringTable.CachedText661();
         var zip = Path.Combine(stageDir, StringTable.CachedText661());
         if (name.StartsWith(StringTable.CachedText1()))
         {
             var cut = name.LastIndexOf('/') + 1;
-            await _d.DownloadAsync(new[] { name[..cut] }, name[cut..], zip, -1, null, p, ct);
+            await _downloader.DownloadAsync(new[] { name[..cut] }, name[cut..], zip, -1, null, p, ct);
         }
         else
         {
-            await _d.DownloadAsync(c.Mirrors, name, zip, -1, null, p, ct);
+            await _downloader.DownloadAsync(c.Mirrors, name, zip, -1, null, p, ct);
         }
 
         var unpacked = Path.Combine(stageDir, StringTable.CachedText662());
@@ -430,7 +430,7 @@ public sealed class InstallManager
 
         if (c.Kind == StringTable.CachedText99())
         {
-            var v = await _d.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText649(), ct);
+            var v = await _downloader.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText649(), ct);
             var parsed = ParseManifest(v) ?? throw new CodedException(StringTable.CachedText650(), null);
             foreach (var f in parsed.Files)
             {
@@ -442,7 +442,7 @@ public sealed class InstallManager
         }
         else if (c.Kind == StringTable.CachedText98())
         {
-            long size = await _d.ProbeSizeAsync(c.Mirrors, StringTable.CachedText655(), ct);
+            long size = await _downloader.ProbeSizeAsync(c.Mirrors, StringTable.CachedText655(), ct);
             var fn = Path.Combine(appDir, c.Executable);
             if (!File.Exists(fn) || (size > 0 && new FileInfo(fn).Length != size))
                 bad.Add(c.Executable);
@@ -450,7 +450,7 @@ public sealed class InstallManager
 
         if (c.Target.Length > 0)
         {
-            long size = await _d.ProbeSizeAsync(c.Mirrors, c.Target, ct);
+            long size = await _downloader.ProbeSizeAsync(c.Mirrors, c.Target, ct);
             var fn = Path.Combine(appDir, c.Target);
             if (!File.Exists(fn) || (size > 0 && new FileInfo(fn).Length != size))
                 bad.Add(c.Target);

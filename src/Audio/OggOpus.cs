@@ -48,21 +48,21 @@ public sealed class OggOpusWriter : IDisposable
 		this.preSkip = preSkip;
 		// The identification header stores the channel count at byte 9, the pre-skip at byte 10
 		// and the input rate at byte 12; flag 2 marks the first page of the stream.
-		byte[] array = new byte[19];
-		Encoding.ASCII.GetBytes(StringTable.CachedText596()).CopyTo(array, 0);
-		array[8] = 1;
-		array[9] = (byte)channels;
-		BinaryPrimitives.WriteUInt16LittleEndian(array.AsSpan(10), (ushort)preSkip);
-		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(12), (uint)inputSampleRate);
-		WritePage(array, 0L, 2);
-		byte[] bytes = Encoding.UTF8.GetBytes(vendor);
+		byte[] idHeader = new byte[19];
+		Encoding.ASCII.GetBytes(StringTable.CachedText596()).CopyTo(idHeader, 0);
+		idHeader[8] = 1;
+		idHeader[9] = (byte)channels;
+		BinaryPrimitives.WriteUInt16LittleEndian(idHeader.AsSpan(10), (ushort)preSkip);
+		BinaryPrimitives.WriteUInt32LittleEndian(idHeader.AsSpan(12), (uint)inputSampleRate);
+		WritePage(idHeader, 0L, 2);
+		byte[] vendorBytes = Encoding.UTF8.GetBytes(vendor);
 		// The comment header holds the vendor length at byte 8 and the vendor text from byte 12,
 		// followed by four zero bytes for a user comment count of zero.
-		byte[] array2 = new byte[12 + bytes.Length + 4];
-		Encoding.ASCII.GetBytes(StringTable.CachedText597()).CopyTo(array2, 0);
-		BinaryPrimitives.WriteUInt32LittleEndian(array2.AsSpan(8), (uint)bytes.Length);
-		bytes.CopyTo(array2, 12);
-		WritePage(array2, 0L, 0);
+		byte[] commentHeader = new byte[12 + vendorBytes.Length + 4];
+		Encoding.ASCII.GetBytes(StringTable.CachedText597()).CopyTo(commentHeader, 0);
+		BinaryPrimitives.WriteUInt32LittleEndian(commentHeader.AsSpan(8), (uint)vendorBytes.Length);
+		vendorBytes.CopyTo(commentHeader, 12);
+		WritePage(commentHeader, 0L, 0);
 		granule = 0L;
 	}
 
@@ -82,32 +82,32 @@ public sealed class OggOpusWriter : IDisposable
 	{
 		// Lacing splits the body into 255-byte segments plus one shorter segment that ends the
 		// packet: 600 bytes gives 255, 255 and 90, and 510 bytes gives 255, 255 and 0.
-		int num = body.Length / 255 + 1;
-		byte[] array = new byte[27 + num];
-		Encoding.ASCII.GetBytes(StringTable.CachedText598()).CopyTo(array, 0);
-		array[5] = flags;
-		BinaryPrimitives.WriteInt64LittleEndian(array.AsSpan(6), granulePosition);
-		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(14), serial);
-		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(18), pageSequence++);
-		array[26] = (byte)num;
-		for (int i = 0; i < num; i++)
+		int segments = body.Length / 255 + 1;
+		byte[] header = new byte[27 + segments];
+		Encoding.ASCII.GetBytes(StringTable.CachedText598()).CopyTo(header, 0);
+		header[5] = flags;
+		BinaryPrimitives.WriteInt64LittleEndian(header.AsSpan(6), granulePosition);
+		BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(14), serial);
+		BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(18), pageSequence++);
+		header[26] = (byte)segments;
+		for (int i = 0; i < segments; i++)
 		{
-			array[27 + i] = (byte)((i < num - 1) ? 255 : (body.Length % 255));
+			header[27 + i] = (byte)((i < segments - 1) ? 255 : (body.Length % 255));
 		}
 		// The checksum runs over the header and then the body, MSB-first from zero. The checksum
-		// field at byte 22 is still zero here because the array is new, and the reader relies on
+		// field at byte 22 is still zero here because the header is new, and the reader relies on
 		// the same zero field.
 		uint crc = 0u;
-		foreach (byte b in array)
+		foreach (byte b in header)
 		{
 			crc = (crc << 8) ^ crcTable[((crc >>> 24) ^ b) & 0xFF];
 		}
-		foreach (byte b2 in body)
+		foreach (byte b in body)
 		{
-			crc = (crc << 8) ^ crcTable[((crc >>> 24) ^ b2) & 0xFF];
+			crc = (crc << 8) ^ crcTable[((crc >>> 24) ^ b) & 0xFF];
 		}
-		BinaryPrimitives.WriteUInt32LittleEndian(array.AsSpan(22), crc);
-		stream.Write(array);
+		BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(22), crc);
+		stream.Write(header);
 		stream.Write(body);
 	}
 
@@ -135,17 +135,17 @@ public sealed class OggOpusWriter : IDisposable
 
 	internal static uint[] BuildCrcTable()
 	{
-		uint[] array = new uint[256];
-		for (uint num = 0u; num < 256; num++)
+		uint[] table = new uint[256];
+		for (uint index = 0u; index < 256; index++)
 		{
-			uint num2 = num << 24;
+			uint crc = index << 24;
 			for (int i = 0; i < 8; i++)
 			{
-				num2 = ((num2 & 0x80000000u) == 0) ? (num2 << 1) : ((num2 << 1) ^ 0x4C11DB7u);
+				crc = ((crc & 0x80000000u) == 0) ? (crc << 1) : ((crc << 1) ^ 0x4C11DB7u);
 			}
-			array[num] = num2;
+			table[index] = crc;
 		}
-		return array;
+		return table;
 	}
 }
 

@@ -6,7 +6,7 @@ namespace Audio;
 public sealed record Outcome(
     Slot Code,
     string Reason = "",
-    JsonOptions? Options = null,
+    ItemOptions? Options = null,
     Checkpoint? Checkpoint = null,
     byte[]? Payload = null,
     bool IsRetryable = false);

@@ -27,7 +27,7 @@ public sealed class SessionState
     /// The readonly collections can't be replaced, but anyone holding this state can change their
     /// contents.
     /// </summary>
-    public readonly Dictionary<long, JsonOptions> Settings = new Dictionary<long, JsonOptions>();
+    public readonly Dictionary<long, ItemOptions> Settings = new Dictionary<long, ItemOptions>();
     public readonly List<long> Ids = new List<long>();
     public readonly HashSet<long> SeenIds = new HashSet<long>();
     public readonly Dictionary<long, long> Mapping = new Dictionary<long, long>();

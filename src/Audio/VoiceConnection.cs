@@ -316,20 +316,20 @@ public sealed class VoiceConnection : IDisposable
 		// Rounds up to whole 1100-byte pieces: 2500 bytes gives 3 pieces of 1100, 1100 and 300.
 		// Empty input gives 0 pieces, and more than 280500 bytes needs over 255 pieces; both are
 		// dropped because index and count must each fit in one byte.
-		int num = (data.Length + 1099) / 1100;
-		if (num == 0 || num > 255)
+		int pieces = (data.Length + 1099) / 1100;
+		if (pieces == 0 || pieces > 255)
 		{
 			return;
 		}
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < pieces; i++)
 		{
-			ReadOnlySpan<byte> readOnlySpan = data.Slice(i * 1100, Math.Min(1100, data.Length - i * 1100));
-			byte[] array = new byte[5 + readOnlySpan.Length];
+			ReadOnlySpan<byte> piece = data.Slice(i * 1100, Math.Min(1100, data.Length - i * 1100));
+			byte[] array = new byte[5 + piece.Length];
 			array[0] = 3;
 			BinaryPrimitives.WriteUInt16BigEndian(array.AsSpan(1), id);
 			array[3] = (byte)i;
-			array[4] = (byte)num;
-			readOnlySpan.CopyTo(array.AsSpan(5));
+			array[4] = (byte)pieces;
+			piece.CopyTo(array.AsSpan(5));
 			Send(array);
 		}
 	}

@@ -9,7 +9,7 @@ using App.Text;
 
 namespace Audio;
 
-public sealed class JsonOptions
+public sealed class ItemOptions
 {
     public long Revision;
     public bool IsArchived;
@@ -25,9 +25,9 @@ public sealed class JsonOptions
     /// Each getter gets a third argument that matches the field initializers: 0L for Revision,
     /// StringTable.CachedText3() for Title, false for most flags, and true for IsActive.
     /// </summary>
-    public static JsonOptions FromJson(JsonObject o)
+    public static ItemOptions FromJson(JsonObject o)
     {
-        return new JsonOptions
+        return new ItemOptions
         {
             Revision = JsonNodeExtensions.GetLong(o, StringTable.CachedText14(), 0L),
             Title = JsonNodeExtensions.GetString(o, StringTable.CachedText421(), StringTable.CachedText3()),
@@ -44,7 +44,7 @@ public sealed class JsonOptions
     }
 
     /// <summary>
-    /// These initializers only matter for instances built with new JsonOptions(), because FromJson
+    /// These initializers only matter for instances built with new ItemOptions(), because FromJson
     /// overwrites both fields.
     /// </summary>
     public string Title = StringTable.CachedText3();
