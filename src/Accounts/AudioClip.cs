@@ -84,7 +84,7 @@ namespace Accounts
             int offset = 12;
             int sampleRate = 0;
             // These defaults apply if the data chunk comes before the fmt chunk. A sampleRate of 0
-            // then makes the check at 201 throw.
+            // then makes the data chunk's format check throw.
             int channels = 1;
             int bitsPerSample = 16;
             while (offset + 8 <= data.Length)

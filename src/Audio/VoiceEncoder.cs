@@ -288,7 +288,7 @@ public sealed class VoiceEncoder : IDisposable
     {
         // The full stereo rate is 96 kbit/s, raised to Settings.BitrateKbps when that is higher and
         // lowered to BitrateCap when a cap is set; e.g. BitrateKbps 64 and no cap gives 96.
-        int full = Math.Min(Math.Max(Settings.BitrateKbps, 96), BitrateCap > 0 ? BitrateCap : 96);
+        int full = Math.Min(Math.Max(Settings.BitrateKbps, EncoderOptions.DefaultBitrateKbps), BitrateCap > 0 ? BitrateCap : EncoderOptions.DefaultBitrateKbps);
         int max = MaxAllowedBitrate();
         // When the mono bitrate has dropped below its maximum, the stereo rate shrinks in
         // proportion: with full 96, max 64 and current 32, the result is 96*32/64 = 48, then
