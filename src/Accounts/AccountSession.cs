@@ -108,7 +108,7 @@ namespace Accounts
         {
             // This comparison is exact and case-sensitive, unlike the case-insensitive check in
             // ValidatePassword.
-            if (!(password == confirmation))
+            if (password != confirmation)
             {
                 return StringTable.CachedText80();
             }
@@ -192,7 +192,6 @@ namespace Accounts
             {
                 return false;
             }
-            string code;
             try
             {
                 JsonObject response = await _client.SendRequestAsync(StringTable.CachedText626(), JsonNodeExtensions.CreateObject(new (string, JsonNode)[1]
@@ -205,7 +204,7 @@ namespace Accounts
                 _client.ResumeState = JsonNodeExtensions.GetObject(response, StringTable.CachedText82());
                 return true;
             }
-            catch (ApiException ex) when ((code = ex.Code) == StringTable.CachedText607() || code == StringTable.CachedText627() || code == StringTable.CachedText628())
+            catch (ApiException ex) when (ex.Code == StringTable.CachedText607() || ex.Code == StringTable.CachedText627() || ex.Code == StringTable.CachedText628())
             {
                 _tokenStore.SetText(null);
                 _client.ResumeToken = null;

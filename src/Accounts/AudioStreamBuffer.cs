@@ -151,11 +151,11 @@ public sealed class AudioStreamBuffer : IDisposable
 
     public int GetChannels() => _channels;
 
-    private void Report(string m)
+    private void Report(string message)
     {
         // Listener exceptions are swallowed so reporting cannot break the decode thread or the
         // audio callback.
-        try { StatusChanged?.Invoke(m); } catch (Exception) { }
+        try { StatusChanged?.Invoke(message); } catch (Exception) { }
     }
 
     public bool IsActive()

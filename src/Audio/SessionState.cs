@@ -10,7 +10,7 @@ public sealed class SessionState
 {
     public long Position;
     public long Length;
-    public VoiceConnection? State;
+    public VoiceConnection? Connection;
     public bool IsComplete;
     public long Generation;
 
