@@ -38,11 +38,11 @@ public sealed class InstallManager
         Path.Combine(appDir, StringTable.CachedText118()),
         System.Text.Json.JsonSerializer.Serialize(m, SolroniaJson.Default.InstallMarker));
 
-    public static bool ExecutableExists(PackageAsset c, string appDir) => c.Executable.Length > 0 &&
-        File.Exists(Path.Combine(appDir, c.Executable));
+    public static bool ExecutableExists(PackageAsset asset, string appDir) => asset.Executable.Length > 0 &&
+        File.Exists(Path.Combine(appDir, asset.Executable));
 
     /// <summary>Folders where the app is already installed, in the order of the given places.</summary>
-    public static List<string> FindInstallFolders(PackageAsset c, IEnumerable<string> prefer)
+    public static List<string> FindInstallFolders(PackageAsset asset, IEnumerable<string> prefer)
     {
         var o = new List<string>();
         foreach (var start in prefer.Where(s => !string.IsNullOrEmpty(s)))
@@ -51,9 +51,9 @@ public sealed class InstallManager
             {
                 if (!Directory.Exists(start)) continue;
                 var cand = new List<string> { start };
-                cand.AddRange(c.Subfolders.Select(s => Path.Combine(start, s)));
+                cand.AddRange(asset.Subfolders.Select(s => Path.Combine(start, s)));
                 foreach (var d in cand)
-                    if (ExecutableExists(c, d) && !o.Contains(Path.GetFullPath(d), StringComparer.OrdinalIgnoreCase))
+                    if (ExecutableExists(asset, d) && !o.Contains(Path.GetFullPath(d), StringComparer.OrdinalIgnoreCase))
                         o.Add(Path.GetFullPath(d));
             }
             catch (Exception) { }
@@ -61,22 +61,22 @@ public sealed class InstallManager
         return o;
     }
 
-    public void MarkInstalled(PackageAsset c, string appDir)
+    public void MarkInstalled(PackageAsset asset, string appDir)
     {
-        if (!ExecutableExists(c, appDir))
+        if (!ExecutableExists(asset, appDir))
             throw new CodedException(StringTable.CachedText119(), appDir);
-        WriteMarker(appDir, new InstallMarker(c.Name, ReadMarker(appDir)?.Version ?? StringTable.CachedText3(),
+        WriteMarker(appDir, new InstallMarker(asset.Name, ReadMarker(appDir)?.Version ?? StringTable.CachedText3(),
             true, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
     }
 
     // -- Installing and updating --------------------------------------------
 
     /// <summary>Reads the latest released version.</summary>
-    public async Task<string> FetchVersionAsync(PackageAsset c, CancellationToken ct = default)
+    public async Task<string> FetchVersionAsync(PackageAsset asset, CancellationToken ct = default)
     {
-        var v = await _downloader.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText660(), ct);
+        var v = await _downloader.FetchFirstTextAsync(asset.Mirrors, StringTable.CachedText660(), ct);
         var line = v.Split('\n')[0].Trim();
-        return c.Kind == StringTable.CachedText99() || c.Kind == StringTable.CachedText100()
+        return asset.Kind == StringTable.CachedText99() || asset.Kind == StringTable.CachedText100()
             ? line.Split(' ')[0]
             : line;
     }
@@ -107,38 +107,38 @@ public sealed class InstallManager
     /// <summary>Downloads and installs the latest release into <paramref name="destDir"/>,
     /// staging the download in a subfolder first.</summary>
     /// <returns>The version now installed.</returns>
-    public async Task<string> InstallAsync(PackageAsset c, string destDir, IProgress<InstallProgress>? p = null, CancellationToken ct = default)
+    public async Task<string> InstallAsync(PackageAsset asset, string destDir, IProgress<InstallProgress>? p = null, CancellationToken ct = default)
     {
-        if (!c.IsSupported)
+        if (!asset.IsSupported)
             throw new CodedException(StringTable.CachedText652(), null);
         Directory.CreateDirectory(destDir);
         var stageDir = Path.Combine(destDir, StringTable.CachedText653());
         Directory.CreateDirectory(stageDir);
-        var version = await FetchVersionAsync(c, ct);
+        var version = await FetchVersionAsync(asset, ct);
 
         var downloadProgress = p == null ? null : new Progress<DownloadProgress>(x => p.Report(new InstallProgress(x.Asset, x.Received, x.Total)));
-        switch (c.Kind)
+        switch (asset.Kind)
         {
             case var s when s == StringTable.CachedText98():
-                await SyncArchiveAsync(c, destDir, stageDir, downloadProgress, ct);
+                await SyncArchiveAsync(asset, destDir, stageDir, downloadProgress, ct);
                 break;
             case var s when s == StringTable.CachedText99():
-                await CommitFilesAsync(c, destDir, stageDir, version, downloadProgress, ct);
+                await CommitFilesAsync(asset, destDir, stageDir, version, downloadProgress, ct);
                 break;
             case var s when s == StringTable.CachedText100():
-                await ExtractSourceAsync(c, destDir, stageDir, downloadProgress, ct);
+                await ExtractSourceAsync(asset, destDir, stageDir, downloadProgress, ct);
                 break;
         }
-        if (c.Target.Length > 0)
+        if (asset.Target.Length > 0)
         {
-            p?.Report(new InstallProgress(c.Target, 0, -1));
-            var size = await _downloader.ProbeSizeAsync(c.Mirrors, c.Target, ct);
-            var path = Path.Combine(destDir, c.Target);
+            p?.Report(new InstallProgress(asset.Target, 0, -1));
+            var size = await _downloader.ProbeSizeAsync(asset.Mirrors, asset.Target, ct);
+            var path = Path.Combine(destDir, asset.Target);
             if (size > 0 && !(File.Exists(path) && new FileInfo(path).Length == size))
-                await _downloader.DownloadAsync(c.Mirrors, c.Target, path, size, null, downloadProgress, ct);
+                await _downloader.DownloadAsync(asset.Mirrors, asset.Target, path, size, null, downloadProgress, ct);
         }
 
-        WriteMarker(destDir, new InstallMarker(c.Name, version, false, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        WriteMarker(destDir, new InstallMarker(asset.Name, version, false, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         try { Directory.Delete(stageDir, true); }
         catch (IOException) { }
         p?.Report(new InstallProgress(StringTable.CachedText654(), 1, 1));
@@ -147,17 +147,17 @@ public sealed class InstallManager
 
     /// <summary>Downloads the executable and, when the server has one, its companion archive
     /// into <paramref name="stageDir"/>, then moves them into <paramref name="targetDir"/>.</summary>
-    async Task SyncArchiveAsync(PackageAsset c, string targetDir, string stageDir, IProgress<DownloadProgress>? p, CancellationToken ct)
+    async Task SyncArchiveAsync(PackageAsset asset, string targetDir, string stageDir, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
         var exe = Path.Combine(stageDir, StringTable.CachedText655());
         var archive = Path.Combine(stageDir, StringTable.CachedText656());
-        var archiveSize = await _downloader.ProbeSizeAsync(c.Mirrors, StringTable.CachedText656(), ct);
+        var archiveSize = await _downloader.ProbeSizeAsync(asset.Mirrors, StringTable.CachedText656(), ct);
         var hasArchive = archiveSize > 0;
         if (hasArchive)
-            await _downloader.DownloadAsync(c.Mirrors, StringTable.CachedText656(), archive, archiveSize, null, p, ct);
+            await _downloader.DownloadAsync(asset.Mirrors, StringTable.CachedText656(), archive, archiveSize, null, p, ct);
 
-        var exeSize = await _downloader.ProbeSizeAsync(c.Mirrors, StringTable.CachedText655(), ct);
-        await _downloader.DownloadAsync(c.Mirrors, StringTable.CachedText655(), exe, exeSize, null, p, ct);
+        var exeSize = await _downloader.ProbeSizeAsync(asset.Mirrors, StringTable.CachedText655(), ct);
+        await _downloader.DownloadAsync(asset.Mirrors, StringTable.CachedText655(), exe, exeSize, null, p, ct);
         if (!HasPeHeader(exe))
         {
             File.Delete(exe);
@@ -172,7 +172,7 @@ public sealed class InstallManager
             ExtractArchive(archive, unpacked);
         }
 
-        var launch = Path.Combine(targetDir, c.Executable);
+        var launch = Path.Combine(targetDir, asset.Executable);
         if (File.Exists(launch) && IsFileLocked(launch))
             throw new CodedException(StringTable.CachedText128(), null);
 
@@ -191,9 +191,9 @@ public sealed class InstallManager
     /// <summary>Reads the manifest, downloads every listed file whose size or SHA-256 differs
     /// from the copy in <paramref name="installDir"/> into <paramref name="stageDir"/>, then
     /// copies them into <paramref name="installDir"/>.</summary>
-    async Task CommitFilesAsync(PackageAsset c, string installDir, string stageDir, string expectedVersion, IProgress<DownloadProgress>? p, CancellationToken ct)
+    async Task CommitFilesAsync(PackageAsset asset, string installDir, string stageDir, string expectedVersion, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
-        var parsed = ParseManifest(await _downloader.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText649(), ct));
+        var parsed = ParseManifest(await _downloader.FetchFirstTextAsync(asset.Mirrors, StringTable.CachedText649(), ct));
         if (parsed == null || parsed.Value.Version != expectedVersion)
             throw new CodedException(StringTable.CachedText650(), null);
 
@@ -210,7 +210,7 @@ public sealed class InstallManager
         {
             var fsd = Path.Combine(stageDir, StringTable.CachedText125(), f.Hash);
             Directory.CreateDirectory(Path.GetDirectoryName(fsd)!);
-            await _downloader.DownloadAsync(c.Mirrors, StringTable.CachedText651() + f.Hash, fsd, f.Size, f.Hash, p, ct);
+            await _downloader.DownloadAsync(asset.Mirrors, StringTable.CachedText651() + f.Hash, fsd, f.Size, f.Hash, p, ct);
             if (f.Dir == StringTable.CachedText124() && !HasPeHeader(fsd))
                 throw new CodedException(StringTable.CachedText433(), null);
         }
@@ -261,9 +261,9 @@ public sealed class InstallManager
 
     /// <summary>Downloads the source archive named by the server into <paramref name="stageDir"/>,
     /// unpacks it and moves its files into <paramref name="installDir"/>.</summary>
-    async Task ExtractSourceAsync(PackageAsset c, string installDir, string stageDir, IProgress<DownloadProgress>? p, CancellationToken ct)
+    async Task ExtractSourceAsync(PackageAsset asset, string installDir, string stageDir, IProgress<DownloadProgress>? p, CancellationToken ct)
     {
-        var v = await _downloader.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText660(), ct);
+        var v = await _downloader.FetchFirstTextAsync(asset.Mirrors, StringTable.CachedText660(), ct);
         var parts = v.Split('\n')[0].Trim().Split(' ');
         var name = parts.Length > 1 ? parts[1] : StringTable.CachedText661();
         var zip = Path.Combine(stageDir, StringTable.CachedText661());
@@ -274,7 +274,7 @@ public sealed class InstallManager
         }
         else
         {
-            await _downloader.DownloadAsync(c.Mirrors, name, zip, -1, null, p, ct);
+            await _downloader.DownloadAsync(asset.Mirrors, name, zip, -1, null, p, ct);
         }
 
         var unpacked = Path.Combine(stageDir, StringTable.CachedText662());
@@ -356,16 +356,16 @@ public sealed class InstallManager
 
     /// <summary>Removes the installation housed in <paramref name="appDir"/>.</summary>
     /// <param name="shared">Places that must not be taken down with it.</param>
-    public static void RemoveInstallation(PackageAsset c, string appDir, IEnumerable<string>? shared = null)
+    public static void RemoveInstallation(PackageAsset asset, string appDir, IEnumerable<string>? shared = null)
     {
         var dir = Path.GetFullPath(appDir).TrimEnd(Path.DirectorySeparatorChar);
         if (Path.GetPathRoot(dir)?.TrimEnd(Path.DirectorySeparatorChar) == dir)
             throw new CodedException(StringTable.CachedText126(), null);
 
-        if (!ExecutableExists(c, dir))
+        if (!ExecutableExists(asset, dir))
         {
             var m0 = ReadMarker(dir);
-            if (m0?.Id != c.Name)
+            if (m0?.Id != asset.Name)
                 throw new CodedException(StringTable.CachedText126(), null);
         }
 
@@ -379,10 +379,10 @@ public sealed class InstallManager
         }
 
         var m = ReadMarker(dir);
-        if (m == null || m.Adopted || m.Id != c.Name)
+        if (m == null || m.Adopted || m.Id != asset.Name)
             throw new CodedException(StringTable.CachedText127(), null);
 
-        if (ExecutableExists(c, dir) && IsFileLocked(Path.Combine(dir, c.Executable)))
+        if (ExecutableExists(asset, dir) && IsFileLocked(Path.Combine(dir, asset.Executable)))
             throw new CodedException(StringTable.CachedText128(), null);
 
         Directory.Delete(dir, true);
@@ -424,13 +424,13 @@ public sealed class InstallManager
         return o;
     }
 
-    public async Task<List<string>> GetChangedFilesAsync(PackageAsset c, string appDir, CancellationToken ct = default)
+    public async Task<List<string>> GetChangedFilesAsync(PackageAsset asset, string appDir, CancellationToken ct = default)
     {
         var bad = new List<string>();
 
-        if (c.Kind == StringTable.CachedText99())
+        if (asset.Kind == StringTable.CachedText99())
         {
-            var v = await _downloader.FetchFirstTextAsync(c.Mirrors, StringTable.CachedText649(), ct);
+            var v = await _downloader.FetchFirstTextAsync(asset.Mirrors, StringTable.CachedText649(), ct);
             var parsed = ParseManifest(v) ?? throw new CodedException(StringTable.CachedText650(), null);
             foreach (var f in parsed.Files)
             {
@@ -440,28 +440,28 @@ public sealed class InstallManager
                 if (bf) bad.Add(f.Rel);
             }
         }
-        else if (c.Kind == StringTable.CachedText98())
+        else if (asset.Kind == StringTable.CachedText98())
         {
-            long size = await _downloader.ProbeSizeAsync(c.Mirrors, StringTable.CachedText655(), ct);
-            var fn = Path.Combine(appDir, c.Executable);
+            long size = await _downloader.ProbeSizeAsync(asset.Mirrors, StringTable.CachedText655(), ct);
+            var fn = Path.Combine(appDir, asset.Executable);
             if (!File.Exists(fn) || (size > 0 && new FileInfo(fn).Length != size))
-                bad.Add(c.Executable);
+                bad.Add(asset.Executable);
         }
 
-        if (c.Target.Length > 0)
+        if (asset.Target.Length > 0)
         {
-            long size = await _downloader.ProbeSizeAsync(c.Mirrors, c.Target, ct);
-            var fn = Path.Combine(appDir, c.Target);
+            long size = await _downloader.ProbeSizeAsync(asset.Mirrors, asset.Target, ct);
+            var fn = Path.Combine(appDir, asset.Target);
             if (!File.Exists(fn) || (size > 0 && new FileInfo(fn).Length != size))
-                bad.Add(c.Target);
+                bad.Add(asset.Target);
         }
 
         return bad;
     }
 
-    public static ProcessStartInfo CreateLaunchInfo(PackageAsset c, string appDir)
+    public static ProcessStartInfo CreateLaunchInfo(PackageAsset asset, string appDir)
     {
-        return new ProcessStartInfo(Path.Combine(appDir, c.Executable))
+        return new ProcessStartInfo(Path.Combine(appDir, asset.Executable))
         {
             WorkingDirectory = appDir,
             UseShellExecute = false
