@@ -156,23 +156,23 @@ public static class OggOpusReader
 		uint[] table = OggOpusWriter.BuildCrcTable();
 		List<byte[]> list = new List<byte[]>();
 		MemoryStream memoryStream = new MemoryStream();
-		int num = 0;
+		int pageStart = 0;
 		channels = 0;
 		preSkip = 0;
-		while (num + 27 <= data.Length)
+		while (pageStart + 27 <= data.Length)
 		{
-			if (Encoding.ASCII.GetString(data, num, 4) != StringTable.CachedText598())
+			if (Encoding.ASCII.GetString(data, pageStart, 4) != StringTable.CachedText598())
 			{
 				throw new InvalidDataException(StringTable.CachedText599());
 			}
-			int segments = data[num + 26];
+			int segments = data[pageStart + 26];
 			int bodyLength = 0;
 			for (int i = 0; i < segments; i++)
 			{
-				bodyLength += data[num + 27 + i];
+				bodyLength += data[pageStart + 27 + i];
 			}
 			int pageLength = 27 + segments + bodyLength;
-			byte[] page = data.AsSpan(num, pageLength).ToArray();
+			byte[] page = data.AsSpan(pageStart, pageLength).ToArray();
 			uint expected = BinaryPrimitives.ReadUInt32LittleEndian(page.AsSpan(22));
 			// The stored checksum is cleared before hashing to match how WritePage computed it
 			// over a zeroed field.
@@ -186,10 +186,10 @@ public static class OggOpusReader
 			{
 				throw new InvalidDataException(StringTable.CachedText600());
 			}
-			int offset = num + 27 + segments;
+			int offset = pageStart + 27 + segments;
 			for (int k = 0; k < segments; k++)
 			{
-				int size = data[num + 27 + k];
+				int size = data[pageStart + 27 + k];
 				memoryStream.Write(data, offset, size);
 				offset += size;
 				// A segment shorter than 255 ends a packet, and a run of 255s continues it. Bytes
@@ -200,7 +200,7 @@ public static class OggOpusReader
 					memoryStream.SetLength(0L);
 				}
 			}
-			num += pageLength;
+			pageStart += pageLength;
 		}
 		if (list.Count < 2 || Encoding.ASCII.GetString(list[0], 0, 8) != StringTable.CachedText596() || Encoding.ASCII.GetString(list[1], 0, 8) != StringTable.CachedText597())
 		{

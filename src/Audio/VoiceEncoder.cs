@@ -909,7 +909,7 @@ public sealed class VoiceEncoder : IDisposable
             bool fadeOut = result == default && player.IsPlaying;
             if (result == default && !fadeOut)
                 continue;
-            int num;
+            int decoded;
             try
             {
                 // For Lost, the buffer returns a recovery payload decoded with the FEC flag; any
@@ -931,11 +931,11 @@ public sealed class VoiceEncoder : IDisposable
                     // short mono stretches do not switch it back and forth.
                     player.IsStereo = time - player.LastStereoAt < 5000L;
                 }
-                // The decoder writes interleaved stereo, and num is the sample count per channel.
-                num = result == JitterResult.Packet ? player.Decoder.Decode(payload, decodedStereo, FrameSamples, false)
+                // The decoder writes interleaved stereo, and decoded is the sample count per channel.
+                decoded = result == JitterResult.Packet ? player.Decoder.Decode(payload, decodedStereo, FrameSamples, false)
                     : (recovered is not null ? player.Decoder.Decode(recovered, decodedStereo, FrameSamples, true)
                                              : player.Decoder.Decode(ReadOnlySpan<byte>.Empty, decodedStereo, FrameSamples, false));
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < decoded; i++)
                 {
                     short L = decodedStereo[2 * i], R = decodedStereo[2 * i + 1];
                     decodedLeft[i] = L; decodedRight[i] = R;
@@ -949,13 +949,13 @@ public sealed class VoiceEncoder : IDisposable
             }
             // A failed or empty decode skips the peer for this frame and marks it as not playing,
             // so its next audio fades in.
-            if (num <= 0) { player.IsPlaying = false; continue; }
+            if (decoded <= 0) { player.IsPlaying = false; continue; }
 
             if (fadeOut)
             {
-                Fades.FadeOut(decodedMono.AsSpan(0, num));
-                Fades.FadeOut(decodedLeft.AsSpan(0, num));
-                Fades.FadeOut(decodedRight.AsSpan(0, num));
+                Fades.FadeOut(decodedMono.AsSpan(0, decoded));
+                Fades.FadeOut(decodedLeft.AsSpan(0, decoded));
+                Fades.FadeOut(decodedRight.AsSpan(0, decoded));
                 player.IsPlaying = false;
             }
             else
@@ -963,20 +963,20 @@ public sealed class VoiceEncoder : IDisposable
                 // Audio from a peer that was not playing fades in to avoid a click.
                 if (!player.IsPlaying)
                 {
-                    Fades.FadeIn(decodedMono.AsSpan(0, num));
-                    Fades.FadeIn(decodedLeft.AsSpan(0, num));
-                    Fades.FadeIn(decodedRight.AsSpan(0, num));
+                    Fades.FadeIn(decodedMono.AsSpan(0, decoded));
+                    Fades.FadeIn(decodedLeft.AsSpan(0, decoded));
+                    Fades.FadeIn(decodedRight.AsSpan(0, decoded));
                 }
                 player.IsPlaying = true;
             }
             // DecodedFrames counts frames decoded from normal packets; ConcealedFrames counts other
             // decoded frames that are not fade-outs.
             if (result == JitterResult.Packet) player.DecodedFrames++; else if (!fadeOut) player.ConcealedFrames++;
-            player.LevelDb = LevelMeter.MeasureLevelDb(decodedMono.AsSpan(0, num));
+            player.LevelDb = LevelMeter.MeasureLevelDb(decodedMono.AsSpan(0, decoded));
 
             // Volume is a percentage: at 150 a sample of 1000 adds 1500.
             int vol = player.Volume;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < decoded; i++)
                 accumulator[i] += decodedMono[i] * vol / 100;
 
             // Panning
@@ -991,7 +991,7 @@ public sealed class VoiceEncoder : IDisposable
             // panned from mono.
             if (player.IsStereo)
             {
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < decoded; i++)
                 {
                     accumulatorL[i] += decodedLeft[i] * vol / 100;
                     accumulatorR[i] += decodedRight[i] * vol / 100;
@@ -999,7 +999,7 @@ public sealed class VoiceEncoder : IDisposable
             }
             else
             {
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < decoded; i++)
                 {
                     int scaled = decodedMono[i] * vol / 100;
                     accumulatorL[i] += (scaled * cos) >> 10;
