@@ -124,41 +124,35 @@ public sealed class Downloader
         CancellationToken ct = default)
     {
         Exception? lastError = null;
-        IEnumerator<string> rootEnumerator = mirrors.GetEnumerator();
-        try
+        foreach (string server in mirrors)
         {
-            while (rootEnumerator.MoveNext())
+            string url = JoinUrl(server, asset);
+            // Caller cancellation and disk-full IO errors escape the filter at once, since
+            // another mirror cannot help; other listed failures move on to the next root.
+            try
             {
-                string server = rootEnumerator.Current;
-                string url = JoinUrl(server, asset);
-                // Caller cancellation and disk-full IO errors escape the filter at once, since
-                // another mirror cannot help; other listed failures move on to the next root.
-                try
-                {
-                    await DownloadFileAsync(url, destPath, expectedSize, progress, asset, ct);
+                await DownloadFileAsync(url, destPath, expectedSize, progress, asset, ct);
 
-                    if (sha256 is not null)
-                    {
-                        string actual = await ComputeFileSha256Async(destPath, ct);
-                        // A mismatch deletes the file and is caught by the filter below, so the
-                        // next mirror downloads it afresh.
-                        if (!actual.Equals(sha256.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase))
-                        {
-                            File.Delete(destPath);
-                            throw new CodedException(StringTable.CachedText112(), actual);
-                        }
-                    }
-                    return;
-                }
-                catch (Exception ex) when ((ex is HttpRequestException || ex is TaskCanceledException
-                    || ex is CodedException || ex is IOException io && !IsDiskFull(io))
-                    && !ct.IsCancellationRequested)
+                if (sha256 is not null)
                 {
-                    lastError = ex;
+                    string actual = await ComputeFileSha256Async(destPath, ct);
+                    // A mismatch deletes the file and is caught by the filter below, so the
+                    // next mirror downloads it afresh.
+                    if (!actual.Equals(sha256.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase))
+                    {
+                        File.Delete(destPath);
+                        throw new CodedException(StringTable.CachedText112(), actual);
+                    }
                 }
+                return;
+            }
+            catch (Exception ex) when ((ex is HttpRequestException || ex is TaskCanceledException
+                || ex is CodedException || ex is IOException io && !IsDiskFull(io))
+                && !ct.IsCancellationRequested)
+            {
+                lastError = ex;
             }
         }
-        finally { rootEnumerator.Dispose(); }
 
         throw lastError as CodedException ?? new CodedException(StringTable.CachedText636(), lastError?.Message);
     }
